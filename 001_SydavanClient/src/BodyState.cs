@@ -1,0 +1,26 @@
+using Sydavan.Client.MethodInvocation;
+using System.Runtime.Serialization.Formatters.Binary;
+
+namespace Sydavan.Client
+{
+    public sealed class BodyState : IEvalState
+    {
+        /// Constructors
+        internal BodyState(StateServerKey key)
+        {
+            this.Key = key;
+            this.ObjectDisposition = EvalObjectDisposition.NoAction;
+        }     
+
+        public EvalObjectDisposition ObjectDisposition
+        {
+            get;set;
+        }
+
+        public StateServerKey Key
+        {
+            get;
+            private set;
+        }
+    }
+}

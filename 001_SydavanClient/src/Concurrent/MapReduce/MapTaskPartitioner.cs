@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+
+namespace Sydavan.Client.Concurrent.MapReduce
+{
+    /// <summary>
+    /// Routes an intermediate key to a reduce partition hosted on the same machine that owns the
+    /// key's grid slot, picking among that host's reduce partitions at random.
+    /// </summary>
+    internal class MapTaskPartitioner<IK, IV, MK, MV> : PartitionerWrapper<MK, MV>
+    {
+        private HostToPartitionsMapping _hostToPartitionMapping;
+        private Dictionary<IPAddress, List<int?>> _hostToReducePartitions;
+        /// <summary>
+        /// Not thread-safe; one instance is shared through the map context, so concurrent calls may
+        /// corrupt its state.
+        /// </summary>
+        private Random random = new Random();
+        private CustomSerializer<MK> keySerializer;
+
+        public MapTaskPartitioner(CustomSerializer<MK> middlekeySerializer, int numberOfPartitions, int[] reducePartitionMapping) :
+            base(numberOfPartitions)
+        {
+            GetPartition = ComputePartition;
+            keySerializer = middlekeySerializer;
+
+            _hostToPartitionMapping = HostToPartitionsMapping.GetCurrent();
+            _hostToReducePartitions = new Dictionary<IPAddress, List<int?>>(_hostToPartitionMapping.GetNumberOfHosts());
+
+            // Groups reduce partition indexes by owning host, e.g. mapping {5,9,5} gives
+            // hostA->[0,2], hostB->[1] if 5 is on hostA.
+            for (int i = 0; i < reducePartitionMapping.Length; i++)
+            {
+                IPAddress hostAddress = _hostToPartitionMapping.GetHostIPForPartition(reducePartitionMapping[i]);
+                List<int?> reduceSlots;
+                if (true == _hostToReducePartitions.ContainsKey(hostAddress))
+                {
+                    reduceSlots = _hostToReducePartitions[hostAddress];
+                }
+                else
+                {
+                    reduceSlots = new List<int?>();
+                    _hostToReducePartitions.Add(hostAddress, reduceSlots);
+                }
+                reduceSlots.Add(i);
+                // Redundant store; the list is already in the dictionary by reference.
+                _hostToReducePartitions[hostAddress] = reduceSlots;
+            }
+        }
+
+        private int GetPartitionImpl(MK key, out byte[] keySerializedBytes)
+        {
+            int partition = 0;
+            byte[] keySerialized = NamedMapServerTransport<MK, MV>.SerializeKeyAndGetPartition(key,
+                keySerializer, true, this.NumberOfPartitions, out partition);
+            keySerializedBytes = keySerialized;
+            IPAddress hostAddress = _hostToPartitionMapping.GetHostIPForPartition(partition);
+            // Throws KeyNotFoundException if the key's host owns no reduce partition.
+            List<int?> reducePartitions = _hostToReducePartitions[hostAddress];
+            // A random choice means the same key can reach different reducers on one host, so a
+            // reducer may not see all values of a key unless the host has one reduce partition.
+            return reducePartitions[random.Next(reducePartitions.Count)].Value;
+        }
+
+        private int ComputePartition(MK key, out byte[] keySerializedBytes)
+        {
+            keySerializedBytes = null;
+            return GetPartitionImpl(key, out keySerializedBytes);
+        }
+    }
+}

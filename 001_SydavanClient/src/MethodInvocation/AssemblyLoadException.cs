@@ -1,0 +1,33 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace Sydavan.Client.MethodInvocation
+{
+  [Serializable]
+  public class AssemblyLoadException : StateServerException
+  {
+    /// <summary>
+    /// Every constructor reports operation "invoke" with error code -115. The single-string
+    /// constructor passes the message as the third base argument.
+    /// </summary>
+    public AssemblyLoadException()
+      : base("invoke", -115, null)
+    {
+    }
+
+    public AssemblyLoadException(string message)
+      : base("invoke", -115, message)
+    {
+    }
+
+    public AssemblyLoadException(string message, Exception inner)
+      : base("invoke", -115, null, message, inner)
+    {
+    }
+
+    protected AssemblyLoadException(SerializationInfo info, StreamingContext context)
+      : base(info, context)
+    {
+    }
+  }
+}

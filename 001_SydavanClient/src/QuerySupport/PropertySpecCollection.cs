@@ -1,0 +1,12 @@
+namespace Sydavan.Client.QuerySupport
+{
+  /// <summary>
+  /// Slot-indexed values for one object, filled by a manager.
+  /// </summary>
+  class PropertySpecCollection : TypedIndexCollection
+  {
+    public PropertySpecCollection(): base()
+    {
+    }
+  }
+}
