@@ -1,5 +1,4 @@
 using System;
-using Sydavan.Client.Log;
 using Sydavan.Client.MethodInvocation;
 
 namespace Sydavan.Client

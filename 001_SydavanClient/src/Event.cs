@@ -1,5 +1,4 @@
 using System;
-using Sydavan.PollingDDS;
 
 namespace Sydavan.Client
 {

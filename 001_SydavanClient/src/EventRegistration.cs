@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Sydavan.Client.Log;
 using System.Runtime.Serialization.Formatters.Binary;
 using Sydavan.Client.MethodInvocation;
 using System.IO;

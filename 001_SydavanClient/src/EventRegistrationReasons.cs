@@ -9,6 +9,7 @@ namespace Sydavan.Client
     [Flags]
     enum EventRegistrationReasons
     {
+        None = 0,
         ExplicitRegistration = 0x01,
         RegisteredEventHandlers = 0x02,
         MethodInvocation = 0x04,

@@ -8,7 +8,6 @@ using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Linq;
 using System.Collections.Concurrent;
-using Sydavan.Client.Log;
 
 namespace Sydavan.Client
 {

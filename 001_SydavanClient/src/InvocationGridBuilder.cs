@@ -293,14 +293,14 @@ namespace Sydavan.Client
 			// CreateIfNotExists.
 			foreach (KeyValuePair<AssemblyName, Guid> item in _assemblyNameToMvidMap)
 			{
-				using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetKey(GridId, item.Value, item.Key.Name), createInfo, autoDecompressData: false, null, null))
+				using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetKey(GridId, item.Value, item.Key.Name), createInfo, lockWhenReading: false, null, null))
 				{
 					invokeObjectAccessor.CreateIfNotExists(() => GetAssemblyBytes(item.Key));
 				}
 			}
 			InvocationGrid invocationGrid = new InvocationGrid(this);
 			bool lockAcquired = false;
-			using (InvokeObjectAccessor lockAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(GridId), createInfo, autoDecompressData: false, null, null))
+			using (InvokeObjectAccessor lockAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(GridId), createInfo, lockWhenReading: false, null, null))
 			{
 				try
 				{
@@ -309,7 +309,7 @@ namespace Sydavan.Client
 					// so a timed-out wait never removes another client's lock.
 					lockAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
 					lockAcquired = true;
-					using (InvokeObjectAccessor gridAccessor = new InvokeObjectAccessor(invocationGrid.GridKey, createInfo, autoDecompressData: false, delegate(Stream stream, object obj)
+					using (InvokeObjectAccessor gridAccessor = new InvokeObjectAccessor(invocationGrid.GridKey, createInfo, lockWhenReading: false, delegate(Stream stream, object obj)
 					{
 						((InvocationGrid)obj).Serialize(stream);
 					}, (Stream stream) => InvocationGrid.Deserialize(stream)))
@@ -353,18 +353,18 @@ namespace Sydavan.Client
 			InvocationGrid invocationGridInstance = new InvocationGrid(this);
 			CreateInfo createInfo = new CreateInfo(LingerTime, autoVersion: false, ObjectPreemptionPriority.NotPreemptable, null, allowUpdateOnCall: true);
 			bool lockAcquired = false;
-			using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(GridId), createInfo, autoDecompressData: false, null, null))
+			using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(GridId), createInfo, lockWhenReading: false, null, null))
 			{
 				try
 				{
 					invokeObjectAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
 					lockAcquired = true;
-					using (InvokeObjectAccessor invokeObjectAccessor2 = new InvokeObjectAccessor(invocationGridInstance.GridKey, createInfo, autoDecompressData: false, delegate(Stream stream, object obj)
+					using (InvokeObjectAccessor invokeObjectAccessor2 = new InvokeObjectAccessor(invocationGridInstance.GridKey, createInfo, lockWhenReading: false, delegate(Stream stream, object obj)
 					{
 						((InvocationGrid)obj).Serialize(stream);
 					}, (Stream stream) => InvocationGrid.Deserialize(stream)))
 					{
-						InvocationGrid existingObject = invokeObjectAccessor2.GetExistingObject<InvocationGrid>(throwIfNotFound: false, out bool found);
+						InvocationGrid existingObject = invokeObjectAccessor2.GetExistingObject<InvocationGrid>(readWithLock: false, out bool found);
 						if (found && existingObject != null)
 						{
 							return existingObject;
@@ -395,14 +395,14 @@ namespace Sydavan.Client
 			TimeSpan lingerTime = TimeSpan.FromSeconds(5.0);
 			CreateInfo createInfo = new CreateInfo(lingerTime, autoVersion: false, ObjectPreemptionPriority.NotPreemptable, null, allowUpdateOnCall: true);
 			bool lockAcquired = false;
-			using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(GridId), createInfo, autoDecompressData: false, null, null))
+			using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(GridId), createInfo, lockWhenReading: false, null, null))
 			{
 				try
 				{
 					invokeObjectAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
 					lockAcquired = true;
 					CreateInfo createInfo2 = new CreateInfo(MinLingerTime, autoVersion: false, ObjectPreemptionPriority.NotPreemptable, null, allowUpdateOnCall: true);
-					using (InvokeObjectAccessor invokeObjectAccessor2 = new InvokeObjectAccessor(invocationGridInstance.GridKey, createInfo2, autoDecompressData: false, delegate(Stream stream, object obj)
+					using (InvokeObjectAccessor invokeObjectAccessor2 = new InvokeObjectAccessor(invocationGridInstance.GridKey, createInfo2, lockWhenReading: false, delegate(Stream stream, object obj)
 					{
 						((InvocationGrid)obj).Serialize(stream);
 					}, (Stream stream) => InvocationGrid.Deserialize(stream)))
@@ -491,7 +491,7 @@ namespace Sydavan.Client
 
 		internal static void Unload(InvocationGrid grid)
 		{
-			using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(grid.GridId), grid.LingerTime, autoDecompressData: false, null, null))
+			using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(grid.GridId), grid.LingerTime, lockWhenReading: false, null, null))
 			{
 				bool lockAcquired = false;
 				try
@@ -500,17 +500,17 @@ namespace Sydavan.Client
 					lockAcquired = true;
 					// Caches are detached from the grid before its objects are deleted. A key that
 					// is already gone is ignored, so Unload can be repeated.
-					NamedCache[] caches = CacheFactory.Find((NamedCache c) => c.InvocationGrid == grid);
+					NamedCache[] caches = CacheFactory.Find((NamedCache c) => c.InvocationGrid == grid).ToArray();
 					foreach (NamedCache namedCache in caches)
 					{
 						namedCache.InvocationGrid = null;
 					}
-					StateServerKey[] keys = grid.GetKeys();
+					StateServerKey[] keys = grid.GetKeys().ToArray();
 					foreach (StateServerKey key in keys)
 					{
 						try
 						{
-							using (InvokeObjectAccessor invokeObjectAccessor2 = new InvokeObjectAccessor(key, grid.LingerTime, autoDecompressData: false, null, null))
+							using (InvokeObjectAccessor invokeObjectAccessor2 = new InvokeObjectAccessor(key, grid.LingerTime, lockWhenReading: false, null, null))
 							{
 								invokeObjectAccessor2.Delete();
 							}
@@ -587,7 +587,7 @@ namespace Sydavan.Client
 			CreateInfo createInfo = new CreateInfo(MinLingerTime, autoVersion: false, ObjectPreemptionPriority.NotPreemptable, null, allowUpdateOnCall: true);
 			try
 			{
-				using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(listIGKey, createInfo, autoDecompressData: false, null, delegate(Stream stream)
+				using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(listIGKey, createInfo, lockWhenReading: false, null, delegate(Stream stream)
 				{
 					using (BinaryReader binaryReader = new BinaryReader(stream, Encoding.UTF8, leaveOpen: true))
 					{
@@ -607,7 +607,7 @@ namespace Sydavan.Client
 					}
 				}))
 				{
-					ActiveGridList existingList = invokeObjectAccessor.GetExistingObject<ActiveGridList>(throwIfNotFound: false, out bool _);
+					ActiveGridList existingList = invokeObjectAccessor.GetExistingObject<ActiveGridList>(readWithLock: false, out bool _);
 					activeGridList = existingList;
 					if (activeGridList != null)
 					{
@@ -631,14 +631,14 @@ namespace Sydavan.Client
 			bool lockAcquired = false;
 			// The lock key is derived from the hash of the stored key. This only matches the lock
 			// used by Load if that hash equals the grid id.
-			using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(gridKey.StorlibKey.GetHashCode()), createInfo, autoDecompressData: false, null, null))
+			using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(gridKey.StorlibKey.GetHashCode()), createInfo, lockWhenReading: false, null, null))
 			{
 				try
 				{
 					invokeObjectAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
 					lockAcquired = true;
 					CreateInfo createInfo2 = new CreateInfo(MinLingerTime, autoVersion: false, ObjectPreemptionPriority.NotPreemptable, null, allowUpdateOnCall: true);
-					using (InvokeObjectAccessor invokeObjectAccessor2 = new InvokeObjectAccessor(gridKey, createInfo2, autoDecompressData: false, delegate(Stream stream, object obj)
+					using (InvokeObjectAccessor invokeObjectAccessor2 = new InvokeObjectAccessor(gridKey, createInfo2, lockWhenReading: false, delegate(Stream stream, object obj)
 					{
 						((InvocationGrid)obj).Serialize(stream);
 					}, (Stream stream) => InvocationGrid.Deserialize(stream)))

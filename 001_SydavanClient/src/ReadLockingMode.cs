@@ -9,6 +9,10 @@ namespace Sydavan.Client
         NoLockOnRead = 0,
 
         /// <summary>Lock object on read.</summary>
-        LockOnRead = 1
+        LockOnRead = 1,
+
+        NoLock = NoLockOnRead,
+        AcquireLock = LockOnRead,
+        DoNotAcquireLock = NoLockOnRead
     }
 }

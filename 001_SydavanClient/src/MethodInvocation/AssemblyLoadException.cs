@@ -7,8 +7,7 @@ namespace Sydavan.Client.MethodInvocation
   public class AssemblyLoadException : StateServerException
   {
     /// <summary>
-    /// Every constructor reports operation "invoke" with error code -115. The single-string
-    /// constructor passes the message as the third base argument.
+    /// Every constructor reports operation "invoke" with error code -115.
     /// </summary>
     public AssemblyLoadException()
       : base("invoke", -115, null)
@@ -16,7 +15,7 @@ namespace Sydavan.Client.MethodInvocation
     }
 
     public AssemblyLoadException(string message)
-      : base("invoke", -115, message)
+      : base("invoke", -115, null, message)
     {
     }
 

@@ -60,6 +60,11 @@ namespace Sydavan.Client.MethodInvocation
       return GetKey(MGTI_APPID_SYSTEM_INVGRID, "IG: " + gridName, null, (uint)gridId, 1, MGTI_OBJID_IGOBJ);
     }
 
+    public static StateServerKey GetMethodListKey()
+    {
+      return GetKey(MGTI_APPID_SYSTEM, "MethodList", null, MGTI_OBJID_DOTNET_DELEGATES);
+    }
+
     public static StateServerKey GetLockObjectKey(int gridId)
     {
       return GetKey(MGTI_APPID_SYSTEM_INVGRID, "LockObject[" + gridId + "]", null, (uint)gridId, OBJID_LOCK_OBJECT, OBJID_LOCK_OBJECT);

@@ -3,7 +3,6 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Collections.Generic;
 using System.IO;
-using Sydavan.Core;
 
 namespace Sydavan.Client.MethodInvocation
 {

@@ -1,5 +1,4 @@
 using System;
-using Sydavan.Data;
 
 namespace Sydavan.Client.MethodInvocation
 {

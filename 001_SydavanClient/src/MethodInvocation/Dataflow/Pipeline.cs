@@ -83,7 +83,7 @@ namespace Sydavan.Client.MethodInvocation.Dataflow {
 				// Ensures that when the source completes the target also completes (i.e. close the pipeline)
 				PropagateCompletion = true,
 				// If we want to filter the width of the pipeline we can throttle it here so n messages at once,
-				MaxMessages = DataflowLinkOptions.UnlimitedMessages,
+				MaxMessages = DataflowBlockOptions.Unbounded,
 				// If false there can only be one consumer of the source
 				Append = true
 			};

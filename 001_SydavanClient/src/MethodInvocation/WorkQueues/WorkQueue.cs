@@ -298,7 +298,7 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
         {
             bool inMotion = true;
             ManualResetEvent wh = null;
-            WorkQueue.WorkCompletedHandler workCompleted = null;
+            WorkCompletedHandler workCompleted = null;
 
             lock (SyncRoot)
             {

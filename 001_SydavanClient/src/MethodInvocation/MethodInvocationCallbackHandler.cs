@@ -1,0 +1,4 @@
+namespace Sydavan.Client.MethodInvocation
+{
+    internal delegate void MethodInvocationCallbackHandler(MethodInvocationArgs invokeArgs);
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Sydavan.Client.QuerySupport
+{
+    [Flags]
+    enum IndexValueAttributes
+    {
+        None = 0,
+        Hashed = 1
+    }
+}

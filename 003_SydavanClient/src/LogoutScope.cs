@@ -1,0 +1,7 @@
+namespace Sydavan.Client {
+
+   public enum LogoutScope {
+      Process = 0,
+      AllProcesses = 1
+   }
+}
