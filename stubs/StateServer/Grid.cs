@@ -41,6 +41,11 @@ namespace Sydavan.StateServer {
       private static readonly Queue<KeyValuePair<StateServerKey, StateServerEventCode>> _pendingEvents = new Queue<KeyValuePair<StateServerKey, StateServerEventCode>>();
       private static Func<StateServerKey, StateServerEventCode, Boolean> _eventSink;
       private static Int64 _lastOwner;
+      /// <summary>
+      /// Versions are drawn from one sequence, so an object created again after a delete never
+      /// repeats a version a client may still hold.
+      /// </summary>
+      private static Int32 _lastVersion;
       private static readonly Thread _sweeper = StartSweeper();
 
 #region Owners and events
@@ -106,7 +111,7 @@ namespace Sydavan.StateServer {
                if (!mayCreate) {
                   return NotFound;
                }
-               obj = new GridObject(key, createInfo ?? new CreateInfo(), now, false);
+               obj = new GridObject(key, createInfo ?? new CreateInfo(), now, false, ++_lastVersion);
                objects[key] = obj;
             } else {
                if (!mayUpdate) {
@@ -121,7 +126,7 @@ namespace Sydavan.StateServer {
                if (obj.IsLockedBy(owner, now) && ((options & PutOptions.Unlock) != 0 || (options & PutOptions.NoRelease) == 0)) {
                   obj.LockOwner = 0;
                }
-               obj.Version++;
+               obj.Version = ++_lastVersion;
                obj.UpdateCount++;
                obj.UpdateTime = now;
                obj.TouchOnWrite(now);
@@ -168,7 +173,7 @@ namespace Sydavan.StateServer {
                      return ReadThroughPending;
                   }
                   if (!metadataOnly && ((options & ReadOptions.LeaveStubOnNotFound) != 0 || _readThroughApps.Contains(key.AppId))) {
-                     Objects(key.AppId)[key] = new GridObject(key, new CreateInfo(), now, true);
+                     Objects(key.AppId)[key] = new GridObject(key, new CreateInfo(), now, true, ++_lastVersion);
                   }
                   return NotFound;
                }

@@ -9,7 +9,7 @@ namespace Sydavan.StateServer {
    /// </summary>
    internal sealed class GridObject {
 
-      internal GridObject(StateServerKey key, CreateInfo createInfo, DateTime now, Boolean isStub) {
+      internal GridObject(StateServerKey key, CreateInfo createInfo, DateTime now, Boolean isStub, Int32 version) {
          Key = key;
          CreateInfo = createInfo;
          Parents = createInfo.Dependencies ?? new StateServerKey[0];
@@ -18,7 +18,7 @@ namespace Sydavan.StateServer {
          TimeoutBase = now;
          IsStub = isStub;
          Bytes = new Byte[0];
-         Version = 1;
+         Version = version;
          if (createInfo.BackingStoreMode != BackingStoreAsyncPolicy.None && createInfo.BackingStoreInterval > TimeSpan.Zero) {
             NextBackingStoreEvent = now + createInfo.BackingStoreInterval;
          }
