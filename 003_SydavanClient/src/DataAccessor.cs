@@ -79,10 +79,11 @@ namespace Sydavan.Client {
       }
 
       /// <summary>
-      /// Deletes every object of an app id.
+      /// Deletes every object of an app id, and its named map or MapReduce entries.
       /// </summary>
       public static void ClearObjects(UInt32 appId) {
          Grid.Clear(appId);
+         MapStore.Clear(appId);
       }
 
       public static void SerializeWithDefaultSerializer(Stream stream, Object obj) {

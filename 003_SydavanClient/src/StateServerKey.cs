@@ -55,6 +55,18 @@ namespace Sydavan.Client {
 
       internal StateServerKey(SydavanObjKey nativeKey) : this(nativeKey.app_id, nativeKey.GetObjectIdBytes(), null) {}
 
+      /// <summary>
+      /// A key for one operation on one partition of a named map: the id holds the partition,
+      /// the operation code and the chunk flag, in the fields of a Guid.
+      /// </summary>
+      internal StateServerKey(UInt32 appId, Int32 partition, Int32 opCode, Boolean isChunk)
+         : this(appId, new Guid(partition, (Int16)opCode, (Int16)(isChunk ? 1 : 0), new Byte[8]).ToByteArray(), null) {}
+
+      /// <summary>
+      /// A key given in the native 40-byte form.
+      /// </summary>
+      internal StateServerKey(Byte[] rawKeyBytes, Boolean unused) : this(new SydavanObjKey(rawKeyBytes)) {}
+
 #endregion
 
 #region Properties

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
+using Sydavan.Dotnet.Interop;
 
 namespace Sydavan.Client.Concurrent
 {

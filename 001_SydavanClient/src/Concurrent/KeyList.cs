@@ -1,4 +1,3 @@
-using Sydavan.Client.Concurrent.Nodes;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,3 @@
-using Sydavan.Client.Concurrent.Nodes;
 using System;
 using System.Net.Configuration;
 using System.IO;

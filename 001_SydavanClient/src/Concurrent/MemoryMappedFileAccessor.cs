@@ -1,4 +1,3 @@
-using Sydavan.Client.Concurrent.Nodes;
 using System;
 using System.IO.MemoryMappedFiles;
 using System.Net;

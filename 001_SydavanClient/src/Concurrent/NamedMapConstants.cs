@@ -44,6 +44,10 @@ namespace Sydavan.Client.Concurrent
         public const int HSV_MAX_RETRIES = 100;
         public const int HSV_LOW_VERNO = 6;
         public const int HSV_HIGH_VERNO = 0xFFFFFD;
+        // A chunk put is tried again while the server answers with the retry version
+        public const int SOSSLIB_PUT_GENERIC_RETURN_FAILED = HSV_RETRY_VERNO;
+        public const int MAX_PUT_ATTEMPTS = HSV_MAX_RETRIES;
+        public const int SOSSLIB_PUT_FAILED = -115;
 
         /// <summary>
         /// Bit flags meant to be ORed together in one byte, each a distinct bit from 0x1 to 0x10;

@@ -6,6 +6,7 @@ using System.Threading;
 using System.IO;
 using System.Runtime.Serialization;
 using Sydavan.Client.Common.StateServer;
+using Sydavan.Dotnet.Interop;
 
 namespace Sydavan.Client.Concurrent
 {
@@ -518,7 +519,7 @@ namespace Sydavan.Client.Concurrent
         /// <param name="bytes">Object byte array</param>
         /// <param name="cs">Custom serializer which will perform the serialization efficiently</param>
         /// <returns>.NET object</returns>
-        public static Object Deserialize(byte[] bytes, CustomSerializer<T> cs) { return ObjectArray<T>.Deserialize(bytes, 0, bytes.Length, cs); }
+        public static Object Deserialize(byte[] bytes, CustomSerializer<T> cs = null) { return ObjectArray<T>.Deserialize(bytes, 0, bytes.Length, cs); }
 
         /// <summary>
         /// Serializes object using the binary formatter (default .NET serialization) and returns it in the form of a byte array.

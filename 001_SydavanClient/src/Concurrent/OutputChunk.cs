@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Sydavan.Dotnet.Interop;
 
 namespace Sydavan.Client.Concurrent
 {

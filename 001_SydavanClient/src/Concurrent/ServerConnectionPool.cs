@@ -10,6 +10,7 @@ using System.Runtime.ExceptionServices;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using Sydavan.Dotnet.Interop;
 
 namespace Sydavan.Client.Concurrent
 {

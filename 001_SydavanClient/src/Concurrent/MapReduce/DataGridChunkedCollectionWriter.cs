@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading.Tasks;
+using Sydavan.Dotnet.Interop;
 
 namespace Sydavan.Client.Concurrent.MapReduce
 {
@@ -28,7 +29,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
         /// </summary>
         public DataGridChunkedCollectionWriter(RunMapContext<IK, IV, MK, MV> context, int partitionNumber)
             : base(ChunkBufferPoolFactory.CreateOrGetBufferPool(context.GetType().Name,
-                Math.Max(context.MaxMemoryKB / context.OutputChunkSizeKB, 1), 1024 * context.OutputChunkSizeKB))
+                Math.Max(context.MaxMemoryKB / context.OutputChunkSizeKB, 1), 1024 * context.OutputChunkSizeKB, false))
         {
             _serverConnectionPool = ServerConnectionPool.GetInstance();
             _hashTableSize = context.HashTableSize;
@@ -176,7 +177,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
             // return code ends the loop.
             for (int i = 0; i < NamedMapConstants.MAX_PUT_ATTEMPTS && retVal == NamedMapConstants.SOSSLIB_PUT_GENERIC_RETURN_FAILED; ++i)
             {
-                accessor.Put(array.bytes, array.offset, array.count, expectedVersion, numberOfEntries, NamedMapConstants.SOSSLIB_PUT_USE_NO_REPLICAS, out retVal, out chunkCount);
+                accessor.Put(array.bytes, array.offset, array.count, expectedVersion, numberOfEntries, NamedMapConstants.SOSSLIB_PUT_USE_NO_REPLICAS, ref retVal, ref chunkCount);
             }
             Logger.LogVerboseMsg(string.Format("[DGCCW.WriteChunkOut] numberOfEntries: {0}, objVersion: {1}", numberOfEntries, retVal));
 

@@ -11,7 +11,6 @@ using System.Linq;
 using System.Net;
 using System.Runtime.Serialization;
 using System.Text;
-using Sydavan.Client.Concurrent.Storage;
 using Sydavan.Client.Concurrent;
 
 namespace Sydavan.Client.Concurrent.MapReduce
