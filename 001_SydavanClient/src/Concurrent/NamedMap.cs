@@ -442,10 +442,6 @@ namespace Sydavan.Client.Concurrent
             _transport.Clear();
         }
 
-        /// <summary>
-        /// Presence is judged by a non-null value, which holds because null values are rejected on
-        /// every add path.
-        /// </summary>
         public bool ContainsKey(TKey key)
         {
             if(key == null)
@@ -453,10 +449,7 @@ namespace Sydavan.Client.Concurrent
                 throw new ArgumentNullException("Null keys are not supported.");
             }
             TValue retrievedValue;
-            // The bool result is ignored; the out value is default(TValue) when the key is
-            // missing.
-            TryGetValue(key, out retrievedValue);
-            return retrievedValue != null;
+            return TryGetValue(key, out retrievedValue);
         }
 
         public TValue GetOrAdd(TKey key, Func<TKey, TValue> valueFactory)

@@ -96,6 +96,7 @@ namespace Sydavan.Client.Concurrent
                 keySerializedBytes = SerializeKeyAndGetPartition((TKey)key, _keySerializer, true, NamedMapTransportConstants.PartitionCount, out partition);
             } else {
                 keySerializedBytes = keyPreserialized;
+                partition = GetPartition(keyPreserialized, NamedMapTransportConstants.PartitionCount);
             }
 
             WriteKeyValue(dataOutput, key, keySerializedBytes, _keySerializer, value, _valueSerializer, version, _fixedValueLength, _valueLength);

@@ -1,0 +1,362 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Sydavan.Client;
+using Sydavan.Client.Concurrent;
+using Xunit;
+
+namespace Sydavan.Tests
+{
+    /// <summary>
+    /// NamedMap jobs through the public API, against the grid stand-in. Each test opens maps of
+    /// its own name; a second map of the same name has its own client cache, so it sees what the
+    /// first wrote only through the server.
+    /// </summary>
+    public class NamedMapTests
+    {
+        private static string NewName()
+        {
+            return "NamedMapTests-" + Guid.NewGuid();
+        }
+
+        private static string Value(NamedMap<string, string> map, string key)
+        {
+            string value;
+            Assert.True(map.TryGetValue(key, out value));
+            return value;
+        }
+
+        [Fact]
+        public void MapsOfOneNameShareTheirEntriesAndOtherNamesDoNot()
+        {
+            string name = NewName();
+            var map = new NamedMap<string, string>(name);
+            Assert.True(map.TryAdd("k", "v"));
+            var sameName = new NamedMap<string, string>(name);
+            Assert.Equal(map.MapID, sameName.MapID);
+            Assert.Equal("v", Value(sameName, "k"));
+            string value;
+            Assert.False(new NamedMap<string, string>(NewName()).TryGetValue("k", out value));
+        }
+
+        [Fact]
+        public void CustomSerializersStoreAValueTheDefaultSerializerCannot()
+        {
+            string name = NewName();
+            var map = new NamedMap<string, Celsius>(name, new DefaultSerializer<string>(), new CelsiusSerializer());
+            Assert.True(map.TryAdd("noon", new Celsius(21.5)));
+            Celsius read;
+            Assert.True(new NamedMap<string, Celsius>(name, null, new CelsiusSerializer()).TryGetValue("noon", out read));
+            Assert.Equal(21.5, read.Degrees);
+        }
+
+        [Fact]
+        public void TryAddAddsOnlyAnAbsentKey()
+        {
+            var map = new NamedMap<string, string>(NewName());
+            Assert.True(map.TryAdd("k", "first"));
+            Assert.False(map.TryAdd("k", "second"));
+            Assert.Equal("first", Value(new NamedMap<string, string>(map.MapName), "k"));
+        }
+
+        [Fact]
+        public void TryGetValueReadsTheCurrentValueFromTheServer()
+        {
+            string name = NewName();
+            var writer = new NamedMap<string, string>(name);
+            var reader = new NamedMap<string, string>(name);
+            string value;
+            Assert.False(reader.TryGetValue("k", out value));
+            Assert.Null(value);
+            writer.TryAdd("k", "first");
+            Assert.Equal("first", Value(reader, "k"));
+            writer.AddOrUpdate("k", "unused", (k, old) => "second");
+            Assert.Equal("second", Value(reader, "k"));
+        }
+
+        [Fact]
+        public void ContainsKeyTellsWhetherAKeyIsStored()
+        {
+            var map = new NamedMap<int, int>(NewName());
+            Assert.False(map.ContainsKey(7));
+            map.TryAdd(7, 49);
+            Assert.True(map.ContainsKey(7));
+            map.TryRemove(7);
+            Assert.False(map.ContainsKey(7));
+        }
+
+        [Fact]
+        public void GetOrAddReturnsTheStoredValueOrAddsTheGivenOne()
+        {
+            var map = new NamedMap<string, string>(NewName());
+            Assert.Equal("first", map.GetOrAdd("k", "first"));
+            Assert.Equal("first", map.GetOrAdd("k", "second"));
+            Assert.Equal("first", Value(new NamedMap<string, string>(map.MapName), "k"));
+        }
+
+        [Fact]
+        public void GetOrAddCallsTheFactoryOnlyForAnAbsentKey()
+        {
+            var map = new NamedMap<string, string>(NewName());
+            int calls = 0;
+            Func<string, string> factory = k => { calls++; return k + "-made"; };
+            Assert.Equal("k-made", map.GetOrAdd("k", factory));
+            Assert.Equal("k-made", map.GetOrAdd("k", factory));
+            Assert.Equal(1, calls);
+            Assert.Equal("k-made", Value(new NamedMap<string, string>(map.MapName), "k"));
+        }
+
+        [Fact]
+        public void AddOrUpdateAddsAnAbsentKeyAndUpdatesAPresentOneFromItsValue()
+        {
+            var map = new NamedMap<string, int>(NewName());
+            Assert.Equal(1, map.AddOrUpdate("hits", 1, (k, old) => old + 1));
+            Assert.Equal(2, map.AddOrUpdate("hits", 1, (k, old) => old + 1));
+            Assert.Equal(3, new NamedMap<string, int>(map.MapName).AddOrUpdate("hits", 1, (k, old) => old + 1));
+            int value;
+            Assert.True(map.TryGetValue("hits", out value));
+            Assert.Equal(3, value);
+        }
+
+        [Fact]
+        public void AddOrUpdateCallsTheAddFactoryForAnAbsentKey()
+        {
+            var map = new NamedMap<string, string>(NewName());
+            Assert.Equal("k-added", map.AddOrUpdate("k", k => k + "-added", (k, old) => old + "-updated"));
+            Assert.Equal("k-added-updated", map.AddOrUpdate("k", k => k + "-added", (k, old) => old + "-updated"));
+            Assert.Equal("k-added-updated", Value(new NamedMap<string, string>(map.MapName), "k"));
+        }
+
+        [Fact]
+        public void TryUpdateReplacesOnlyAPresentValue()
+        {
+            string name = NewName();
+            var map = new NamedMap<string, string>(name);
+            Assert.False(map.TryUpdate("k", "v"));
+            map.TryAdd("k", "first");
+            // Another client changes the value, so the version this map cached is stale.
+            new NamedMap<string, string>(name).TryUpdate("k", "second");
+            Assert.True(map.TryUpdate("k", "third"));
+            Assert.Equal("third", Value(new NamedMap<string, string>(name), "k"));
+        }
+
+        [Fact]
+        public void TryUpdateWithAComparisonValueReplacesOnlyTheValueCompared()
+        {
+            string name = NewName();
+            var map = new NamedMap<string, string>(name);
+            map.TryAdd("k", "first");
+            new NamedMap<string, string>(name).TryUpdate("k", "second", "first");
+            // This map still caches "first", but the server holds "second".
+            Assert.False(map.TryUpdate("k", "third", "first"));
+            Assert.Equal("second", Value(map, "k"));
+            Assert.True(map.TryUpdate("k", "third", "second"));
+            Assert.Equal("third", Value(new NamedMap<string, string>(name), "k"));
+        }
+
+        [Fact]
+        public void TryRemoveWithoutTheValueRemovesAnyKey()
+        {
+            var map = new NamedMap<string, string>(NewName());
+            map.TryAdd("k", "v");
+            Assert.True(map.TryRemove("k"));
+            Assert.True(map.TryRemove("k"));
+            string value;
+            Assert.False(new NamedMap<string, string>(map.MapName).TryGetValue("k", out value));
+        }
+
+        [Fact]
+        public void TryRemoveWithTheValueGivesTheValueRemoved()
+        {
+            string name = NewName();
+            var map = new NamedMap<string, string>(name);
+            map.TryAdd("k", "first");
+            // This map caches "first" while another client replaces it.
+            new NamedMap<string, string>(name).TryUpdate("k", "second");
+            string removed;
+            Assert.True(map.TryRemove("k", RemoveBehavior.ReturnValue, out removed));
+            Assert.Equal("second", removed);
+            Assert.False(map.ContainsKey("k"));
+            Assert.True(map.TryRemove("k", RemoveBehavior.ReturnValue, out removed));
+            Assert.Null(removed);
+        }
+
+        [Fact]
+        public void ExecuteCountCountsTheKeysOfEveryPartition()
+        {
+            var map = new NamedMap<int, string>(NewName());
+            Assert.Equal(0, map.ExecuteCount());
+            for (int i = 0; i < 300; i++)
+            {
+                map.TryAdd(i, "v" + i);
+            }
+            map.TryRemove(5);
+            Assert.Equal(299, map.ExecuteCount());
+        }
+
+        [Fact]
+        public void ClearRemovesEveryKey()
+        {
+            var map = new NamedMap<int, int>(NewName());
+            for (int i = 0; i < 50; i++)
+            {
+                map.TryAdd(i, i);
+            }
+            map.Clear();
+            Assert.Equal(0, map.ExecuteCount());
+            Assert.False(new NamedMap<int, int>(map.MapName).ContainsKey(3));
+            Assert.True(map.TryAdd(3, 9));
+        }
+
+        [Fact]
+        public void RetrieveAllKeysListsEveryKey()
+        {
+            var map = new NamedMap<string, int>(NewName());
+            var keys = Enumerable.Range(0, 200).Select(i => "key-" + i).ToList();
+            foreach (string key in keys)
+            {
+                map.TryAdd(key, key.Length);
+            }
+            map.TryRemove("key-7");
+            keys.Remove("key-7");
+            Assert.Equal(keys.OrderBy(k => k), map.RetrieveAllKeys().OrderBy(k => k));
+        }
+
+        [Fact]
+        public void PutAllCopiesEveryPairOfAnotherMap()
+        {
+            var source = new NamedMap<int, string>(NewName());
+            var target = new NamedMap<int, string>(NewName());
+            for (int i = 0; i < 100; i++)
+            {
+                source.TryAdd(i, "v" + i);
+            }
+            target.TryAdd(1, "old");
+            target.TryAdd(1000, "kept");
+            target.PutAll(source);
+            Assert.Equal(101, target.ExecuteCount());
+            string value;
+            Assert.True(target.TryGetValue(1, out value));
+            Assert.Equal("v1", value);
+            Assert.True(target.TryGetValue(99, out value));
+            Assert.Equal("v99", value);
+        }
+
+        [Fact]
+        public void ABulkLoaderStoresThousandsOfPairsByClose()
+        {
+            var map = new NamedMap<int, string>(NewName());
+            map.TryAdd(17, "old");
+            BulkLoader<int, string> loader = map.CreateBulkLoader();
+            for (int i = 0; i < 5000; i++)
+            {
+                loader.Put(i, "value-" + i);
+            }
+            // Larger than a whole chunk, so it is written on its own.
+            string large = new string('x', 200000);
+            loader.Put(5000, large);
+            loader.Close();
+            var reader = new NamedMap<int, string>(map.MapName);
+            Assert.Equal(5001, reader.ExecuteCount());
+            string value;
+            Assert.True(reader.TryGetValue(5000, out value));
+            Assert.Equal(large, value);
+            Assert.True(reader.TryGetValue(17, out value));
+            Assert.Equal("value-17", value);
+            Assert.True(reader.TryGetValue(4999, out value));
+            Assert.Equal("value-4999", value);
+        }
+
+        [Fact]
+        public void APutAfterCloseThrowsBulkLoaderException()
+        {
+            BulkLoader<int, int> loader = new NamedMap<int, int>(NewName()).CreateBulkLoader();
+            loader.Put(1, 1);
+            loader.Close();
+            Assert.Throws<BulkLoaderException>(() => loader.Put(2, 2));
+        }
+
+        [Fact]
+        public void StaleReadsComeFromTheClientCacheOnlyWithinTheCoherencyInterval()
+        {
+            string name = NewName();
+            var map = new NamedMap<string, string>(name);
+            var writer = new NamedMap<string, string>(name);
+            map.CoherencyIntervalMilliseconds = 60000;
+            writer.TryAdd("k", "first");
+            Assert.Equal("first", Value(map, "k"));
+            writer.TryUpdate("k", "second");
+            Assert.Equal("first", Value(map, "k"));
+            map.ClientCacheSize = 0;
+            Assert.Equal("second", Value(map, "k"));
+
+            map.ClientCacheSize = 10;
+            map.CoherencyIntervalMilliseconds = 300;
+            Assert.Equal("second", Value(map, "k"));
+            writer.TryUpdate("k", "third");
+            Thread.Sleep(600);
+            Assert.Equal("third", Value(map, "k"));
+        }
+
+        [Fact]
+        public void NullArgumentsThrowArgumentNullException()
+        {
+            Assert.Throws<ArgumentNullException>(() => new NamedMap<string, string>(null));
+            var map = new NamedMap<string, string>(NewName());
+            string value;
+            Assert.Throws<ArgumentNullException>(() => map.TryAdd(null, "v"));
+            Assert.Throws<ArgumentNullException>(() => map.TryAdd("k", null));
+            Assert.Throws<ArgumentNullException>(() => map.TryGetValue(null, out value));
+            Assert.Throws<ArgumentNullException>(() => map.ContainsKey(null));
+            Assert.Throws<ArgumentNullException>(() => map.GetOrAdd("k", (string)null));
+            Assert.Throws<ArgumentNullException>(() => map.GetOrAdd("k", (Func<string, string>)null));
+            Assert.Throws<ArgumentNullException>(() => map.AddOrUpdate("k", "v", null));
+            Assert.Throws<ArgumentNullException>(() => map.AddOrUpdate("k", (Func<string, string>)null, (k, old) => old));
+            Assert.Throws<ArgumentNullException>(() => map.TryUpdate("k", null, "v"));
+            Assert.Throws<ArgumentNullException>(() => map.TryRemove(null));
+            Assert.Throws<ArgumentNullException>(() => map.PutAll(null));
+            Assert.Throws<ArgumentNullException>(() => map.CreateBulkLoader().Put("k", null));
+            Assert.False(map.ContainsKey("k"));
+        }
+
+        [Fact]
+        public void NegativeSettingsThrowArgumentOutOfRangeException()
+        {
+            var map = new NamedMap<string, string>(NewName());
+            Assert.Throws<ArgumentOutOfRangeException>(() => map.ClientCacheSize = -1);
+            Assert.Throws<ArgumentOutOfRangeException>(() => map.CoherencyIntervalMilliseconds = -1);
+            Assert.Throws<ArgumentOutOfRangeException>(() => map.MaxServerRetries = -1);
+            Assert.Equal(10000, map.ClientCacheSize);
+            Assert.Equal(0, map.CoherencyIntervalMilliseconds);
+        }
+
+        /// <summary>
+        /// A value type the BinaryFormatter cannot serialize: it is not marked serializable.
+        /// </summary>
+        public sealed class Celsius
+        {
+            public Celsius(double degrees)
+            {
+                Degrees = degrees;
+            }
+
+            public double Degrees { get; private set; }
+        }
+
+        [Serializable]
+        public sealed class CelsiusSerializer : CustomSerializer<Celsius>
+        {
+            public override void Serialize(Stream stream, Celsius obj)
+            {
+                new BinaryWriter(stream).Write(obj.Degrees);
+            }
+
+            public override Celsius Deserialize(Stream stream)
+            {
+                return new Celsius(new BinaryReader(stream).ReadDouble());
+            }
+        }
+    }
+}
