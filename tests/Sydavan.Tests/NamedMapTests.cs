@@ -21,9 +21,9 @@ namespace Sydavan.Tests
             return "NamedMapTests-" + Guid.NewGuid();
         }
 
-        private static string Value(NamedMap<string, string> map, string key)
+        private static TValue Value<TKey, TValue>(NamedMap<TKey, TValue> map, TKey key)
         {
-            string value;
+            TValue value;
             Assert.True(map.TryGetValue(key, out value));
             return value;
         }
@@ -47,9 +47,7 @@ namespace Sydavan.Tests
             string name = NewName();
             var map = new NamedMap<string, Celsius>(name, new DefaultSerializer<string>(), new CelsiusSerializer());
             Assert.True(map.TryAdd("noon", new Celsius(21.5)));
-            Celsius read;
-            Assert.True(new NamedMap<string, Celsius>(name, null, new CelsiusSerializer()).TryGetValue("noon", out read));
-            Assert.Equal(21.5, read.Degrees);
+            Assert.Equal(21.5, Value(new NamedMap<string, Celsius>(name, null, new CelsiusSerializer()), "noon").Degrees);
         }
 
         [Fact]
@@ -115,9 +113,7 @@ namespace Sydavan.Tests
             Assert.Equal(1, map.AddOrUpdate("hits", 1, (k, old) => old + 1));
             Assert.Equal(2, map.AddOrUpdate("hits", 1, (k, old) => old + 1));
             Assert.Equal(3, new NamedMap<string, int>(map.MapName).AddOrUpdate("hits", 1, (k, old) => old + 1));
-            int value;
-            Assert.True(map.TryGetValue("hits", out value));
-            Assert.Equal(3, value);
+            Assert.Equal(3, Value(map, "hits"));
         }
 
         [Fact]
@@ -237,11 +233,8 @@ namespace Sydavan.Tests
             target.TryAdd(1000, "kept");
             target.PutAll(source);
             Assert.Equal(101, target.ExecuteCount());
-            string value;
-            Assert.True(target.TryGetValue(1, out value));
-            Assert.Equal("v1", value);
-            Assert.True(target.TryGetValue(99, out value));
-            Assert.Equal("v99", value);
+            Assert.Equal("v1", Value(target, 1));
+            Assert.Equal("v99", Value(target, 99));
         }
 
         [Fact]
@@ -260,13 +253,9 @@ namespace Sydavan.Tests
             loader.Close();
             var reader = new NamedMap<int, string>(map.MapName);
             Assert.Equal(5001, reader.ExecuteCount());
-            string value;
-            Assert.True(reader.TryGetValue(5000, out value));
-            Assert.Equal(large, value);
-            Assert.True(reader.TryGetValue(17, out value));
-            Assert.Equal("value-17", value);
-            Assert.True(reader.TryGetValue(4999, out value));
-            Assert.Equal("value-4999", value);
+            Assert.Equal(large, Value(reader, 5000));
+            Assert.Equal("value-17", Value(reader, 17));
+            Assert.Equal("value-4999", Value(reader, 4999));
         }
 
         [Fact]
