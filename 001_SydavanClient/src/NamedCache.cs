@@ -2390,8 +2390,8 @@ namespace Sydavan.Client
             // The parameter is serialized with the current serializer, either the custom one or
             // the default.
             var paramHolder = new InvokeParamHolder(param, SerializeInvokeParam);
-            // A parameter held as an object is first stored in the grid so the servers can read
-            // it.
+            // A parameter held in a param object is stored in the grid while the invocation runs,
+            // so the servers can read it.
             if (paramHolder.ParamLocation == InvokeParamLocation.ParamObject)
             {
                 // As we grow the InvokeParamHolder strategy to have more forms than just a single byte array (the
@@ -2400,6 +2400,7 @@ namespace Sydavan.Client
                 using (var paramAccessor = new InvokeParamObjectAccessor(paramHolder, true, invokeTimeout, callbackHolder, callbackHolder))
                 {
                     paramAccessor.Create();
+                    return invokeAction(paramHolder);
                 }
             }
 

@@ -157,32 +157,32 @@ namespace Sydavan.Client {
 
       internal MethodInvocationResult InvokeMethod(IFilter filter, UInt32 gridId, InvokeParamHolder paramHolder, Int32 localInitMethodIndex,
          Int32 evalMethodIndex, Int32 mergeMethodIndex, Int32 methodListVersion, TimeSpan timeout) {
-         throw new NotSupportedException("Method invocation comes with issue 8.");
+         return Invocations.InvokeMethod(this, filter, gridId, paramHolder, localInitMethodIndex, evalMethodIndex, mergeMethodIndex, methodListVersion, timeout, false);
       }
 
       internal MethodInvocationResult InvokeMethod(IFilter filter, UInt32 gridId, InvokeParamHolder paramHolder,
          Int32 evalMethodIndex, Int32 mergeMethodIndex, Int32 methodListVersion, TimeSpan timeout) {
-         throw new NotSupportedException("Method invocation comes with issue 8.");
+         return Invocations.InvokeMethod(this, filter, gridId, paramHolder, 0, evalMethodIndex, mergeMethodIndex, methodListVersion, timeout, false);
       }
 
       internal MethodInvocationResult InvokeMethod(StateServerKey key, UInt32 gridId, InvokeParamHolder paramHolder,
          Int32 evalMethodIndex, Int32 methodListVersion, TimeSpan timeout) {
-         throw new NotSupportedException("Method invocation comes with issue 8.");
+         return Invocations.InvokeMethod(this, key, gridId, paramHolder, evalMethodIndex, methodListVersion, timeout);
       }
 
       internal MethodInvocationResult InvokePmiFilter(IFilter filter, UInt32 gridId, InvokeParamHolder paramHolder,
          Int32 evalMethodIndex, Int32 mergeMethodIndex, Int32 methodListVersion, TimeSpan timeout) {
-         throw new NotSupportedException("Method invocation comes with issue 8.");
+         return Invocations.InvokeMethod(this, filter, gridId, paramHolder, 0, evalMethodIndex, mergeMethodIndex, methodListVersion, timeout, true);
       }
 
       internal MethodInvocationResult InvokeOnce(UInt32 gridId, InvokeParamHolder paramHolder,
          Int32 evalMethodIndex, Int32 mergeMethodIndex, Int32 methodListVersion, TimeSpan timeout) {
-         throw new NotSupportedException("Method invocation comes with issue 8.");
+         return Invocations.InvokeOnce(this, gridId, paramHolder, evalMethodIndex, mergeMethodIndex, methodListVersion, timeout);
       }
 
       internal MethodInvocationResult InvokeEvent(StateServerKey key, UInt32 gridId, InvokeParamHolder paramHolder,
          Int32 methodListVersion, TimeSpan timeout) {
-         throw new NotSupportedException("Method invocation comes with issue 8.");
+         return Invocations.InvokeEvent(this, key, gridId, paramHolder, methodListVersion, timeout);
       }
 
 #endregion

@@ -21,7 +21,7 @@ namespace Sydavan.Client {
       IgnoreNotFound = 0x200,
       AllowCaching = 0x400,
       UseCache = 0x800,
-      ForceClientCaching = 0x1000,
+      ForceClientCaching = UseCache,
       GeoServerRemote = 0x2000,
       LeaveStubOnNotFound = 0x4000,
       WaitForReadThrough = 0x8000,

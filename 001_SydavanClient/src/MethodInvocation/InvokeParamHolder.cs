@@ -5,8 +5,8 @@ namespace Sydavan.Client.MethodInvocation
 {
     /// <summary>
     /// An invocation's parameter. With a serializer the parameter is held as its serialized
-    /// bytes, to be stored under Key for the workers to read; without one it travels as the
-    /// object itself.
+    /// bytes, to be stored under Key for the workers to read; without one, or when it is null,
+    /// it travels as the object itself.
     /// </summary>
     internal class InvokeParamHolder
     {
@@ -16,7 +16,7 @@ namespace Sydavan.Client.MethodInvocation
         {
             Value = param;
             Key = new StateServerKey(Guid.NewGuid());
-            if (serializer == null)
+            if (serializer == null || param == null)
             {
                 ParamLocation = InvokeParamLocation.Object;
             }

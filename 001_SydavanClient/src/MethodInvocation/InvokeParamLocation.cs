@@ -8,6 +8,6 @@ namespace Sydavan.Client.MethodInvocation
     {
         RawBytes,
         Object,
-        ParamObject
+        ParamObject = RawBytes
     }
 }
