@@ -114,41 +114,46 @@ namespace Sydavan.StateServer {
       }
 
       /// <summary>
-      /// The version of the object at key as the grid selects it now; 0 when there is none.
+      /// The version of the object at key as the grid selects it now, with its bytes unless the
+      /// options ask for metadata only; 0 when there is none.
       /// </summary>
-      private static Int32 Version(StateServerKey key) {
-         Byte[] bytes;
+      private static Int32 Read(StateServerKey key, ReadOptions options, out Byte[] bytes) {
          Int32 version;
          Boolean notModified, locked, refreshed;
          ExtendedObjectMetadata metadata;
-         return Grid.Read(key, ReadOptions.MetadataOnly, 0, 0, out bytes, out version, out notModified, out metadata, out locked, out refreshed) == 0 ? version : 0;
+         return Grid.Read(key, options, 0, 0, out bytes, out version, out notModified, out metadata, out locked, out refreshed) == 0 ? version : 0;
+      }
+
+      private static Int32 Version(StateServerKey key) {
+         Byte[] bytes;
+         return Read(key, ReadOptions.MetadataOnly, out bytes);
       }
 
       /// <summary>
       /// With a merge method, the host's worker stores its result under a key of its own, and
       /// the grid then merges each host's result into the invocation's result with InvokeMerge.
       /// </summary>
-      private static MethodInvocationResult Run(InvokeParamHolder paramHolder, MethodInvocationArgs first, List<StateServerKey> keys,
+      private static MethodInvocationResult Run(InvokeParamHolder paramHolder, MethodInvocationArgs invokeArgs, List<StateServerKey> keys,
          List<Int32> versions, Callback callback) {
-         StateServerKey resultKey = first.ResultObjectKey;
-         if (callback == Callback.InvokeMethod && first.MergeMethodIndex != 0) {
-            first.ResultObjectKey = NewResultKey();
+         StateServerKey resultKey = invokeArgs.ResultObjectKey;
+         if (callback == Callback.InvokeMethod && invokeArgs.MergeMethodIndex != 0) {
+            invokeArgs.ResultObjectKey = NewResultKey();
          }
-         first.ParamHolder = paramHolder;
+         invokeArgs.ParamHolder = paramHolder;
          Boolean paramStored = StoreParam(paramHolder);
          try {
-            Raise(first, keys, versions, callback);
+            Raise(invokeArgs, keys, versions, callback);
             UInt32 completed, failed;
-            if (!Wait(first, out completed, out failed)) {
-               failed = Math.Max(1, Math.Max(failed, (UInt32)first.KeyCount - completed));
-            } else if (failed == 0 && resultKey != first.ResultObjectKey) {
-               failed = MergeHostResult(first, resultKey);
+            if (!Wait(invokeArgs, out completed, out failed)) {
+               failed = Math.Max(1, Math.Max(failed, (UInt32)invokeArgs.KeyCount - completed));
+            } else if (failed == 0 && resultKey != invokeArgs.ResultObjectKey) {
+               failed = MergeHostResult(invokeArgs, resultKey);
             }
-            return new MethodInvocationResult(completed, failed, resultKey, first.ExceptionListKey,
+            return new MethodInvocationResult(completed, failed, resultKey, invokeArgs.ExceptionListKey,
                callback == Callback.SingleObjectInvoke ? ReadResult(resultKey) : null);
          } finally {
-            if (resultKey != first.ResultObjectKey) {
-               Grid.Delete(first.ResultObjectKey, DeleteOptions.ForceDelete, 0, 0);
+            if (resultKey != invokeArgs.ResultObjectKey) {
+               Grid.Delete(invokeArgs.ResultObjectKey, DeleteOptions.ForceDelete, 0, 0);
             }
             if (paramStored) {
                Grid.Delete(paramHolder.Key, DeleteOptions.ForceDelete, 0, 0);
@@ -190,11 +195,10 @@ namespace Sydavan.StateServer {
       /// The first batch goes with the invocation's callback; each further batch of an
       /// InvokeMethod goes with InvokeMethodMoreKeys under the same callback context.
       /// </summary>
-      private static void Raise(MethodInvocationArgs first, List<StateServerKey> keys, List<Int32> versions, Callback callback) {
+      private static void Raise(MethodInvocationArgs invokeArgs, List<StateServerKey> keys, List<Int32> versions, Callback callback) {
          for (Int32 start = 0; start == 0 || start < keys.Count; start += KeysPerBatch) {
-            MethodInvocationArgs args = start == 0 ? first : Copy(first);
             Int32 count = Math.Min(KeysPerBatch, keys.Count - start);
-            args.SetBatch(keys.GetRange(start, count), versions == null ? null : versions.GetRange(start, count));
+            MethodInvocationArgs args = invokeArgs.ForBatch(keys.GetRange(start, count), versions == null ? null : versions.GetRange(start, count));
             if (start != 0) {
                MethodInvocationCallbackHelper.RaiseInvokeMethodMoreKeys(args);
             } else if (callback == Callback.InvokeMethod) {
@@ -205,24 +209,6 @@ namespace Sydavan.StateServer {
                MethodInvocationCallbackHelper.RaiseEventPosted(args);
             }
          }
-      }
-
-      private static MethodInvocationArgs Copy(MethodInvocationArgs args) {
-         return new MethodInvocationArgs {
-            AppId = args.AppId,
-            CallbackContext = args.CallbackContext,
-            ResultObjectKey = args.ResultObjectKey,
-            ExceptionListKey = args.ExceptionListKey,
-            InvokeTimeout = args.InvokeTimeout,
-            LocalInitMethodIndex = args.LocalInitMethodIndex,
-            EvalMethodIndex = args.EvalMethodIndex,
-            MergeMethodIndex = args.MergeMethodIndex,
-            MethodListVersion = args.MethodListVersion,
-            KeyCount = args.KeyCount,
-            FirstTargetKey = args.FirstTargetKey,
-            ParamHolder = args.ParamHolder,
-            IsPmiFilterOp = args.IsPmiFilterOp
-         };
       }
 
       /// <summary>
@@ -251,11 +237,7 @@ namespace Sydavan.StateServer {
       /// </summary>
       private static Stream ReadResult(StateServerKey key) {
          Byte[] bytes;
-         Int32 version;
-         Boolean notModified, locked, refreshed;
-         ExtendedObjectMetadata metadata;
-         return Grid.Read(key, ReadOptions.None, 0, 0, out bytes, out version, out notModified, out metadata, out locked, out refreshed) == 0
-            ? new MemoryStream(bytes, false) : null;
+         return Read(key, ReadOptions.None, out bytes) == 0 ? null : new MemoryStream(bytes, false);
       }
 
 #endregion

@@ -49,12 +49,15 @@ namespace Sydavan.Client.MethodInvocation
         public StateServerException CancelReason { get; internal set; }
 
         /// <summary>
-        /// Sets this batch's keys and, when known, their versions.
+        /// A copy of these arguments that carries one batch of keys and, when known, their
+        /// versions.
         /// </summary>
-        internal void SetBatch(IList<StateServerKey> keys, IList<int> versions)
+        internal MethodInvocationArgs ForBatch(IList<StateServerKey> keys, IList<int> versions)
         {
-            _keyRefs = keys.Select(k => new SydavanObjKeyRef(k)).ToArray();
-            _versions = versions == null ? null : versions.ToArray();
+            MethodInvocationArgs batch = (MethodInvocationArgs)MemberwiseClone();
+            batch._keyRefs = keys.Select(k => new SydavanObjKeyRef(k)).ToArray();
+            batch._versions = versions == null ? null : versions.ToArray();
+            return batch;
         }
 
         public IEnumerable<SydavanObjKeyRef> GetKeyRefs()
