@@ -13,7 +13,7 @@ namespace Sydavan.Tests
     /// </summary>
     public class MethodInvocationTests
     {
-        private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
+        private static readonly TimeSpan InvokeTimeout = TimeSpan.FromSeconds(30);
 
         [Serializable]
         public class Stock
@@ -51,7 +51,7 @@ namespace Sydavan.Tests
         {
             NamedCache cache = NewStockCache();
 
-            Assert.Equal(2 * 78, cache.Invoke<Stock, int, int>(Tech(cache), 2, (s, p) => s.Quantity * p, (a, b) => a + b, Timeout));
+            Assert.Equal(2 * 78, cache.Invoke<Stock, int, int>(Tech(cache), 2, (s, p) => s.Quantity * p, (a, b) => a + b, InvokeTimeout));
 
             // Eval with EvalArgs: Update writes the changed target back.
             Assert.Equal(12, cache.Invoke<Stock, int, int>(Tech(cache), 1000, (s, p, ea) =>
@@ -59,16 +59,16 @@ namespace Sydavan.Tests
                 s.Quantity += p;
                 ea.ObjectDisposition = EvalObjectDisposition.Update;
                 return 1;
-            }, (a, b) => a + b, Timeout));
+            }, (a, b) => a + b, InvokeTimeout));
             Assert.Equal(1005, ((Stock)cache["tech-5"]).Quantity);
 
             // Eval only: the Action runs once per match.
             s_seen = 0;
-            cache.Invoke<Stock, int>(Tech(cache), 1, (s, p) => Interlocked.Add(ref s_seen, p), Timeout);
+            cache.Invoke<Stock, int>(Tech(cache), 1, (s, p) => Interlocked.Add(ref s_seen, p), InvokeTimeout);
             Assert.Equal(12, s_seen);
 
             // Eval only with EvalArgs and a null parameter: Delete removes the target.
-            cache.Invoke<Stock, string>(Tech(cache), null, (s, p, ea) => ea.ObjectDisposition = EvalObjectDisposition.Delete, Timeout);
+            cache.Invoke<Stock, string>(Tech(cache), null, (s, p, ea) => ea.ObjectDisposition = EvalObjectDisposition.Delete, InvokeTimeout);
             Assert.Null(cache["tech-5"]);
             Assert.Equal(8, cache.Count);
         }
@@ -79,19 +79,19 @@ namespace Sydavan.Tests
             NamedCache cache = NewStockCache();
             CachedObjectId id = cache.CreateKey("tech-3");
 
-            Assert.Equal(30, cache.SingleObjectInvoke<Stock, int, int>(id, 10, (s, p) => s.Quantity * p, Timeout));
+            Assert.Equal(30, cache.SingleObjectInvoke<Stock, int, int>(id, 10, (s, p) => s.Quantity * p, InvokeTimeout));
             Assert.Equal(7, cache.SingleObjectInvoke<Stock, int, int>(id, 4, (s, p, ea) =>
             {
                 s.Quantity += p;
                 ea.ObjectDisposition = EvalObjectDisposition.Update;
                 return s.Quantity;
-            }, Timeout));
+            }, InvokeTimeout));
             Assert.Equal(7, ((Stock)cache[id]).Quantity);
 
             s_seen = 0;
-            cache.SingleObjectInvoke<Stock, int>(id, 0, (s, p) => Interlocked.Exchange(ref s_seen, s.Quantity), Timeout);
+            cache.SingleObjectInvoke<Stock, int>(id, 0, (s, p) => Interlocked.Exchange(ref s_seen, s.Quantity), InvokeTimeout);
             Assert.Equal(7, s_seen);
-            cache.SingleObjectInvoke<Stock, int>(id, 0, (s, p, ea) => ea.ObjectDisposition = EvalObjectDisposition.Delete, Timeout);
+            cache.SingleObjectInvoke<Stock, int>(id, 0, (s, p, ea) => ea.ObjectDisposition = EvalObjectDisposition.Delete, InvokeTimeout);
             Assert.Null(cache[id]);
         }
 
@@ -101,13 +101,13 @@ namespace Sydavan.Tests
             NamedCache cache = NewStockCache();
             IQueryable<Stock> tech = cache.QueryObjects<Stock>().Where(s => s.Sector == "tech");
 
-            Assert.Equal(78 + 12, tech.Invoke(Timeout, 1, (s, p) => s.Quantity + p).Merge((a, b) => a + b));
+            Assert.Equal(78 + 12, tech.Invoke(InvokeTimeout, 1, (s, p) => s.Quantity + p).Merge((a, b) => a + b));
 
             s_seen = 0;
-            tech.Invoke(Timeout, 2, (s, p) => { Interlocked.Add(ref s_seen, p); });
+            tech.Invoke(InvokeTimeout, 2, (s, p) => { Interlocked.Add(ref s_seen, p); });
             Assert.Equal(24, s_seen);
 
-            Assert.Equal(new[] { 10, 11, 12 }, tech.InvokeFilter(Timeout, 9, (s, p) => s.Quantity > p).ToList().Select(s => s.Quantity).OrderBy(q => q));
+            Assert.Equal(new[] { 10, 11, 12 }, tech.InvokeFilter(InvokeTimeout, 9, (s, p) => s.Quantity > p).ToList().Select(s => s.Quantity).OrderBy(q => q));
         }
 
         [Fact]
@@ -116,7 +116,7 @@ namespace Sydavan.Tests
             NamedCache cache = NewStockCache();
 
             var e = Assert.Throws<MethodInvocationException>(() =>
-                cache.Invoke<Stock, int, int>(Tech(cache), 0, (s, p) => { throw new InvalidOperationException("eval failed"); }, (a, b) => a + b, Timeout));
+                cache.Invoke<Stock, int, int>(Tech(cache), 0, (s, p) => { throw new InvalidOperationException("eval failed"); }, (a, b) => a + b, InvokeTimeout));
             Assert.IsType<InvalidOperationException>(e.InnerException);
             Assert.Equal("eval failed", e.InnerException.Message);
         }
@@ -130,9 +130,9 @@ namespace Sydavan.Tests
         {
             NamedCache cache = NewStockCache();
 
-            var e = Assert.Throws<ArgumentNullException>(() => cache.Invoke<Stock, int, int>(Tech(cache), 0, (Func<Stock, int, int>)null, (a, b) => a + b, Timeout));
+            var e = Assert.Throws<ArgumentNullException>(() => cache.Invoke<Stock, int, int>(Tech(cache), 0, (Func<Stock, int, int>)null, (a, b) => a + b, InvokeTimeout));
             Assert.Equal("evalMethod", e.ParamName);
-            var e2 = Assert.Throws<ArgumentException>(() => cache.Invoke<Stock, NotSerializable>(Tech(cache), new NotSerializable(), (s, p) => { }, Timeout));
+            var e2 = Assert.Throws<ArgumentException>(() => cache.Invoke<Stock, NotSerializable>(Tech(cache), new NotSerializable(), (s, p) => { }, InvokeTimeout));
             Assert.Equal("param", e2.ParamName);
         }
 
@@ -142,7 +142,7 @@ namespace Sydavan.Tests
             NamedCache cache = NewStockCache();
             IQueryable<Stock> tech = cache.QueryObjects<Stock>().Where(s => s.Sector == "tech");
 
-            var options = new DistributedParallelOptions { Timeout = Timeout };
+            var options = new DistributedParallelOptions { Timeout = InvokeTimeout };
 
             Assert.Equal(78 + 12, tech.ForEach(options, 1, () => 0, (s, p, sum) => sum + s.Quantity + p, (a, b) => a + b));
             Assert.NotNull(cache.InvocationGrid);
@@ -182,7 +182,7 @@ namespace Sydavan.Tests
             Assert.Equal(grid, builder.GetIfExists());
 
             cache.InvocationGrid = grid;
-            Assert.Equal(78, cache.Invoke<Stock, int, int>(Tech(cache), 0, (s, p) => s.Quantity, (a, b) => a + b, Timeout));
+            Assert.Equal(78, cache.Invoke<Stock, int, int>(Tech(cache), 0, (s, p) => s.Quantity, (a, b) => a + b, InvokeTimeout));
 
             grid.Unload();
             Assert.Null(cache.InvocationGrid);
@@ -222,7 +222,7 @@ namespace Sydavan.Tests
             using (cache.GetEventSource().Subscribe(collector))
             {
                 CachedObjectId id = cache.CreateKey("tech-1");
-                cache.PostEvent(id, "price changed", new byte[] { 1, 2, 3 }, Timeout);
+                cache.PostEvent(id, "price changed", new byte[] { 1, 2, 3 }, InvokeTimeout);
 
                 Event posted = Assert.Single(collector.Events);
                 Assert.Equal(id, posted.ObjectId);
