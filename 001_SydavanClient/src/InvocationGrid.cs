@@ -174,7 +174,7 @@ namespace Sydavan.Client
                     try
                     {
                         var rmr = aorh.ReadMetadata(ReadOptions.UnloadImageIfRemoved);
-                        return rmr.Status == StateServerResult.Removed || rmr.Status == StateServerResult.ObjectNoExist;
+                        return rmr.Status == StateServerResult.Removed;
                     }
                     catch { return false; }
                 }

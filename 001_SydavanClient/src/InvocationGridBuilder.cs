@@ -500,7 +500,7 @@ namespace Sydavan.Client
 					lockAcquired = true;
 					// Caches are detached from the grid before its objects are deleted. A key that
 					// is already gone is ignored, so Unload can be repeated.
-					NamedCache[] caches = CacheFactory.Find((NamedCache c) => c != null && c.InvocationGrid == grid).ToArray();
+					NamedCache[] caches = CacheFactory.Find((NamedCache c) => c.InvocationGrid == grid).ToArray();
 					foreach (NamedCache namedCache in caches)
 					{
 						namedCache.InvocationGrid = null;

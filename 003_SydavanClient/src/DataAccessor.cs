@@ -313,8 +313,8 @@ namespace Sydavan.Client {
       }
 
       /// <summary>
-      /// Reads the object's metadata. A missing object gives the ObjectNoExist status, or
-      /// ObjectNotFoundException with MetadataOnly.
+      /// Reads the object's metadata. A missing object gives the ObjectNoExist status, the
+      /// Removed status with UnloadImageIfRemoved, or ObjectNotFoundException with MetadataOnly.
       /// </summary>
       public ReadMetadataResult ReadMetadata(ReadOptions readOptions) {
          return ReadMetadata(readOptions, Owner, true);
@@ -540,6 +540,9 @@ namespace Sydavan.Client {
          ExtendedObjectMetadata metadata;
          Int32 status = Grid.Read(_key, readOptions | ReadOptions.MetadataOnly, owner, 0, out bytes, out version, out notModified,
             out metadata, out locked, out refreshed);
+         if (status == Grid.NotFound && (readOptions & ReadOptions.UnloadImageIfRemoved) != 0) {
+            return new ReadMetadataResult(StateServerResult.Removed, null);
+         }
          if (status == Grid.NotFound && (readOptions & ReadOptions.MetadataOnly) == 0) {
             return new ReadMetadataResult(StateServerResult.ObjectNoExist, null);
          }
