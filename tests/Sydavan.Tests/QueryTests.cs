@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Sydavan.Client;
 using Xunit;
 
@@ -117,15 +118,15 @@ namespace Sydavan.Tests
         }
 
         [Fact]
-        public void FiltersSelectKeysSyncAndAsync()
+        public async Task FiltersSelectKeysSyncAndAsync()
         {
             IFilter filter = _cache.QueryObjects<Stock>().Where(s => s.Price > 5).AsFilter();
             string[] expected = { "AAA", "BBB", "none" };
             Assert.Equal(expected, _cache.Query(filter).Cast<CachedObjectId>().Select(k => k.GetStringKey()).OrderBy(k => k));
-            Assert.Equal(expected, _cache.QueryAsync(filter).Result.Cast<CachedObjectId>().Select(k => k.GetStringKey()).OrderBy(k => k));
+            Assert.Equal(expected, (await _cache.QueryAsync(filter)).Cast<CachedObjectId>().Select(k => k.GetStringKey()).OrderBy(k => k));
             Assert.Equal(new[] { "AAA", "BBB", "CCC", "none", "plain" }, _cache.Query(null).Cast<CachedObjectId>().Select(k => k.GetStringKey()).OrderBy(k => k));
-            Assert.Equal(new[] { "BBB" }, Tickers(_cache.QueryAsync(_cache.QueryObjects<Stock>().Where(s => s.Price > 20)).Result));
-            Assert.Equal(new[] { "CCC" }, _cache.QueryAsync(_cache.QueryKeys<SmallCap>()).Result.Select(k => k.GetStringKey()));
+            Assert.Equal(new[] { "BBB" }, Tickers(await _cache.QueryAsync(_cache.QueryObjects<Stock>().Where(s => s.Price > 20))));
+            Assert.Equal(new[] { "CCC" }, (await _cache.QueryAsync(_cache.QueryKeys<SmallCap>())).Select(k => k.GetStringKey()));
         }
 
         [Fact]
