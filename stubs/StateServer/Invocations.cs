@@ -61,11 +61,16 @@ namespace Sydavan.StateServer {
       }
 
       /// <summary>
-      /// Runs the eval once per host, on the null key, and merges the hosts' results.
+      /// Runs the eval once per host, on the null key, and merges the hosts' results. A host gets
+      /// the parameter as bytes, so a parameter held as the object itself reaches the worker as a
+      /// copy deserialized from them.
       /// </summary>
       internal static MethodInvocationResult InvokeOnce(ApplicationNamespace ns, UInt32 gridId, InvokeParamHolder paramHolder,
          Int32 evalMethodIndex, Int32 mergeMethodIndex, Int32 methodListVersion, TimeSpan timeout) {
          CheckGrid(gridId);
+         if (paramHolder.ParamLocation == InvokeParamLocation.Object && paramHolder.Value != null) {
+            paramHolder = new InvokeParamHolder(Copy(paramHolder.Value), null);
+         }
          List<StateServerKey> keys = new List<StateServerKey> { default(StateServerKey) };
          MethodInvocationArgs args = NewArgs(ns.AppId, keys, 0, evalMethodIndex, mergeMethodIndex, methodListVersion, timeout);
          return Run(paramHolder, args, keys, null, Callback.InvokeMethod);
@@ -90,6 +95,13 @@ namespace Sydavan.StateServer {
          if (gridId != 0 && Version(InvocationGridKeyHelper.GetKey((Int32)gridId, null)) == 0) {
             throw new NotReadyException("invoke", "Invocation grid " + gridId + " is not loaded, so it has no worker.");
          }
+      }
+
+      private static Object Copy(Object value) {
+         MemoryStream stream = new MemoryStream();
+         DataAccessor.SerializeWithDefaultSerializer(stream, value);
+         stream.Position = 0;
+         return DataAccessor.DeserializeWithDefaultSerializer(stream);
       }
 
       private static StateServerKey NewResultKey() {
