@@ -6,17 +6,13 @@ namespace Sydavan.Client.Concurrent.MapReduce
 {
     /// <summary>
     /// Routes an intermediate key to a reduce partition hosted on the same machine that owns the
-    /// key's grid slot, picking among that host's reduce partitions at random.
+    /// key's grid slot, picking among that host's reduce partitions by the slot, so that every value
+    /// of a key reaches the same reducer.
     /// </summary>
     internal class MapTaskPartitioner<IK, IV, MK, MV> : PartitionerWrapper<MK, MV>
     {
         private HostToPartitionsMapping _hostToPartitionMapping;
         private Dictionary<IPAddress, List<int?>> _hostToReducePartitions;
-        /// <summary>
-        /// Not thread-safe; one instance is shared through the map context, so concurrent calls may
-        /// corrupt its state.
-        /// </summary>
-        private Random random = new Random();
         private CustomSerializer<MK> keySerializer;
 
         public MapTaskPartitioner(CustomSerializer<MK> middlekeySerializer, int numberOfPartitions, int[] reducePartitionMapping) :
@@ -58,9 +54,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
             IPAddress hostAddress = _hostToPartitionMapping.GetHostIPForPartition(partition);
             // Throws KeyNotFoundException if the key's host owns no reduce partition.
             List<int?> reducePartitions = _hostToReducePartitions[hostAddress];
-            // A random choice means the same key can reach different reducers on one host, so a
-            // reducer may not see all values of a key unless the host has one reduce partition.
-            return reducePartitions[random.Next(reducePartitions.Count)].Value;
+            return reducePartitions[partition % reducePartitions.Count].Value;
         }
 
         private int ComputePartition(MK key, out byte[] keySerializedBytes)

@@ -54,12 +54,13 @@ namespace Sydavan.Client.Concurrent.MapReduce
         /// </summary>
         public DataGridChunkedCollectionWriter<IK, IV, MK, MV> GetGridTransport(int hadoopPartitionNumber)
         {
-            // Not locked; two threads asking for the same empty slot can each create a writer, and
-            // one is lost.
-            if (null == _partitionTransports[hadoopPartitionNumber])
+            lock (_lockObj)
             {
-                _partitionTransports[hadoopPartitionNumber] =
-                                CreateTransport(_partitionMapping[hadoopPartitionNumber]);
+                if (null == _partitionTransports[hadoopPartitionNumber])
+                {
+                    _partitionTransports[hadoopPartitionNumber] =
+                                    CreateTransport(_partitionMapping[hadoopPartitionNumber]);
+                }
             }
 
             return _partitionTransports[hadoopPartitionNumber];
