@@ -11,6 +11,7 @@ namespace Sydavan.Tests
     /// Parallel method invocation, distributed ForEach, invocation grids and posted events,
     /// through the public API, with this process as the grid stand-in's host and worker.
     /// </summary>
+    [Collection(InvocationGrids.Collection)]
     public class MethodInvocationTests
     {
         private static readonly TimeSpan InvokeTimeout = TimeSpan.FromSeconds(30);
@@ -230,6 +231,24 @@ namespace Sydavan.Tests
                 Assert.Equal("price changed", posted.EventInfo);
                 Assert.Equal(new byte[] { 1, 2, 3 }, posted.Payload);
             }
+        }
+    }
+
+    /// <summary>
+    /// One invocation grid for the tests of other areas. The tests that use grids run one at a
+    /// time, in one collection, since InvocationGrid.UnloadAll ends every grid of the process.
+    /// </summary>
+    public static class InvocationGrids
+    {
+        public const string Collection = "Invocation grids";
+
+        private static InvocationGrid s_grid;
+
+        public static InvocationGrid Get()
+        {
+            if (s_grid == null || s_grid.IsUnloaded)
+                s_grid = new InvocationGridBuilder("Sydavan.Tests-grid").Load();
+            return s_grid;
         }
     }
 }

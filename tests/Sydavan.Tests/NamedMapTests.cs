@@ -12,8 +12,10 @@ namespace Sydavan.Tests
     /// <summary>
     /// NamedMap jobs through the public API, against the grid stand-in. Each test opens maps of
     /// its own name; a second map of the same name has its own client cache, so it sees what the
-    /// first wrote only through the server.
+    /// first wrote only through the server. Invoke and the parallel queries run on an invocation
+    /// grid, with this process as the grid stand-in's host and worker.
     /// </summary>
+    [Collection(InvocationGrids.Collection)]
     public class NamedMapTests
     {
         private static string NewName()
@@ -319,6 +321,94 @@ namespace Sydavan.Tests
             Assert.Throws<ArgumentOutOfRangeException>(() => map.MaxServerRetries = -1);
             Assert.Equal(10000, map.ClientCacheSize);
             Assert.Equal(0, map.CoherencyIntervalMilliseconds);
+        }
+
+        private static readonly TimeSpan InvokeTimeout = TimeSpan.FromSeconds(30);
+
+        /// <summary>
+        /// A map on the invocation grid of "name-0".."name-29" with the values 0, 1, 2, 0, 1, 2...
+        /// </summary>
+        private static NamedMap<string, int> NewGridMap()
+        {
+            var map = new NamedMap<string, int>(NewName());
+            for (int i = 0; i < 30; i++)
+            {
+                map.TryAdd("name-" + i, i % 3);
+            }
+            map.InvocationGrid = InvocationGrids.Get();
+            return map;
+        }
+
+        [Fact]
+        public void InvokeEvaluatesEveryPairAndMergesTheResults()
+        {
+            var map = new NamedMap<int, int>(NewName());
+            for (int i = 0; i < 300; i++)
+            {
+                map.TryAdd(i, 1000 * i);
+            }
+            map.InvocationGrid = InvocationGrids.Get();
+            var sum = new NamedMapInvokable<int, int, int, long>((k, v, p) => v + k * p, (a, b, p) => a + b);
+            Assert.Equal(Enumerable.Range(0, 300).Sum(i => 1000L * i + 7 * i), map.Invoke(sum, 7));
+        }
+
+        [Serializable]
+        public class ValueAbove : QueryCondition<string, int>
+        {
+            public int Limit;
+
+            public override bool CheckCondition(string key, int value)
+            {
+                return value > Limit;
+            }
+        }
+
+        [Fact]
+        public void ExecuteParallelQueryGivesTheKeysWhosePairsMeetTheCondition()
+        {
+            NamedMap<string, int> map = NewGridMap();
+            var expected = Enumerable.Range(0, 30).Where(i => i % 3 > 0).Select(i => "name-" + i);
+            Assert.Equal(expected.OrderBy(k => k), map.ExecuteParallelQuery(new ValueAbove { Limit = 0 }, InvokeTimeout).OrderBy(k => k));
+            Assert.Empty(map.ExecuteParallelQuery(new ValueAbove { Limit = 2 }));
+        }
+
+        [Fact]
+        public void GetKeysForValueGivesEveryKeyOfTheValue()
+        {
+            NamedMap<string, int> map = NewGridMap();
+            Assert.Equal(new[] { "name-1", "name-10", "name-13", "name-16", "name-19", "name-22", "name-25", "name-28", "name-4", "name-7" },
+                map.GetKeysForValue(1).OrderBy(k => k));
+            Assert.Empty(map.GetKeysForValue(3));
+        }
+
+        [Fact]
+        public void ContainsValueTellsWhetherAnyKeyHasTheValue()
+        {
+            NamedMap<string, int> map = NewGridMap();
+            Assert.True(map.ContainsValue(2));
+            Assert.False(map.ContainsValue(3));
+            for (int i = 2; i < 30; i += 3)
+            {
+                map.TryRemove("name-" + i);
+            }
+            Assert.False(map.ContainsValue(2));
+        }
+
+        [Fact]
+        public void ParallelOperationsRefuseANullValueANegativeTimeoutAndAMapWithoutAGrid()
+        {
+            var nullValues = new NamedMap<string, string>(NewName()) { InvocationGrid = InvocationGrids.Get() };
+            Assert.Throws<ArgumentNullException>(() => nullValues.GetKeysForValue(null));
+            Assert.Throws<ArgumentNullException>(() => nullValues.ContainsValue(null));
+
+            NamedMap<string, int> map = NewGridMap();
+            var count = new NamedMapInvokable<string, int, int, int>((k, v, p) => 1, (a, b, p) => a + b);
+            Assert.Throws<ArgumentOutOfRangeException>(() => map.Invoke(count, 0, TimeSpan.FromSeconds(-5)));
+            Assert.Throws<ArgumentOutOfRangeException>(() => map.ExecuteParallelQuery(new ValueAbove(), TimeSpan.FromSeconds(-5)));
+
+            map.InvocationGrid = null;
+            Assert.Throws<NullReferenceException>(() => map.Invoke(count, 0));
+            Assert.Throws<NullReferenceException>(() => map.ContainsValue(1));
         }
 
         /// <summary>
