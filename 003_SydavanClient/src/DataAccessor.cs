@@ -4,6 +4,7 @@ namespace Sydavan.Client {
    using System.Runtime.Serialization.Formatters.Binary;
    using System.Threading;
    using System.Threading.Tasks;
+   using Sydavan.Client.QuerySupport;
    using Sydavan.StateServer;
 
    /// <summary>
@@ -163,13 +164,10 @@ namespace Sydavan.Client {
       /// serialized with Serialize.
       /// </summary>
       public virtual PutResult Put(PutParams putParams, Object obj, Byte[] bytes, Int32 offset, Int32 count) {
-         Byte[] data = GetBytes(obj, bytes, offset, count);
-         Int32 version;
          Boolean locked;
          Boolean wasLocked = _isLocked;
-         CheckStatus("put", Grid.Put(_key, data, putParams.PutOptions, putParams.CreateInfo, putParams.ObjectMetadata, putParams.PropertyCollection, Owner,
-            putParams.ObjectVersion, out version, out locked));
-         ClientCache.Instance.Remove(_key);
+         Int32 version = PutToGrid(obj, bytes, offset, count, putParams.PutOptions, putParams.CreateInfo, putParams.ObjectMetadata,
+            putParams.PropertyCollection, Owner, putParams.ObjectVersion, out locked);
          putParams.ObjectVersion = version;
          SetLocked(locked, wasLocked && locked && (putParams.PutOptions & PutOptions.Lock) != 0);
          return new PutResult(version);
@@ -398,13 +396,10 @@ namespace Sydavan.Client {
 
       internal virtual Task<AsyncPutResult> PutAsync(AsyncPutParams putParams, Object obj, Byte[] bytes, Int32 offset, Int32 count,
          CancellationToken cancellationToken = default(CancellationToken)) {
-         Byte[] data = GetBytes(obj, bytes, offset, count);
          Int64 owner = TicketOwner(putParams.LockTicket, (putParams.PutOptions & PutOptions.Lock) != 0);
-         Int32 version;
          Boolean locked;
-         CheckStatus("put", Grid.Put(_key, data, putParams.PutOptions, putParams.CreateInfo, putParams.ObjectMetadata, putParams.PropertyCollection, owner,
-            putParams.ObjectVersion.IsValidVersion ? (Int32)putParams.ObjectVersion : 0, out version, out locked));
-         ClientCache.Instance.Remove(_key);
+         Int32 version = PutToGrid(obj, bytes, offset, count, putParams.PutOptions, putParams.CreateInfo, putParams.ObjectMetadata,
+            putParams.PropertyCollection, owner, putParams.ObjectVersion.IsValidVersion ? (Int32)putParams.ObjectVersion : 0, out locked);
          putParams.ObjectVersion = new ObjectVersion(version);
          return Task.FromResult(new AsyncPutResult(new ObjectVersion(version), locked ? new LockTicket(owner) : default(LockTicket)));
       }
@@ -500,6 +495,18 @@ namespace Sydavan.Client {
 #endregion
 
 #region Private Methods
+
+      /// <summary>
+      /// Puts the object's bytes for owner and forgets any cached copy; the new version.
+      /// </summary>
+      private Int32 PutToGrid(Object obj, Byte[] bytes, Int32 offset, Int32 count, PutOptions options, CreateInfo createInfo,
+         ObjectMetadata metadata, PropertySpecCollection properties, Int64 owner, Int32 expectedVersion, out Boolean locked) {
+         Int32 version;
+         CheckStatus("put", Grid.Put(_key, GetBytes(obj, bytes, offset, count), options, createInfo, metadata, properties, owner,
+            expectedVersion, out version, out locked));
+         ClientCache.Instance.Remove(_key);
+         return version;
+      }
 
       private Byte[] GetBytes(Object obj, Byte[] bytes, Int32 offset, Int32 count) {
          if (bytes == null) {

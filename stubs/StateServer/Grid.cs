@@ -240,16 +240,12 @@ namespace Sydavan.StateServer {
       /// </summary>
       internal static Int32 Unlock(StateServerKey key, Int64 owner) {
          lock (Sync) {
-            DateTime now = DateTime.UtcNow;
-            GridObject obj = Find(key);
-            if (obj == null || obj.IsStub) {
-               return NotFound;
+            GridObject obj;
+            Int32 status = FindForHolder(key, owner, DateTime.UtcNow, out obj);
+            if (status == 0) {
+               obj.LockOwner = 0;
             }
-            if (obj.IsLockedByOther(owner, now)) {
-               return Locked;
-            }
-            obj.LockOwner = 0;
-            return 0;
+            return status;
          }
       }
 
@@ -257,12 +253,10 @@ namespace Sydavan.StateServer {
          locked = false;
          lock (Sync) {
             DateTime now = DateTime.UtcNow;
-            GridObject obj = Find(key);
-            if (obj == null || obj.IsStub) {
-               return NotFound;
-            }
-            if (obj.IsLockedByOther(owner, now)) {
-               return Locked;
+            GridObject obj;
+            Int32 status = FindForHolder(key, owner, now, out obj);
+            if (status != 0) {
+               return status;
             }
             obj.MetadataIndexes = metadata == null ? null : metadata.IndexCollection;
             if (unlock) {
@@ -469,6 +463,18 @@ namespace Sydavan.StateServer {
             objects.TryGetValue(key, out obj);
          }
          return obj;
+      }
+
+      /// <summary>
+      /// An object that owner may change: NotFound when it is missing or a pending stub, Locked
+      /// when another holder has its lock.
+      /// </summary>
+      private static Int32 FindForHolder(StateServerKey key, Int64 owner, DateTime now, out GridObject obj) {
+         obj = Find(key);
+         if (obj == null || obj.IsStub) {
+            return NotFound;
+         }
+         return obj.IsLockedByOther(owner, now) ? Locked : 0;
       }
 
       private static void RemoveObject(GridObject obj) {

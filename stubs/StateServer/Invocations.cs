@@ -196,7 +196,7 @@ namespace Sydavan.StateServer {
       /// into the exception list and the answer is false.
       /// </summary>
       private static Boolean Wait(InvocationArgs args, out UInt32 completed, out UInt32 failed) {
-         if (MethodInvocationCallbackHelper.WaitForCompletion(args.CallbackContext, 1, args.InvokeTimeout, out completed, out failed)) {
+         if (MethodInvocationCallbackHelper.WaitForCompletion(args.CallbackContext, args.InvokeTimeout, out completed, out failed)) {
             return true;
          }
          AddToExceptionList(args, new Sydavan.Client.TimeoutException("invoke", "The invocation did not complete within " + args.InvokeTimeout + "."));

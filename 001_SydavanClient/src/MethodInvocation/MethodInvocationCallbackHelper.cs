@@ -92,10 +92,10 @@ namespace Sydavan.Client.MethodInvocation
         }
 
         /// <summary>
-        /// Waits until the workers of a callback context have sent the given number of reports
-        /// or the timeout (zero for none) passes, then forgets the context. False on timeout.
+        /// Waits until the worker of a callback context has reported or the timeout (zero for
+        /// none) passes, then forgets the context. False on timeout.
         /// </summary>
-        internal static bool WaitForCompletion(uint callbackContext, int signals, TimeSpan timeout, out uint completed, out uint failed)
+        internal static bool WaitForCompletion(uint callbackContext, TimeSpan timeout, out uint completed, out uint failed)
         {
             DateTime deadline = timeout == TimeSpan.Zero ? DateTime.MaxValue : DateTime.UtcNow + timeout;
             lock (_counts)
@@ -103,7 +103,7 @@ namespace Sydavan.Client.MethodInvocation
                 CallbackCounts counts = _counts[callbackContext];
                 try
                 {
-                    while (counts.Signals < signals)
+                    while (counts.Signals == 0)
                     {
                         TimeSpan left = deadline == DateTime.MaxValue ? TimeSpan.FromSeconds(1) : deadline - DateTime.UtcNow;
                         if (left <= TimeSpan.Zero)
@@ -114,7 +114,7 @@ namespace Sydavan.Client.MethodInvocation
                     }
                     completed = counts.Completed;
                     failed = counts.Failed;
-                    return counts.Signals >= signals;
+                    return counts.Signals > 0;
                 }
                 finally
                 {
