@@ -497,14 +497,20 @@ namespace Sydavan.Client {
 #region Private Methods
 
       /// <summary>
-      /// Puts the object's bytes for owner and forgets any cached copy; the new version.
+      /// Puts the object's bytes for owner; the new version. With AllowCaching the client cache
+      /// keeps the stored object at that version, else its copy is forgotten.
       /// </summary>
       private Int32 PutToGrid(Object obj, Byte[] bytes, Int32 offset, Int32 count, PutOptions options, CreateInfo createInfo,
          ObjectMetadata metadata, PropertySpecCollection properties, Int64 owner, Int32 expectedVersion, out Boolean locked) {
          Int32 version;
-         CheckStatus("put", Grid.Put(_key, GetBytes(obj, bytes, offset, count), options, createInfo, metadata, properties, owner,
+         Byte[] data = GetBytes(obj, bytes, offset, count);
+         CheckStatus("put", Grid.Put(_key, data, options, createInfo, metadata, properties, owner,
             expectedVersion, out version, out locked));
-         ClientCache.Instance.Remove(_key);
+         if (AllowCaching) {
+            ClientCache.Instance.Add(_key, obj, (UInt32)version, (UInt32)data.Length);
+         } else {
+            ClientCache.Instance.Remove(_key);
+         }
          return version;
       }
 
@@ -565,7 +571,7 @@ namespace Sydavan.Client {
 
       private DeleteResult Delete(DeleteOptions options, Int64 owner, Int32 version, Boolean track) {
          Int32 status = Grid.Delete(_key, options, owner, version);
-         if (status == Grid.NotFound && (options & DeleteOptions.AllowMissingObject) != 0) {
+         if (status == Grid.NotFound && (options & (DeleteOptions.AllowMissingObject | DeleteOptions.ForceDelete)) != 0) {
             return DeleteResult.ObjectNoExist;
          }
          CheckStatus("delete", status);

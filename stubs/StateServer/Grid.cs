@@ -152,7 +152,7 @@ namespace Sydavan.StateServer {
       /// Reads an object. With ReadOptions.Lock the read also locks it for owner. When the caller
       /// already holds the object at knownVersion, notModified is set and no bytes come back. A
       /// miss leaves a pending read-through stub when the options or the app's backing-store
-      /// mode ask for one.
+      /// mode ask for one, unless the reader waits for another's load (WaitForReadThrough).
       /// </summary>
       internal static Int32 Read(StateServerKey key, ReadOptions options, Int64 owner, Int32 knownVersion, out Byte[] bytes,
          out Int32 version, out Boolean notModified, out ExtendedObjectMetadata metadata, out Boolean locked, out Boolean refreshed) {
@@ -172,7 +172,8 @@ namespace Sydavan.StateServer {
                   if (_readThroughApps.Contains(key.AppId) && !_appsWithBackingStore.Contains(key.AppId)) {
                      return ReadThroughPending;
                   }
-                  if (!metadataOnly && ((options & ReadOptions.LeaveStubOnNotFound) != 0 || _readThroughApps.Contains(key.AppId))) {
+                  if (!metadataOnly && (options & ReadOptions.WaitForReadThrough) == 0
+                     && ((options & ReadOptions.LeaveStubOnNotFound) != 0 || _readThroughApps.Contains(key.AppId))) {
                      Objects(key.AppId)[key] = new GridObject(key, new CreateInfo(), now, true, ++_lastVersion);
                   }
                   return NotFound;

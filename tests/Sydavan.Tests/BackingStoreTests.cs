@@ -17,11 +17,13 @@ namespace Sydavan.Tests
         public int Loads;
         public int Stores;
         public bool FailLoads;
+        public TimeSpan LoadTime;
         public CreatePolicy Policy;
 
         public object Load(CachedObjectId id)
         {
             Interlocked.Increment(ref Loads);
+            Thread.Sleep(LoadTime);
             if (FailLoads)
                 throw new InvalidOperationException("load failed");
             object value;
@@ -112,6 +114,23 @@ namespace Sydavan.Tests
             var options = new RetrieveOptions(ReadLockingMode.NoLockOnRead, GeoServerReadMode.None, (id, arg) => "made " + arg, "here", null);
             Assert.Equal("made here", cache.Retrieve("b", options));
             Assert.Equal("made here", cache["b"]);
+        }
+
+        [Fact]
+        public void AReaderThatWaitedForAnotherReadersLoadLeavesNoPendingLoadBehind()
+        {
+            NamedCache cache = NewCache();
+            var store = new RecordingStore { LoadTime = TimeSpan.FromMilliseconds(300) };
+            cache.SetBackingStoreAdapter(store, new BackingStorePolicy(false, true, false));
+            cache.MaxReadThroughPendingAttempts = 5;
+
+            var results = new object[] { "unread", "unread" };
+            Thread[] readers = { new Thread(() => results[0] = cache["missing"]), new Thread(() => results[1] = cache["missing"]) };
+            Array.ForEach(readers, reader => reader.Start());
+            Array.ForEach(readers, reader => reader.Join());
+            Assert.Equal(new object[] { null, null }, results);
+            Assert.Null(cache["missing"]);
+            Assert.Equal(2, store.Loads);
         }
 
         [Fact]

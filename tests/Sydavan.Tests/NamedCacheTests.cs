@@ -370,6 +370,8 @@ namespace Sydavan.Tests
         public void CustomSerializationIsUsedForStoresAndReads()
         {
             NamedCache cache = NewCache();
+            // Without the client cache, every read deserializes what was stored.
+            cache.AllowClientCaching = false;
             cache.SetCustomSerialization(
                 (stream, obj) => { var w = new BinaryWriter(stream); w.Write("custom:" + obj); w.Flush(); },
                 stream => new BinaryReader(stream).ReadString());
@@ -391,6 +393,7 @@ namespace Sydavan.Tests
                 items["k" + i] = i;
             items[cache.CreateKey("described")] = new SydavanObjDescriptor("d", new CreatePolicy(3), null);
             items["gone"] = null;
+            items["never-stored"] = null;
             cache.Add(items);
 
             Assert.Equal(51, cache.Count);
@@ -398,6 +401,20 @@ namespace Sydavan.Tests
             Assert.Equal("d", cache["described"]);
             Assert.Equal(TimeSpan.FromMinutes(3), cache.GetMetadata("described", false).TimeoutTimeSpan);
             Assert.Null(cache["gone"]);
+            Assert.Null(cache["never-stored"]);
+        }
+
+        [Fact]
+        public void ABulkAddFillsTheClientCache()
+        {
+            NamedCache cache = NewCache();
+            int reads = 0;
+            cache.SetCustomSerialization(
+                (stream, obj) => new BinaryWriter(stream).Write((int)obj),
+                stream => { Interlocked.Increment(ref reads); return new BinaryReader(stream).ReadInt32(); });
+            cache.Add(new Hashtable { { "a", 1 }, { "b", 2 } });
+            Assert.Equal(1, cache["a"]);
+            Assert.Equal(0, reads);
         }
 
         [Fact]
