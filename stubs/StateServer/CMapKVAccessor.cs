@@ -3,7 +3,9 @@
 namespace Sydavan.Dotnet.Interop {
    using System;
    using System.Collections.Generic;
+   using System.Diagnostics;
    using System.IO;
+   using System.IO.MemoryMappedFiles;
    using System.Net;
    using Sydavan.Client;
    using Sydavan.Client.Common.StateServer;
@@ -33,6 +35,12 @@ namespace Sydavan.Dotnet.Interop {
       /// The connections a client may open to one host.
       /// </summary>
       private const Int32 MaxServerConnections = 8;
+
+      /// <summary>
+      /// The shared memory replies not yet freed, by the key of their descriptor.
+      /// </summary>
+      private static readonly Dictionary<StateServerKey, MemoryMappedFile> _sharedReplies = new Dictionary<StateServerKey, MemoryMappedFile>();
+      private static Int64 _lastSharedReply;
 
       private readonly StateServerKey _key;
 
@@ -142,18 +150,68 @@ namespace Sydavan.Dotnet.Interop {
       }
 
       /// <summary>
-      /// A reply in a shared memory file, which the stand-in cannot give.
+      /// The reply of Read placed in a named shared memory file, and as the result's bytes the
+      /// file's descriptor: a 40-byte native key whose bytes 8 to 11 hold this host's address,
+      /// reversed, 12 the file's length, and 24 and 32 the two halves of the handle that names
+      /// it. With SOSSLIB_READ_USE_MMFILE the file that mmfKey names is reused while the reply
+      /// fits, so its descriptor stays the same.
       /// </summary>
       public ReadResult Read(Byte[] request, Int32 length, StateServerKey mmfKey, Int32 flags, out Int32 resFlags) {
-         resFlags = 0;
-         return new ReadResult();
+         ReadResult result = Read(request, length, flags, out resFlags);
+         if (result.Status != StateServerResult.SUCCESS) {
+            return result;
+         }
+         Byte[] reply = result.Bytes;
+         lock (_sharedReplies) {
+            MemoryMappedFile file;
+            if ((flags & NamedMapConstants.SOSSLIB_READ_USE_MMFILE) == 0 || !_sharedReplies.TryGetValue(mmfKey, out file)
+               || BitConverter.ToInt64(mmfKey.ObjectId, 4) < reply.Length) {
+               mmfKey = NewSharedReply(reply.Length, out file);
+            }
+            using (MemoryMappedViewStream view = file.CreateViewStream()) {
+               view.Write(reply, 0, reply.Length);
+            }
+            Byte[] descriptor = new Byte[40];
+            BitConverter.GetBytes(mmfKey.AppId).CopyTo(descriptor, 0);
+            mmfKey.ObjectId.CopyTo(descriptor, 8);
+            return new ReadResult(StateServerResult.SUCCESS, descriptor, 0, false);
+         }
       }
 
       /// <summary>
-      /// Frees a shared memory reply; the stand-in gives none.
+      /// Frees the shared memory reply that this accessor's key describes.
       /// </summary>
       public DeleteResult Remove() {
-         return DeleteResult.ObjectNoExist;
+         lock (_sharedReplies) {
+            MemoryMappedFile file;
+            if (!_sharedReplies.TryGetValue(_key, out file)) {
+               return DeleteResult.ObjectNoExist;
+            }
+            _sharedReplies.Remove(_key);
+            file.Dispose();
+            return DeleteResult.Success;
+         }
+      }
+
+      /// <summary>
+      /// A new shared memory file of the given length, named by this process's id and the next
+      /// handle; the key of its descriptor.
+      /// </summary>
+      private StateServerKey NewSharedReply(Int32 length, out MemoryMappedFile file) {
+         Int64 processId = Process.GetCurrentProcess().Id;
+         Int64 handle = ++_lastSharedReply;
+         Byte[] descriptor = new Byte[40];
+         BitConverter.GetBytes(_key.AppId).CopyTo(descriptor, 0);
+         Byte[] address = IPAddress.Loopback.GetAddressBytes();
+         Array.Reverse(address);
+         address.CopyTo(descriptor, 8);
+         BitConverter.GetBytes((Int64)length).CopyTo(descriptor, 12);
+         BitConverter.GetBytes(processId).CopyTo(descriptor, 24);
+         BitConverter.GetBytes(handle).CopyTo(descriptor, 32);
+         file = MemoryMappedFile.CreateNew(String.Format("Global\\sydavan_{0:x}{1:x}", processId, handle), length);
+         StateServerKey key = new StateServerKey(descriptor, true);
+         _sharedReplies.Add(key, file);
+         return key;
       }
 
       private static void Get(MapPartition partition, MemoryStream request, MemoryStream reply) {

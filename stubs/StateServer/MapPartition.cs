@@ -6,17 +6,18 @@ namespace Sydavan.StateServer {
    using Sydavan.Client.Concurrent;
 
    /// <summary>
-   /// The keys of one partition, found by their bytes or by their id. Every write takes the
-   /// partition's next version, from HSV_LOW_VERNO to HSV_HIGH_VERNO and round again, so a version
-   /// read before a write never matches after it. Callers lock the partition to read several
-   /// entries as one.
+   /// The keys of one partition, found by their bytes or by their id. Every write takes the next
+   /// version of one sequence that all partitions share, from HSV_LOW_VERNO to HSV_HIGH_VERNO and
+   /// round again, so a version read before a write never matches after it, across a Clear too.
+   /// Callers lock the partition to read several entries as one.
    /// </summary>
    internal sealed class MapPartition {
 
       private readonly Dictionary<String, MapEntry> _byKey = new Dictionary<String, MapEntry>();
       private readonly SortedDictionary<Int32, MapEntry> _byId = new SortedDictionary<Int32, MapEntry>();
       private Int32 _lastKeyId;
-      private Int32 _lastVersion = NamedMapConstants.HSV_HIGH_VERNO;
+      private static readonly Object VersionSync = new Object();
+      private static Int32 _lastVersion = NamedMapConstants.HSV_HIGH_VERNO;
 
       internal Int32 Count {
          get { return _byKey.Count; }
@@ -111,9 +112,11 @@ namespace Sydavan.StateServer {
          return entry;
       }
 
-      private Int32 NextVersion() {
-         _lastVersion = _lastVersion >= NamedMapConstants.HSV_HIGH_VERNO ? NamedMapConstants.HSV_LOW_VERNO : _lastVersion + 1;
-         return _lastVersion;
+      private static Int32 NextVersion() {
+         lock (VersionSync) {
+            _lastVersion = _lastVersion >= NamedMapConstants.HSV_HIGH_VERNO ? NamedMapConstants.HSV_LOW_VERNO : _lastVersion + 1;
+            return _lastVersion;
+         }
       }
    }
 }

@@ -29,9 +29,9 @@ namespace Sydavan.Tests
         /// <summary>
         /// A new map of 400 lines of 1 to 12 words each.
         /// </summary>
-        private static NamedMap<int, string> NewLines()
+        private static NamedMap<int, string> NewLines(ParallelOperationTransport transport = ParallelOperationTransport.UseSockets)
         {
-            var lines = new NamedMap<int, string>("MapReduceTests-" + Guid.NewGuid());
+            var lines = new NamedMap<int, string>("MapReduceTests-" + Guid.NewGuid()) { ParallelOperationTransport = transport };
             var random = new Random(7);
             for (int i = 0; i < 400; i++)
             {
@@ -100,13 +100,14 @@ namespace Sydavan.Tests
         /// Runs the word count and checks the counts against those counted here, and that Setup
         /// and Cleanup ran once for every map and reduce task.
         /// </summary>
-        private static void CountWords(Combiner<string, int> combiner, bool staticForm)
+        private static void CountWords(Combiner<string, int> combiner, bool staticForm,
+            ParallelOperationTransport transport = ParallelOperationTransport.UseSockets)
         {
-            NamedMap<int, string> lines = NewLines();
+            NamedMap<int, string> lines = NewLines(transport);
             var counts = new NamedMap<string, int>("MapReduceTests-counts-" + Guid.NewGuid());
-            Assert.True(staticForm
+            Assert.True(InvocationGrids.OnNewWorkers(() => staticForm
                 ? NamedMap<int, string>.RunMapReduce(lines, counts, new WordMapper(), combiner, new SumReducer(), JobTimeout)
-                : lines.RunMapReduce(counts, new WordMapper(), combiner, new SumReducer(), JobTimeout));
+                : lines.RunMapReduce(counts, new WordMapper(), combiner, new SumReducer(), JobTimeout)));
 
             var expected = new Dictionary<string, int>();
             foreach (int key in lines.RetrieveAllKeys())
@@ -140,6 +141,12 @@ namespace Sydavan.Tests
         public void AWordCountWithoutACombinerGivesTheExactCounts()
         {
             CountWords(null, true);
+        }
+
+        [Fact]
+        public void AWordCountThroughSharedMemoryGivesTheExactCounts()
+        {
+            CountWords(new SumCombiner(), false, ParallelOperationTransport.UseSharedMemory);
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Sydavan.Client;
+using Sydavan.Client.Concurrent;
 using Xunit;
 
 namespace Sydavan.Tests
@@ -249,6 +250,24 @@ namespace Sydavan.Tests
             if (s_grid == null || s_grid.IsUnloaded)
                 s_grid = new InvocationGridBuilder("Sydavan.Tests-grid").Load();
             return s_grid;
+        }
+
+        /// <summary>
+        /// Runs a parallel operation as on workers started for it. A worker keeps its first
+        /// buffer pool settings, such as the transport, for its life, and this process is the
+        /// worker of every run.
+        /// </summary>
+        public static T OnNewWorkers<T>(Func<T> operation)
+        {
+            ChunkBufferPoolFactory.ResetBufferPools();
+            try
+            {
+                return operation();
+            }
+            finally
+            {
+                ChunkBufferPoolFactory.ResetBufferPools();
+            }
         }
     }
 }

@@ -119,6 +119,27 @@ namespace Sydavan.Tests
         }
 
         [Fact]
+        public void AddOrUpdateKeepsAnUpdateMadeBetweenItsReadAndItsWrite()
+        {
+            string name = NewName();
+            var map = new NamedMap<string, int>(name);
+            var other = new NamedMap<string, int>(name);
+            map.TryAdd("hits", 10);
+            bool raced = false;
+            Func<string, int, int> increment = (k, old) =>
+            {
+                if (!raced)
+                {
+                    raced = true;
+                    Assert.True(other.TryUpdate(k, 110));
+                }
+                return old + 1;
+            };
+            Assert.Equal(111, map.AddOrUpdate("hits", 1, increment));
+            Assert.Equal(111, Value(other, "hits"));
+        }
+
+        [Fact]
         public void AddOrUpdateCallsTheAddFactoryForAnAbsentKey()
         {
             var map = new NamedMap<string, string>(NewName());
@@ -206,6 +227,19 @@ namespace Sydavan.Tests
             Assert.Equal(0, map.ExecuteCount());
             Assert.False(new NamedMap<int, int>(map.MapName).ContainsKey(3));
             Assert.True(map.TryAdd(3, 9));
+        }
+
+        [Fact]
+        public void AVersionReadBeforeAClearDoesNotMatchAfterIt()
+        {
+            string name = NewName();
+            var map = new NamedMap<string, int>(name);
+            var other = new NamedMap<string, int>(name);
+            map.TryAdd("x", 1);
+            other.Clear();
+            other.TryAdd("x", 2);
+            Assert.False(map.TryUpdate("x", 99, 1));
+            Assert.Equal(2, Value(other, "x"));
         }
 
         [Fact]
@@ -339,17 +373,19 @@ namespace Sydavan.Tests
             return map;
         }
 
-        [Fact]
-        public void InvokeEvaluatesEveryPairAndMergesTheResults()
+        [Theory]
+        [InlineData(ParallelOperationTransport.UseSockets)]
+        [InlineData(ParallelOperationTransport.UseSharedMemory)]
+        public void InvokeEvaluatesEveryPairAndMergesTheResults(ParallelOperationTransport transport)
         {
-            var map = new NamedMap<int, int>(NewName());
+            var map = new NamedMap<int, int>(NewName()) { ParallelOperationTransport = transport };
             for (int i = 0; i < 300; i++)
             {
                 map.TryAdd(i, 1000 * i);
             }
             map.InvocationGrid = InvocationGrids.Get();
             var sum = new NamedMapInvokable<int, int, int, long>((k, v, p) => v + k * p, (a, b, p) => a + b);
-            Assert.Equal(Enumerable.Range(0, 300).Sum(i => 1000L * i + 7 * i), map.Invoke(sum, 7));
+            Assert.Equal(Enumerable.Range(0, 300).Sum(i => 1000L * i + 7 * i), InvocationGrids.OnNewWorkers(() => map.Invoke(sum, 7)));
         }
 
         [Serializable]

@@ -411,7 +411,7 @@ namespace Sydavan.Client.Concurrent
             // only if the server version still matches; a lost race makes the loop start again
             // from a fresh read.
             TValue origValue;
-            const bool checkCache = true;
+            const bool forceToUpdate = false;
             // Retries stay in this loop rather than inside TryUpdateImpl, so each pass recomputes
             // the new value from the latest read.
             const bool enableRetry = false;
@@ -421,9 +421,7 @@ namespace Sydavan.Client.Concurrent
                 if (TryGetValue(key, out origValue))
                 {
                     TValue newValue = updateValueFactory(key, origValue);
-                    // checkCache is passed as forceToUpdate, so the write happens unconditionally
-                    // and does not check the server version.
-                    if (TryUpdateImpl(key, newValue, origValue, checkCache, enableRetry))
+                    if (TryUpdateImpl(key, newValue, origValue, forceToUpdate, enableRetry))
                         return newValue;
                 }
                 else
