@@ -15,8 +15,8 @@ namespace Sydavan.Client
     internal class BulkInsertRunner
     {
         /// <summary>
-        /// Shared by every runner in the process and updated under the type lock or with
-        /// Interlocked, so it counts queued workers across all concurrent bulk inserts.
+        /// Shared by every runner in the process and updated with Interlocked, so it counts
+        /// queued workers across all concurrent bulk inserts.
         /// </summary>
         private static int _activeThreadPoolWorkItems = 0;
         /// <summary>
@@ -170,10 +170,7 @@ namespace Sydavan.Client
                 }
             }
 
-            lock (typeof(BulkInsertRunner))
-            {
-                _activeThreadPoolWorkItems--;
-            }
+            Interlocked.Decrement(ref _activeThreadPoolWorkItems);
         }
 
         /// <summary>

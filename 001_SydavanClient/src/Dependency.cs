@@ -58,9 +58,8 @@ namespace Sydavan.Client
             // 23 and 17 are prime numbers used in the creation of
             // a hash code per the guidanace in item 8 of Effective Java
             int hash = 17;
-            // Uses AssemblyName's reference-based hash, which matches the reference comparison in
-            // Equals.
-            hash = hash * 23 + AssemblyName.GetHashCode();
+            // Hashes the assembly's full name, which matches the name comparison in Equals.
+            hash = hash * 23 + StringComparer.OrdinalIgnoreCase.GetHashCode(AssemblyName.FullName);
             hash = hash * 23 + ModuleVersionId.GetHashCode();
 
             return hash;
@@ -82,9 +81,9 @@ namespace Sydavan.Client
         {
             if (other == null) return false;
 
-            // AssemblyName is compared by reference, so two separately created AssemblyName
-            // objects for the same assembly make the instances unequal.
-            if (ReferenceEquals(other.AssemblyName, this.AssemblyName) &&
+            // AssemblyName is compared by full name, as the invocation grid's assembly directory
+            // does, so separately created AssemblyName objects for the same assembly match.
+            if (StringComparer.OrdinalIgnoreCase.Equals(other.AssemblyName.FullName, this.AssemblyName.FullName) &&
                 other.ModuleVersionId == this.ModuleVersionId)
             {
                 return true;

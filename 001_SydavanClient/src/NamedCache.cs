@@ -1444,7 +1444,7 @@ namespace Sydavan.Client
             };
 
             var da = getAsyncDA(id);
-            var result = await da.PutAsync(putParams, obj, default).ConfigureAwait(false);
+            var result = await da.PutAsync(putParams, obj, cancellationToken).ConfigureAwait(false);
             if (objAsVersionedObject != null)
             {
                // The stored version is copied back to a versioned object so that its next
@@ -1782,7 +1782,7 @@ namespace Sydavan.Client
 
         public async Task<ICollection> QueryAsync(IFilter filter, CancellationToken cancellationToken = default)
         {
-            QueryResult queryResult = await ApplicationNamespace.QueryAsync(filter, default);
+            QueryResult queryResult = await ApplicationNamespace.QueryAsync(filter, cancellationToken);
             return new QueryResultCollection(queryResult);
         }
 

@@ -242,10 +242,18 @@ namespace Sydavan.Client
                 }
                 else
                 {
-                    // A chunk that becomes zero here is kept, so after And the bitmap can hold
-                    // empty chunks and IsEmpty may return false with no bits set.
-                    _bitChunks[offset++].Bits &=
+                    // A chunk that becomes zero here is removed, as in Clear, since IsEmpty relies
+                    // on no chunk being empty.
+                    _bitChunks[offset].Bits &=
                         value._bitChunks[otherOffset++].Bits;
+                    if (_bitChunks[offset].Bits == 0)
+                    {
+                        RemoveAt(offset);
+                    }
+                    else
+                    {
+                        offset++;
+                    }
                 }
             }
 

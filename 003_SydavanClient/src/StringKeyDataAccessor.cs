@@ -50,8 +50,9 @@ namespace Sydavan.Client {
          // encoding would move every existing entry to a new key.
          Byte[] bytes = Encoding.Unicode.GetBytes(key);
 
-         MD5 md5 = new MD5CryptoServiceProvider();
-         return md5.ComputeHash(bytes);
+         using (MD5 md5 = new MD5CryptoServiceProvider()) {
+            return md5.ComputeHash(bytes);
+         }
       }
 
 #endregion

@@ -20,6 +20,7 @@ namespace Sydavan.Tests
     /// <summary>
     /// NamedCache jobs through the public API, against the grid stand-in.
     /// </summary>
+    [Collection(InvocationGrids.Collection)]
     public class NamedCacheTests
     {
         private static NamedCache NewCache()
@@ -428,6 +429,22 @@ namespace Sydavan.Tests
             Assert.Equal(-115, e.StatusCode);
             Assert.Equal(1, cache["good"]);
             Assert.Throws<ArgumentNullException>(() => cache.Add((IDictionary)null));
+        }
+
+        [Fact]
+        public void AGridsDependenciesMatchThoseOfItsStoredCopy()
+        {
+            var builder = new InvocationGridBuilder("NamedCacheTests-grid");
+            builder.AddDependency(typeof(Account));
+            InvocationGrid grid = builder.Load();
+            try
+            {
+                Assert.True(new HashSet<Dependency>(grid.Dependencies).SetEquals(builder.GetIfExists().Dependencies));
+            }
+            finally
+            {
+                grid.Unload();
+            }
         }
     }
 }

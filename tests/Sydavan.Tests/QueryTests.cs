@@ -107,6 +107,23 @@ namespace Sydavan.Tests
         }
 
         [Fact]
+        public void BooleanConstantsInAWhereKeepTheirMeaning()
+        {
+            IQueryable<Stock> stocks = _cache.QueryObjects<Stock>();
+            bool enabled = false;
+            Assert.Equal(new[] { "AAA", "CCC", "null" }, Tickers(stocks.Where(s => s.Active != false)));
+            Assert.Empty(stocks.Where(s => enabled && s.Volume > 50));
+            Assert.Equal(new[] { "CCC" }, Tickers(stocks.Where(s => s.Volume > 250 || (enabled && s.Active))));
+        }
+
+        [Fact]
+        public void AnAndOfTagBitsWithNoCommonBitIsEmpty()
+        {
+            var bits = new SparseBitmap { [3] = true };
+            Assert.True(bits.And(new SparseBitmap { [4] = true }).IsEmpty);
+        }
+
+        [Fact]
         public void KeysCountAndClientSideOperatorsFollowTheFilter()
         {
             var keys = _cache.QueryKeys<Stock>().Where(k => k.Value.Volume >= 200).ToList();

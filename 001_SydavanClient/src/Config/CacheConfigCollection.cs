@@ -87,9 +87,14 @@ namespace Sydavan.Client.Config
         public bool Remove(CacheConfig item)
         {
             // Any exception thrown by the base removal becomes a false return, so a failed removal
-            // does not throw here.
+            // does not throw here. The base removal does not throw for a missing name, so that
+            // is checked first.
             try
             {
+                if (this.BaseGet(item.CacheConfigName) == null)
+                {
+                    return false;
+                }
                 this.BaseRemove(item.CacheConfigName);
                 return true;
             }

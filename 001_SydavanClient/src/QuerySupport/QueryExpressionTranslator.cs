@@ -706,8 +706,9 @@ namespace Sydavan.Client.QuerySupport
                             right = Expression.Constant(null, left.Type);
                         }
                         // This check is not in an else branch. A null constant here has type
-                        // object, not bool, so it still goes on to the property comparison below.
-                        if (constRightExpr.Type == typeof(bool))
+                        // object, not bool, so it still goes on to the property comparison below,
+                        // as does a bool member such as x.Flag != false.
+                        if (constRightExpr.Type == typeof(bool) && IsPredicate(left))
                         {
                             return RewriteBooleanConstantExpression(!(bool)constRightExpr.Value, left);
                         }
@@ -719,7 +720,7 @@ namespace Sydavan.Client.QuerySupport
                         {
                             left = Expression.Constant(null, right.Type);
                         }
-                        else if (constLeftExpr.Type == typeof(bool))
+                        else if (constLeftExpr.Type == typeof(bool) && IsPredicate(right))
                         {
                             return RewriteBooleanConstantExpression(!(bool)constLeftExpr.Value, right);
                         }
@@ -992,9 +993,8 @@ namespace Sydavan.Client.QuerySupport
                     }
                     else
                     {
-                        // Constants returned here are not translated and leave the query
-                        // expression unchanged. The caller's IsPredicate check then throws for
-                        // them.
+                        // false && p matches nothing, as the where clause c => false does.
+                        sydavanQueryExpression = GetConstantWhereExpression(Expression.Lambda(Expression.Constant(false)));
                         return Expression.Constant(false);
                     }
                 case ExpressionType.Or:

@@ -61,7 +61,7 @@ namespace Sydavan.Client.QuerySupport
                 // returnType is not used. RunQueryAsync<TResult> is typed directly by the caller's
                 // TResult instead.
                 Type returnType = queryTranslation.ClientSideTransforms.Method.ReturnType;
-                TResult returnValue = await RunQueryAsync<TResult>(queryTranslation);
+                TResult returnValue = await RunQueryAsync<TResult>(queryTranslation, cancellationToken);
                 return returnValue;
             }
             catch (TargetInvocationException tiex)
@@ -152,14 +152,12 @@ namespace Sydavan.Client.QuerySupport
 
         }
 
-        private async Task<R> RunQueryAsync<R>(TranslatorResult queryTranslation)
+        private async Task<R> RunQueryAsync<R>(TranslatorResult queryTranslation, CancellationToken cancellationToken)
         {
             // The cast holds only when the translator built the transform as Func<IEnumerable, R>.
             // Any other shape fails here with InvalidCastException.
             Func<IEnumerable, R> transforms = (Func<IEnumerable, R>)queryTranslation.ClientSideTransforms;
-            // Cancellation is not passed through. The token given to ExecuteAsync stops at this
-            // point.
-            IEnumerable result = await NamedCache.ApplicationNamespace.QueryAsync(queryTranslation.Filter, default(CancellationToken));
+            IEnumerable result = await NamedCache.ApplicationNamespace.QueryAsync(queryTranslation.Filter, cancellationToken);
             return transforms(result);
         }
         
