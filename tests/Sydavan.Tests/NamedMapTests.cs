@@ -473,5 +473,27 @@ namespace Sydavan.Tests
                 return new Celsius(new BinaryReader(stream).ReadDouble());
             }
         }
+
+        [Fact]
+        public void ABulkLoaderKeepsEveryPairPutFromSeveralThreads()
+        {
+            var map = new NamedMap<int, string>(NewName());
+            BulkLoader<int, string> loader = map.CreateBulkLoader();
+            System.Threading.Tasks.Parallel.For(0, 20000, i => loader.Put(i, new string('v', i % 2000)));
+            loader.Close();
+            Assert.Equal(20000, map.ExecuteCount());
+        }
+
+        [Fact]
+        public void ParallelQueryResultsCanBeReadMoreThanOnce()
+        {
+            NamedMap<string, int> map = NewGridMap();
+            IEnumerable<string> keys = map.ExecuteParallelQuery(new ValueAbove { Limit = 0 }, InvokeTimeout);
+            Assert.Equal(20, keys.Count());
+            Assert.Equal(20, keys.ToList().Count);
+            var array = new string[20];
+            ((NamedMapQueryResults<string>)keys).CopyTo(array, 0);
+            Assert.Equal(keys.OrderBy(k => k), array.OrderBy(k => k));
+        }
     }
 }

@@ -79,18 +79,18 @@ namespace Sydavan.Client.Concurrent
             int partition = 0;
             // Serializing the key also yields the partition that picks the chunk.
             byte[] serializedKeyBytes = NamedMapServerTransport<TKey, TValue>.SerializeKeyAndGetPartition(key, _keySerializer, true, 1024, out partition);
-            if (_currentChunks[partition] == null)
-            {
-                _currentChunks[partition] = CreateOutputChunk(partition);
-            }
-
-            OutputChunk<TKey, TValue> outputChunk = _currentChunks[partition];
-
+            OutputChunk<TKey, TValue> outputChunk;
             bool success;
             try
             {
                 lock(_syncObj)
                 {
+                    if (_currentChunks[partition] == null)
+                    {
+                        _currentChunks[partition] = CreateOutputChunk(partition);
+                    }
+
+                    outputChunk = _currentChunks[partition];
                     // A false result means the pair did not fit in the chunk's remaining space.
                     success = outputChunk.PutKeyValue(key, serializedKeyBytes, value);
                 }
@@ -117,16 +117,20 @@ namespace Sydavan.Client.Concurrent
                 {
                     lock (_syncObj)
                     {
-                        // The staleness flag is set by an earlier send of this chunk object.
-                        if (outputChunk.IsGatewayListStale)
+                        // Another Put may have sent and replaced this full chunk already.
+                        if (_currentChunks[partition] == outputChunk)
                         {
-                            _pool.RefreshThreadPool(HostToPartitionsMapping.GetCurrent(), true);
+                            // The staleness flag is set by an earlier send of this chunk object.
+                            if (outputChunk.IsGatewayListStale)
+                            {
+                                _pool.RefreshThreadPool(HostToPartitionsMapping.GetCurrent(), true);
+                            }
+                            // The full chunk is handed to a background task before the slot gets a
+                            // fresh buffer; the task releases the old buffer back to the pool.
+                            SendChunkOut(outputChunk, partition);
+                            // get a new chunk and recursively call Put to enter the current key value pair
+                            _currentChunks[partition] = CreateOutputChunk(partition);
                         }
-                        // The full chunk is handed to a background task before the slot gets a
-                        // fresh buffer; the task releases the old buffer back to the pool.
-                        SendChunkOut(outputChunk, partition);
-                        // get a new chunk and recursively call Put to enter the current key value pair
-                        _currentChunks[partition] = CreateOutputChunk(partition);
                     }
                     // Retries against the new empty chunk; at most one more level deep, since an
                     // empty chunk either accepts the pair or routes it to the direct put.
@@ -172,6 +176,7 @@ namespace Sydavan.Client.Concurrent
                     // Sends every partition's current chunk, including partly filled ones;
                     // WriteChunkOut skips the server call for a chunk with nothing written.
                     SendChunkOut(outputChunk, i);
+                    _currentChunks[i] = null;
                 }
             }
             foreach (Task t in _writingTasks)

@@ -66,6 +66,7 @@ namespace Sydavan.Client.Concurrent
                     // the cast.
                     reader.Read(buffer, 0, (int)alineLen);
                 }
+                mmf.Dispose();
 
                 ms = new MemoryStream(buffer);
             }

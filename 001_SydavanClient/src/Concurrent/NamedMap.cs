@@ -593,6 +593,7 @@ namespace Sydavan.Client.Concurrent
                 TValue oldValue = objectToRemove.GetObject();
                 if (_transport.Delete(key, objectToRemove.GetVersion()) == true)
                 {
+                    RemoveFromClientCache(key);
                     value = oldValue;
                     returnVal = true;
                     break;
@@ -780,10 +781,9 @@ namespace Sydavan.Client.Concurrent
                 foreach (TKey key in map.RetrieveAllKeys())
                 {
                     TValue value;
-                    // A key removed between listing and reading gives a default value, which is
-                    // still passed to Put.
-                    map.TryGetValue(key, out value);
-                    bl.Put(key, value);
+                    // A key removed between listing and reading is skipped.
+                    if (map.TryGetValue(key, out value))
+                        bl.Put(key, value);
                 }
                 // Close runs only on success; a failure leaves the loader unclosed and is rethrown
                 // wrapped in BulkLoaderException.

@@ -718,7 +718,7 @@ namespace Sydavan.Client.Concurrent
         }
 
         public IEnumerator<TKey> GetEnumerator() {
-            return (IEnumerator<TKey>)new NamedMapQueryResults<TKey>(_source, _serializer, _eAutoCorrectStreamPosition);
+            return (IEnumerator<TKey>)new NamedMapQueryResults<TKey>(_source == null ? null : new MemoryStream(_source.ToArray()), _serializer, _eAutoCorrectStreamPosition);
         }
 
         IEnumerator IEnumerable.GetEnumerator() {
@@ -792,7 +792,7 @@ namespace Sydavan.Client.Concurrent
             if(array.Rank != 1) {
                 throw new ArgumentException(StringResources.ERR_MultiDimensionalArray);
             }
-            long count = _source.Length;
+            long count = System.Linq.Enumerable.Count(this);
             if(index < 0 || (index + count) > array.Length) {
                 throw new ArgumentOutOfRangeException("index");
             }
