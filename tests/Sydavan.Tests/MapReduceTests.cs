@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
+using Sydavan.Client;
 using Sydavan.Client.Concurrent;
 using Sydavan.Client.Concurrent.MapReduce;
 using Xunit;
@@ -29,9 +32,10 @@ namespace Sydavan.Tests
         /// <summary>
         /// A new map of 400 lines of 1 to 12 words each.
         /// </summary>
-        private static NamedMap<int, string> NewLines(ParallelOperationTransport transport = ParallelOperationTransport.UseSockets)
+        private static NamedMap<int, string> NewLines(ParallelOperationTransport transport = ParallelOperationTransport.UseSockets,
+            CustomSerializer<int> keys = null, CustomSerializer<string> values = null)
         {
-            var lines = new NamedMap<int, string>("MapReduceTests-" + Guid.NewGuid()) { ParallelOperationTransport = transport };
+            var lines = new NamedMap<int, string>("MapReduceTests-" + Guid.NewGuid(), keys, values) { ParallelOperationTransport = transport };
             var random = new Random(7);
             for (int i = 0; i < 400; i++)
             {
@@ -147,6 +151,76 @@ namespace Sydavan.Tests
         public void AWordCountThroughSharedMemoryGivesTheExactCounts()
         {
             CountWords(new SumCombiner(), false, ParallelOperationTransport.UseSharedMemory);
+        }
+
+        /// <summary>
+        /// Like a serializer that reuses a buffer, one instance must not be read with by two
+        /// threads; it fails when a second thread does. It takes a while to make, like one that
+        /// loads a schema.
+        /// </summary>
+        [Serializable]
+        public class OneThreadSerializer<T> : CustomSerializer<T>
+        {
+            [NonSerialized]
+            private Thread _reader;
+
+            public OneThreadSerializer()
+            {
+                Thread.Sleep(100);
+            }
+
+            public override void Serialize(Stream stream, T obj)
+            {
+                new BinaryFormatter().Serialize(stream, obj);
+            }
+
+            public override T Deserialize(Stream stream)
+            {
+                if ((Interlocked.CompareExchange(ref _reader, Thread.CurrentThread, null) ?? Thread.CurrentThread) != Thread.CurrentThread)
+                    throw new InvalidOperationException("Two threads read with one serializer.");
+                return (T)new BinaryFormatter().Deserialize(stream);
+            }
+        }
+
+        [Fact]
+        public void MapWorkersReadTheirSplitsWithSerializersOfTheirOwn()
+        {
+            NamedMap<int, string> lines = NewLines(keys: new OneThreadSerializer<int>(), values: new OneThreadSerializer<string>());
+            var counts = new NamedMap<string, int>("MapReduceTests-counts-" + Guid.NewGuid());
+            Assert.True(lines.RunMapReduce(counts, new WordMapper(), null, new SumReducer(), JobTimeout));
+            Assert.Equal(Words.OrderBy(w => w), Contents(counts).Keys.Where(k => !k.Contains(" ")).OrderBy(k => k));
+        }
+
+        /// <summary>
+        /// Calls Reset on the enumerator of its values, as a reducer that reads them twice may.
+        /// </summary>
+        [Serializable]
+        public class ResettingReducer : SumReducer
+        {
+            public override void Reduce(string key, IEnumerable<int> values, IContext<string, int> context)
+            {
+                values.GetEnumerator().Reset();
+                base.Reduce(key, values, context);
+            }
+        }
+
+        [Fact]
+        public void AReducerThatResetsItsValuesFailsTheJobWithNotSupportedException()
+        {
+            // More reduce tasks than processors, so some wait for the slot of one that failed.
+            InvocationGrid grid = new InvocationGridBuilder("MapReduceTests-grid") { MaxInvokeWorkerThreads = 2 * Environment.ProcessorCount }.Load();
+            try
+            {
+                NamedMap<int, string> lines = NewLines();
+                lines.InvocationGrid = grid;
+                var counts = new NamedMap<string, int>("MapReduceTests-counts-" + Guid.NewGuid());
+                var e = Assert.Throws<MethodInvocationException>(() => lines.RunMapReduce(counts, new WordMapper(), null, new ResettingReducer(), JobTimeout));
+                Assert.IsType<NotSupportedException>(e.InnerException);
+            }
+            finally
+            {
+                grid.Unload();
+            }
         }
 
         /// <summary>

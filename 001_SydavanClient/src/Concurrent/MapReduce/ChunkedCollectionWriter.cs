@@ -161,19 +161,22 @@ namespace Sydavan.Client.Concurrent.MapReduce
                 if (_assemblingChunk.NumberOfEntries != 0)
                 {
                     _chunksWriting.AddLast(WriteChunkAsync(_assemblingChunk));
+                    // Its write puts it in the unused queue, where Cleanup frees it.
+                    _assemblingChunk = null;
                     _currentChunkNumber++;
                 }
+                ExceptionDispatchInfo failure = null;
                 foreach (Task task in _chunksWriting)
                 {
                     try
                     {
                         // The first failed write is rethrown with its own stack trace, not wrapped
-                        // in AggregateException; the remaining tasks are then not waited on.
+                        // in AggregateException, once every write has ended and buffers are freed.
                         task.Wait();
                     }
                     catch (AggregateException ae)
                     {
-                        ExceptionDispatchInfo.Capture(ae.InnerException).Throw();
+                        failure = failure ?? ExceptionDispatchInfo.Capture(ae.InnerException);
                     }
                 }
 
@@ -182,6 +185,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
 
                 OutputChunkWriterMR<TKey, TValue> unusedChunk;
                 while (_unusedChunks.TryDequeue(out unusedChunk));
+                failure?.Throw();
             }
         }
 
@@ -308,15 +312,21 @@ namespace Sydavan.Client.Concurrent.MapReduce
         { }
 
         /// <summary>
-        /// Runs the send on the thread pool; after sending, the chunk writer goes back to the
-        /// unused queue for reuse by Add.
+        /// Runs the send on the thread pool; after sending, even a failed one, the chunk writer goes
+        /// back to the unused queue for reuse by Add.
         /// </summary>
         protected Task WriteChunkAsync(OutputChunkWriterMR<TKey, TValue> writingChunk)
         {
             return Task.Factory.StartNew(() =>
             {
-                writingChunk.Write();
-                _unusedChunks.Enqueue(writingChunk);
+                try
+                {
+                    writingChunk.Write();
+                }
+                finally
+                {
+                    _unusedChunks.Enqueue(writingChunk);
+                }
                 return default(TValue);
             });
         }

@@ -38,7 +38,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
         {
             // Throws when the combiner has already emitted for this key or emits for a different
             // key.
-            if (!_currentlyCombiningKey.Equals(key) && _combinerEmittedResult)
+            if (_combinerEmittedResult || !_currentlyCombiningKey.Equals(key))
             {
                 throw new MapReduceException("Supported combiners should emit one or zero values per key and the emitted key should match the incoming key");
             }

@@ -707,13 +707,12 @@ namespace Sydavan.Client.Concurrent.MapReduce
 
         /// <summary>
         /// Deserializes only when no value is held, so a value already present is never replaced by
-        /// the byte form.
+        /// the byte form. A value type cannot show that, so it is always read from the byte form,
+        /// which every change of the value renews.
         /// </summary>
         private void UpdateDeserializedResult()
         {
-            // For value types the null check is always false, so the in-memory value is used as
-            // is.
-            if (this._result == null)
+            if (this._result == null || typeof(MV).IsValueType)
             {
                 if (this._serializerDeserializer == null)
                 {
@@ -905,9 +904,9 @@ namespace Sydavan.Client.Concurrent.MapReduce
                 // create splits for each host
                 List<int> splitsPerHost = new List<int>();
                 NamedMapSplit split = new NamedMapSplit();
-                // Starting the counter below zero lets the first extraPartitions splits take one
-                // additional partition before the counter reaches the closing value.
-                int nSplit = 0 - extraPartitions;
+                // Starting the counter at -1 lets a split take one additional partition before the
+                // counter reaches the closing value, while extra partitions remain.
+                int nSplit = extraPartitions > 0 ? -1 : 0;
                 foreach (int partition in partitions)
                 {
                     split.AddPartition(partition);
@@ -922,7 +921,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
                         splitsPerHost.Add(namedMapSplits.Count);
                         namedMapSplits.Add(split);
                         split = new NamedMapSplit();
-                        nSplit = 0;
+                        nSplit = --extraPartitions > 0 ? -1 : 0;
                     }
                 }
                 inputSplitAssignments.Add(ip, splitsPerHost);

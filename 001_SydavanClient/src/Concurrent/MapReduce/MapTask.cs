@@ -9,8 +9,6 @@ namespace Sydavan.Client.Concurrent.MapReduce
     internal class MapTask<IK, IV, MK, MV, OK, OV> : IMapperWrapper<IK, IV, MK, MV>
     {
         private MapReduceConfiguration<IK, IV, MK, MV, OK, OV> _configuration;
-        private CustomSerializer<IK> _keySerializer;
-        private CustomSerializer<IV> _valueSerializer;
         private int[] _reducePartitionMapping;
 
         public MapTask(InvocationParameters<NamedMapSplit> invocationParameters)
@@ -29,15 +27,15 @@ namespace Sydavan.Client.Concurrent.MapReduce
         {
             Mapper<IK, IV, MK, MV> mapper = _configuration.Mapper;
             NamedMapSplit mapSplit = (NamedMapSplit)split;
-            _keySerializer = (CustomSerializer<IK>)Utils.Instantiate(_configuration.IKSerializerType);
-            _valueSerializer = (CustomSerializer<IV>)Utils.Instantiate(_configuration.IVSerializerType);
+            CustomSerializer<IK> keySerializer = (CustomSerializer<IK>)Utils.Instantiate(_configuration.IKSerializerType);
+            CustomSerializer<IV> valueSerializer = (CustomSerializer<IV>)Utils.Instantiate(_configuration.IVSerializerType);
 
             // The pool is keyed by the type name, so every MapTask in the process shares one pool;
             // chunk size is converted from KB to bytes, e.g. 64 KB gives 65536.
             ChunkBufferPool chunkBufferPool =
                 ChunkBufferPoolFactory.CreateOrGetBufferPool(GetType().Name, _configuration.ChunksToReadAhead,
                                 _configuration.TargetChunkSizeKb * 1024, _configuration.UseMemoryMappedFiles);
-            ConcurrentMapReader<IK, IV> reader = new ConcurrentMapReader<IK, IV>(chunkBufferPool, _configuration.InputMapId, _keySerializer, _valueSerializer);
+            ConcurrentMapReader<IK, IV> reader = new ConcurrentMapReader<IK, IV>(chunkBufferPool, _configuration.InputMapId, keySerializer, valueSerializer);
             reader.AutoCorrectStreamPosition = _configuration.AutoCorrectStreamPosition;
             // The reader takes an array, so the set of partitions is copied out; HashSet order is
             // unspecified, so partition read order is not defined.

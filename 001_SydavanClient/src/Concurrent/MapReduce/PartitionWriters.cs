@@ -29,9 +29,9 @@ namespace Sydavan.Client.Concurrent.MapReduce
             _writeThreadPool = ServerConnectionPool.GetInstance();
             _runMapperContext = runMapperContext;
 
-            // First use allocates the cache; later instances reuse it unless any writer was
-            // closed, which means a previous run finished.
-            if (null == _partitionTransports)
+            // First use allocates the cache; later instances reuse it unless it is sized for
+            // another mapping or any writer was closed, which means a previous run finished.
+            if (null == _partitionTransports || _partitionTransports.Length != _partitionMapping.Length)
             {
                 _partitionTransports = new DataGridChunkedCollectionWriter<IK, IV, MK, MV>[_partitionMapping.Length];
             }

@@ -14,9 +14,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
         {
             if (loader == null)
             {
-                // The argument is passed as the parameter name, so the message ends up in
-                // ParamName.
-                throw new ArgumentNullException("The input BulkLoader parameter cannot be null.");
+                throw new ArgumentNullException("loader", "The input BulkLoader parameter cannot be null.");
             }
 
             _loader = loader;

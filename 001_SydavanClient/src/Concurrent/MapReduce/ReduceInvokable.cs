@@ -114,15 +114,21 @@ namespace Sydavan.Client.Concurrent.MapReduce
                     // Tasks start at once but block here, so at most numberOfSlots reducers run
                     // together.
                     maxParallelTasks.WaitOne();
-                    Logger.LogInfo(String.Format("Reducing partition: {0}, thread id: {1}", sydavanPartition, Thread.CurrentThread.ManagedThreadId), false);
-                    IReducerWrapper<MK, MV> reduceTask = new ReduceTask<IK, IV, MK, MV, OK, OV>(invocationParameters, sydavanPartition, numberOfSlots, loader);
-                    reduceTask.RunReducer();
-                    // Not in a finally; if RunReducer throws, the slot is never released.
-                    maxParallelTasks.Release();
+                    try
+                    {
+                        Logger.LogInfo(String.Format("Reducing partition: {0}, thread id: {1}", sydavanPartition, Thread.CurrentThread.ManagedThreadId), false);
+                        IReducerWrapper<MK, MV> reduceTask = new ReduceTask<IK, IV, MK, MV, OK, OV>(invocationParameters, sydavanPartition, numberOfSlots, loader);
+                        reduceTask.RunReducer();
+                    }
+                    finally
+                    {
+                        maxParallelTasks.Release();
+                    }
                     return;
                 }));
             }
 
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo failure = null;
             foreach (Task task in threadList)
             {
                 try
@@ -131,13 +137,14 @@ namespace Sydavan.Client.Concurrent.MapReduce
                 }
                 catch (AggregateException ae)
                 {
-                    // Rethrows the first inner exception with its original stack; remaining tasks
-                    // are not waited for and the loader is not closed.
-                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ae.InnerException).Throw();
+                    // The first inner exception is rethrown with its original stack once every
+                    // task has ended and the loader is closed.
+                    failure = failure ?? System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ae.InnerException);
                 }
             }
 
             loader.Close();
+            failure?.Throw();
 
             return threadList.Count;
         }

@@ -152,6 +152,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
                 }
 
                 // Wait until all threads end working...
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo failure = null;
                 foreach (Task task in threadList)
                 {
                     try
@@ -160,13 +161,14 @@ namespace Sydavan.Client.Concurrent.MapReduce
                     }
                     catch (AggregateException ae)
                     {
-                        // Rethrows the first failure with its stack; later tasks are not awaited
-                        // and writers are not closed.
-                        System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ae.InnerException).Throw();
+                        // The first failure is rethrown with its stack once every task has ended
+                        // and the writers are closed.
+                        failure = failure ?? System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ae.InnerException);
                     }
                 }
 
                 mapContext.Close();
+                failure?.Throw();
             }
 
             stopWatch.Stop();

@@ -120,12 +120,13 @@ namespace Sydavan.Client.Concurrent.MapReduce
         }
 
         /// <summary>
-        /// Resets the enumerator to before first element.
+        /// Not supported: the values are read once from the chunk, so the enumerator cannot go back
+        /// to before the first element.
         /// </summary>
         public void Reset()
         {
             _current = default(TValue);
-            _sourceEnumerator.Reset();
+            throw new NotSupportedException();
         }
     }
 }
