@@ -734,11 +734,11 @@ namespace Sydavan.Client
 				// 1200 ms spent waiting returns 3800 ms.
 				invokeTimeout -= stopwatch.Elapsed;
 				// Rounding up to whole seconds means any positive remainder, even 1 ms, still
-				// counts as time left; only zero or a negative remainder throws. After this throw
-				// the semaphore is already held, so the caller does not reach Release for this
-				// slot unless it handles that itself.
+				// counts as time left; only zero or a negative remainder throws. The caller does
+				// not reach Release after this throw, so the slot is given back here.
 				if (Math.Ceiling(invokeTimeout.TotalSeconds) <= 0)
 				{
+					s_invokeSemaphore.Release();
 					throw new TimeoutException(StringResources.ERR_TooManyConcurrentInvokes);
 				}
 			}

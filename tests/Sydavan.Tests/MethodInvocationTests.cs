@@ -113,6 +113,29 @@ namespace Sydavan.Tests
         }
 
         [Fact]
+        public void OneDelegateServesAsAFilterAndAsAMergedEval()
+        {
+            NamedCache cache = NewStockCache();
+            Func<Stock, int, bool> above = (s, p) => s.Quantity > p;
+
+            Assert.Equal(3, cache.QueryObjects<Stock>().Where(s => s.Sector == "tech").InvokeFilter(InvokeTimeout, 9, above).ToList().Count);
+            Assert.False(cache.Invoke<Stock, int, bool>(Tech(cache), 9, above, (a, b) => a && b, InvokeTimeout));
+        }
+
+        [Fact]
+        public void AnInvokeLeftNoTimeBySlotWaitGivesTheSlotBack()
+        {
+            NamedCache cache = NewStockCache();
+
+            for (int i = 0; i < 10; i++)
+            {
+                try { cache.Invoke<Stock, int, int>(Tech(cache), 0, (s, p) => 1, (a, b) => a + b, TimeSpan.FromTicks(1)); }
+                catch (Sydavan.Client.TimeoutException) { }
+            }
+            Assert.Equal(12, cache.Invoke<Stock, int, int>(Tech(cache), 0, (s, p) => 1, (a, b) => a + b, InvokeTimeout));
+        }
+
+        [Fact]
         public void AnExceptionInEvalReachesTheCallerAsMethodInvocationException()
         {
             NamedCache cache = NewStockCache();

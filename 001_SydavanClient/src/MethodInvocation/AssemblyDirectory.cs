@@ -79,7 +79,7 @@ namespace Sydavan.Client.MethodInvocation
 
     /// <summary>
     /// Returns the highest version held under the same name, culture and public key token. Returns
-    /// null when there is no match or when the best match has the same version as the argument.
+    /// null when there is no match or when the best match is not newer than the argument.
     /// </summary>
     public AssemblyName GetNewerVersion(AssemblyName assemblyName)
     {
@@ -102,7 +102,7 @@ namespace Sydavan.Client.MethodInvocation
 
       if (result == null)
         return null;
-      if (result.Version == assemblyName.Version)
+      if (result.Version <= assemblyName.Version)
         return null;
 
       return result;

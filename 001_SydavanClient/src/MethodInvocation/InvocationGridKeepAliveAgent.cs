@@ -65,7 +65,8 @@ namespace Sydavan.Client.MethodInvocation
         // If there are no grids loaded, then there's no need for the timer any longer
         if (grids.Count == 0)
         {
-          _timer.Dispose();
+          if (_timer != null)
+            _timer.Dispose();
           _timer = null;
           return;
         }

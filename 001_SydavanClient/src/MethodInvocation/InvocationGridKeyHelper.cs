@@ -140,10 +140,12 @@ namespace Sydavan.Client.MethodInvocation
     /// <returns>The hash value</returns>
     private static byte[] HashString(string s)
     {
-      SHA256 sha256hashstring = SHA256.Create();
-      // The string is hashed as UTF-16LE bytes, so ids depend on this exact encoding and must not
-      // change or stored keys stop matching.
-      return sha256hashstring.ComputeHash(Encoding.Unicode.GetBytes(s));
+      using (SHA256 sha256hashstring = SHA256.Create())
+      {
+        // The string is hashed as UTF-16LE bytes, so ids depend on this exact encoding and must not
+        // change or stored keys stop matching.
+        return sha256hashstring.ComputeHash(Encoding.Unicode.GetBytes(s));
+      }
     }
 
     /// <summary>

@@ -255,8 +255,7 @@ namespace Sydavan.Client.MethodInvocation
 	}
 
 	/// <summary>
-	/// Unlike the other handlers, a failure here is only logged. It is not added to the exception
-	/// list and no completion is signalled.
+	/// A failure fails the keys of this batch: it is added to the exception list and signalled.
 	/// </summary>
 	private void CallbackHelper_InvokeMethodMoreKeys(MethodInvocationArgs invokeArgs)
 	{
@@ -271,6 +270,16 @@ namespace Sydavan.Client.MethodInvocation
 		// walk to the inner most exception, for tracking the original error
 		while(e.GetType()==typeof(TargetInvocationException) && e.InnerException!=null)
 		    e = e.InnerException;		                
+
+		UInt32 failedCount = (uint)invokeArgs.KeyCountInBatch;
+
+		UpdateExceptionList(invokeArgs.ExceptionListKey,
+				    invokeArgs.InvokeTimeout,
+				    new Exception[]{e},
+				    invokeArgs.AppId,
+				    ref failedCount);
+
+		MethodInvocationCallbackHelper.SignalCallbackComplete(invokeArgs, 0, failedCount);
 	    }
 	}
 

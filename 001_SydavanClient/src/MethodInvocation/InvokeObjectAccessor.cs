@@ -154,11 +154,6 @@ namespace Sydavan.Client.MethodInvocation
 			}	    
 		    }
 		    
-		    // A stored null comes back as default(T). Any lock taken while reading is kept, even
-		    // when withLock is false.
-		    if (o.GetType() == typeof(SydavanNull)) 
-			return default(T);                    
-		    
 		    // We have an object
 		    if (IsLocked && !withLock)
 		    {
@@ -166,6 +161,10 @@ namespace Sydavan.Client.MethodInvocation
 			// after the read, release it
 			ReleaseLock();
 		    }
+		    
+		    // A stored null comes back as default(T).
+		    if (o.GetType() == typeof(SydavanNull)) 
+			return default(T);                    
 		    
 		    return (T)o;		
 		}
@@ -223,7 +222,7 @@ namespace Sydavan.Client.MethodInvocation
 			}	    
 		    }
 		   
-		    // Unlike the overload above, the lock is released before the SydavanNull check, so a
+		    // As in the overload above, the lock is released before the SydavanNull check, so a
 		    // stored null does not leave the object locked.
 		    if (IsLocked && !readWithLock)
 		    {

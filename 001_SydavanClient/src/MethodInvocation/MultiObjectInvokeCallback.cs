@@ -235,15 +235,19 @@ namespace Sydavan.Client.MethodInvocation
                     // Wait releases the lock, which lets UpdateQueueMap register the pipeline and
                     // pulse.
                     _contextToPipelineMap[invokeArgs.CallbackContext] = null; // Prevent messages from queueing up unnecessarily                    
-                    if (Monitor.Wait(_contextToPipelineMap, invokeArgs.InvokeTimeout == NamedCache.InfiniteInvokeTimeout ? InfiniteTimeSpan : invokeArgs.InvokeTimeout))
+                    // PulseAll wakes waiters for every context, so while this context's entry is
+                    // still the placeholder the waiter waits again.
+                    while (pipeline == null && _contextToPipelineMap.ContainsKey(invokeArgs.CallbackContext))
                     {
-                        // PulseAll wakes waiters for every context, so the entry can still be null
-                        // after waking.
-                        _contextToPipelineMap.TryGetValue(invokeArgs.CallbackContext, out pipeline);
-                    }
-                    else
-                    {
-                        cancelEx = new TimeoutException();
+                        if (Monitor.Wait(_contextToPipelineMap, invokeArgs.InvokeTimeout == NamedCache.InfiniteInvokeTimeout ? InfiniteTimeSpan : invokeArgs.InvokeTimeout))
+                        {
+                            _contextToPipelineMap.TryGetValue(invokeArgs.CallbackContext, out pipeline);
+                        }
+                        else
+                        {
+                            cancelEx = new TimeoutException();
+                            break;
+                        }
                     }
                 }
             }

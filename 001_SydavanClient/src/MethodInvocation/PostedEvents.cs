@@ -105,10 +105,10 @@ namespace Sydavan.Client.MethodInvocation
 
         public static object Deserialize(Stream stream)
         {
-            // The whole stream becomes the payload, so the stream must support Length.
-            byte[] bytes = new byte[stream.Length];
-            stream.Read(bytes, 0, (int)stream.Length);
-            return bytes;
+            // The rest of the stream becomes the payload, however many reads it takes.
+            MemoryStream bytes = new MemoryStream();
+            stream.CopyTo(bytes);
+            return bytes.ToArray();
         }
     }
 }

@@ -10,15 +10,15 @@ namespace Sydavan.Client.MethodInvocation.Dataflow
     internal class PipelineFactory
     {
         /// <summary>
-        /// Cache keyed by delegate instance, so the reflection work runs once per delegate; both
-        /// factory methods share this map, so one delegate maps to whichever pipeline type was
-        /// stored first.
+        /// Cache keyed by what decides the pipeline type: the delegate's type and the local-init
+        /// and filter flags, so the reflection work runs once per shape, not per delegate.
         /// </summary>
-        private static ConcurrentDictionary<Delegate, Type> evalMethodToPipelineType = new ConcurrentDictionary<Delegate, Type>();
+        private static ConcurrentDictionary<(Type, bool, bool), Type> evalMethodToPipelineType = new ConcurrentDictionary<(Type, bool, bool), Type>();
         public static EvalPipeline CreateEvalPipeline(PipelineInvocationArgs pipelineArgs, object callbackState)
         {
+            var cacheKey = (pipelineArgs.EvalMethod.GetType(), false, false);
             // On a cache hit, the type is used as is, with no attribute checks repeated.
-            if (!evalMethodToPipelineType.TryGetValue(pipelineArgs.EvalMethod, out Type pipelineType))
+            if (!evalMethodToPipelineType.TryGetValue(cacheKey, out Type pipelineType))
             {
                 // For Action<T, P> these are [T, P]; for Action<T, P, EvalArgs> they are [T, P,
                 // EvalArgs].
@@ -73,9 +73,9 @@ namespace Sydavan.Client.MethodInvocation.Dataflow
                 // Throws if the argument count does not match the chosen open generic type, so the
                 // rewrites above must agree with each pipeline's arity.
                 pipelineType = pipelineType.MakeGenericType(evalGenericTypeArgs);
-                // TryAdd tolerates another thread having stored the same delegate first; both
+                // TryAdd tolerates another thread having stored the same key first; both
                 // computed the same type.
-                evalMethodToPipelineType.TryAdd(pipelineArgs.EvalMethod, pipelineType);
+                evalMethodToPipelineType.TryAdd(cacheKey, pipelineType);
             }
 
             // Every pipeline type must expose a constructor taking (PipelineInvocationArgs,
@@ -89,7 +89,8 @@ namespace Sydavan.Client.MethodInvocation.Dataflow
         /// </summary>
         public static EvalAndMergePipeline CreateEvalAndMergePipeline(PipelineInvocationArgs pipelineArgs, object callbackState)
         {
-            if (!evalMethodToPipelineType.TryGetValue(pipelineArgs.EvalMethod, out Type pipelineType))
+            var cacheKey = (pipelineArgs.EvalMethod.GetType(), pipelineArgs.LocalInitMethod != null, pipelineArgs.MethodInvocationArgs.IsPmiFilterOp);
+            if (!evalMethodToPipelineType.TryGetValue(cacheKey, out Type pipelineType))
             {
                 var evalGenericTypeArgs = pipelineArgs.EvalMethod.GetType().GetGenericArguments();
                 Type declaredTypedObjectIdType = null;
@@ -172,7 +173,7 @@ namespace Sydavan.Client.MethodInvocation.Dataflow
                 }
 
                 pipelineType = pipelineType.MakeGenericType(evalGenericTypeArgs);
-                evalMethodToPipelineType.TryAdd(pipelineArgs.EvalMethod, pipelineType);
+                evalMethodToPipelineType.TryAdd(cacheKey, pipelineType);
             }
 
             return (EvalAndMergePipeline)Activator.CreateInstance(pipelineType, pipelineArgs, callbackState);

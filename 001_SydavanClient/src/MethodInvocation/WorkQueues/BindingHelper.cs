@@ -36,7 +36,7 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
             Type queueType;
             lock(evalMethodToEvalQueueType)
             {                
-                evalMethodToEvalQueueType.TryGetValue(evalMethod, out queueType);
+                evalMethodToEvalQueueType.TryGetValue(evalMethod.GetType(), out queueType);
             } 
             if(queueType == null)
             {
@@ -86,7 +86,7 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
 
                 lock(evalMethodToEvalQueueType)
                 {
-                    evalMethodToEvalQueueType[evalMethod] = queueType;
+                    evalMethodToEvalQueueType[evalMethod.GetType()] = queueType;
                 }
             }
 
@@ -102,7 +102,7 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
             Type queueType;
             lock(evalMethodToEvalQueueType)
             {                
-                evalMethodToEvalQueueType.TryGetValue(evalMethod, out queueType);
+                evalMethodToEvalQueueType.TryGetValue(evalMethod.GetType(), out queueType);
             } 
             if(queueType == null)
             {
@@ -152,7 +152,7 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
 
                 lock(evalMethodToEvalQueueType)
                 {
-                    evalMethodToEvalQueueType[evalMethod] = queueType;
+                    evalMethodToEvalQueueType[evalMethod.GetType()] = queueType;
                 }
             }
 
@@ -167,7 +167,7 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
             Type queueType;
             lock(singleObjectMethodToSingleObjectQueueType)
             {                
-                singleObjectMethodToSingleObjectQueueType.TryGetValue(evalMethod, out queueType);
+                singleObjectMethodToSingleObjectQueueType.TryGetValue(evalMethod.GetType(), out queueType);
             } 
             if(queueType == null)
             {
@@ -217,7 +217,7 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
 
                 lock(singleObjectMethodToSingleObjectQueueType)
                 {
-                    singleObjectMethodToSingleObjectQueueType[evalMethod] = queueType;
+                    singleObjectMethodToSingleObjectQueueType[evalMethod.GetType()] = queueType;
                 }
             }
 
@@ -232,7 +232,7 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
             Type queueType;
             lock(singleObjectMethodToSingleObjectQueueType)
             {                
-                singleObjectMethodToSingleObjectQueueType.TryGetValue(evalMethod, out queueType);
+                singleObjectMethodToSingleObjectQueueType.TryGetValue(evalMethod.GetType(), out queueType);
             } 
             if(queueType == null)
             {
@@ -282,7 +282,7 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
 
                 lock(singleObjectMethodToSingleObjectQueueType)
                 {
-                    singleObjectMethodToSingleObjectQueueType[evalMethod] = queueType;
+                    singleObjectMethodToSingleObjectQueueType[evalMethod.GetType()] = queueType;
                 }
             }
 
@@ -325,7 +325,8 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
             return attributes;
         }
 
-        private static Dictionary<Delegate, Type> evalMethodToEvalQueueType = new Dictionary<Delegate, Type>();
-        private static Dictionary<Delegate, Type> singleObjectMethodToSingleObjectQueueType = new Dictionary<Delegate, Type>();
+        // Keyed by delegate type, which alone decides the queue type.
+        private static Dictionary<Type, Type> evalMethodToEvalQueueType = new Dictionary<Type, Type>();
+        private static Dictionary<Type, Type> singleObjectMethodToSingleObjectQueueType = new Dictionary<Type, Type>();
     }
 }

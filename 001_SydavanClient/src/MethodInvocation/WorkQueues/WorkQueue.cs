@@ -595,7 +595,7 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
                     }
                     // Work may have arrived after this thread stopped looking; start threads again
                     // so it is not left without a worker.
-                    if (w != null && w.WorkQueue.MoreWork)
+                    if (QueueCount > 0)
                     {
                         FireUpThreads(); // fired while locks were switching---also would have fired if there had been no threads running this workqueue
                     }
