@@ -473,5 +473,99 @@ namespace Sydavan.Tests
                 return new Celsius(new BinaryReader(stream).ReadDouble());
             }
         }
+
+        [Fact]
+        public void InvokesWhoseEvalThrowsLeaveTheChunkBuffersToLaterInvokes()
+        {
+            NamedMap<string, int> map = NewGridMap();
+            var failing = new NamedMapInvokable<string, int, int, int>((k, v, p) => { throw new InvalidOperationException(); }, (a, b, p) => a + b);
+            var count = new NamedMapInvokable<string, int, int, int>((k, v, p) => 1, (a, b, p) => a + b);
+            Assert.Equal(30, InvocationGrids.OnNewWorkers(() =>
+            {
+                // More failed reads than the workers' buffer pool holds.
+                for (int i = 0; i < 10; i++)
+                {
+                    Assert.Throws<MethodInvocationException>(() => map.Invoke(failing, 0, TimeSpan.FromSeconds(10)));
+                }
+                return map.Invoke(count, 0, InvokeTimeout);
+            }));
+        }
+
+        [Fact]
+        public void AMergeTreeReportsTheExceptionOfAWorkerThatFailedBeforeMerging()
+        {
+            int calls = 0;
+            var tree = new MergeTree<string>(2)
+            {
+                RunTask = () => { if (Interlocked.Increment(ref calls) == 1) throw new InvalidOperationException("leaf"); return "root"; },
+                DoMerge = (to, from) => { }
+            };
+            // The second worker started runs first and checks in as the leaf; the first is the root.
+            Assert.Equal("leaf", Assert.Throws<InvalidOperationException>(() => tree.Execute(new System.Threading.Tasks.TaskFactory(new LastQueuedFirst()))).Message);
+        }
+
+        /// <summary>
+        /// Runs every queued task, the last queued first, on the thread that waits for one.
+        /// </summary>
+        private sealed class LastQueuedFirst : System.Threading.Tasks.TaskScheduler
+        {
+            private readonly Stack<System.Threading.Tasks.Task> _tasks = new Stack<System.Threading.Tasks.Task>();
+
+            protected override void QueueTask(System.Threading.Tasks.Task task)
+            {
+                _tasks.Push(task);
+            }
+
+            protected override bool TryExecuteTaskInline(System.Threading.Tasks.Task task, bool taskWasPreviouslyQueued)
+            {
+                while (_tasks.Count > 0)
+                {
+                    TryExecuteTask(_tasks.Pop());
+                }
+                return true;
+            }
+
+            protected override IEnumerable<System.Threading.Tasks.Task> GetScheduledTasks()
+            {
+                return _tasks;
+            }
+        }
+
+        [Fact]
+        public void WritesScheduledOnAClosedConnectionPoolAreCancelledAndDoNotBlock()
+        {
+            var pool = new ServerConnectionPool(2);
+            pool.Close();
+            var writes = System.Threading.Tasks.Task.Run(() =>
+            {
+                for (int i = 0; i < 3; i++)
+                {
+                    Assert.IsType<OperationCanceledException>(Record.Exception(() => { pool.ScheduleWriteOperation("test", System.Threading.Tasks.Task.FromResult(i), 1, 0); }));
+                }
+            });
+            Assert.True(writes.Wait(TimeSpan.FromSeconds(30)));
+        }
+
+        [Fact]
+        public void AWriteWaitingForItsPartitionHoldsUpNoOtherOperation()
+        {
+            var pool = new ServerConnectionPool(2);
+            var pending = new System.Threading.Tasks.TaskCompletionSource<int>();
+            try
+            {
+                // Two writes pending on partition 1, so a third one waits.
+                pool.ScheduleWriteOperation("test", pending.Task, 1, 0);
+                pool.ScheduleWriteOperation("test", pending.Task, 1, 0);
+                new Thread(() => pool.ScheduleWriteOperation("test", pending.Task, 1, 0)).Start();
+                Thread.Sleep(1000);
+                var read = System.Threading.Tasks.Task.Run(() => pool.ScheduleReadOperation("test", System.Threading.Tasks.Task.FromResult(5), 2));
+                Assert.True(read.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal(5, read.Result);
+            }
+            finally
+            {
+                pending.SetResult(0);
+            }
+        }
     }
 }

@@ -106,23 +106,25 @@ namespace Sydavan.Client.Concurrent
             return null;
         }
 
-        private static void SignalMergeDoneToTheParent(Node node)
+        private static void SignalMergeDoneToTheParent(Node node, bool mergeLockTaken)
         {
             Node parent = node.parent;
             if(parent == null)
                 return;
             parent.childrenToCheckIn.Signal();
-            parent.mergeLock.Release();
+            if (mergeLockTaken)
+                parent.mergeLock.Release();
         }
 
         private TResult MergeWorkerResults()
         {
             Node node = CheckInTheTree();
+            Node merger = null;
             try
             {
                 TResult result = RunTask();
                 AddResultToTheNodeAndWaitForAllChildrenToMerge(node, result);
-                Node merger = GetParentToMergeInto(node);
+                merger = GetParentToMergeInto(node);
                 if (merger == null)
                 {//If not parent, all the workers are done, return the result if it is set in the root node
                     // Only the root worker returns the merged result; all others return default.
@@ -141,8 +143,8 @@ namespace Sydavan.Client.Concurrent
                 // plus one, letting later children proceed.
                 node.mergeLock?.Release();
                 // The parent is signalled in finally so a failing worker does not leave its parent
-                // waiting forever.
-                SignalMergeDoneToTheParent(node);
+                // waiting forever; its merge lock is released only if this worker took it.
+                SignalMergeDoneToTheParent(node, merger != null);
             }
         }
 

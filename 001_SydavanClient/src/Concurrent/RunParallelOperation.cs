@@ -128,9 +128,9 @@ namespace Sydavan.Client.Concurrent
             {
                 _invocationParameterObject = ObjectArray<TParam>.Deserialize(operationParameters.invocationParameter, paramSerializer);
            }
-            catch
+            catch (Exception e)
             {
-                // Ignore
+                throw new MethodInvocationException("The NamedMap invocation failed, unable to deserialize the invocation parameter.", e);
             }
         }
 
@@ -291,7 +291,10 @@ namespace Sydavan.Client.Concurrent
             {
                 RunParallelOperation<TKey, TValue, TParam, TResult> ro = new RunParallelOperation<TKey, TValue, TParam, TResult>(param);
 
-                return ro.RunEvalForTheLocalPartitions();
+                ResultWrapper<TResult> result = ro.RunEvalForTheLocalPartitions();
+                ro.Dispose();
+
+                return result;
             }
 
             public ResultWrapper<TResult> Merge(ResultWrapper<TResult> first, ResultWrapper<TResult> second)

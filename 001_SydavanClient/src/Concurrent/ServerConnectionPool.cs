@@ -116,7 +116,7 @@ namespace Sydavan.Client.Concurrent
             return _instance;
         }
         
-        private static Random rand = new Random(Thread.CurrentThread.ManagedThreadId);
+        private static ThreadLocal<Random> rand = new ThreadLocal<Random>(() => new Random(Thread.CurrentThread.ManagedThreadId));
 
         public Task<TValue> ScheduleWriteOperation<TValue>(object callerType, Task<TValue> operation, int partition, int maxNumberPending)
         {
@@ -144,7 +144,7 @@ namespace Sydavan.Client.Concurrent
         {
             if (_localFactory == null)
             {
-                return ScheduleWriteOperation<TValue>(callerType, operation, rand.Next(1024), maxNumberPending);
+                return ScheduleWriteOperation<TValue>(callerType, operation, rand.Value.Next(1024), maxNumberPending);
             }
 
             return ScheduleOperation<TValue>(_localFactory, callerType, operation, maxNumberPending, null);
@@ -154,7 +154,7 @@ namespace Sydavan.Client.Concurrent
         {
             if (_localFactory == null)
             {
-                return ScheduleReadOperation<TValue>(callerType, operation, rand.Next(1024));
+                return ScheduleReadOperation<TValue>(callerType, operation, rand.Value.Next(1024));
             } 
             
             return ScheduleOperation<TValue>(_localFactory, callerType, operation, 0, null);
@@ -164,7 +164,7 @@ namespace Sydavan.Client.Concurrent
         {
             if (_priorityLocalFactory == null)
             {
-                return ScheduleReadOperation<TValue>(callerType, operation, rand.Next(1024));
+                return ScheduleReadOperation<TValue>(callerType, operation, rand.Value.Next(1024));
             }
 
             return ScheduleOperation<TValue>(_priorityLocalFactory, callerType, operation, 0, null);
@@ -244,13 +244,13 @@ namespace Sydavan.Client.Concurrent
             Task<TValue> task = null;
             CancellationToken ct = _cancelTokenSource.Token;
 
+            if (partitionSemaphore != null)
+                partitionSemaphore.WaitOne();
+
             lock (_poolRefreshLock)
             {
                 try
                 {
-                    if (partitionSemaphore != null)
-                        partitionSemaphore.WaitOne();
-
                     task = tFactory.StartNew<TValue>(() =>
                         {
                             ct.ThrowIfCancellationRequested();
@@ -269,6 +269,11 @@ namespace Sydavan.Client.Concurrent
                                     partitionSemaphore.Release();
                             }
                         }, _cancelTokenSource.Token);
+
+                    // A task cancelled before its body ran never reaches the finally above, so its
+                    // permit is released here.
+                    if (partitionSemaphore != null)
+                        task.ContinueWith(t => partitionSemaphore.Release(), CancellationToken.None, TaskContinuationOptions.OnlyOnCanceled, TaskScheduler.Default);
                 }
                 catch (AggregateException aex)
                 {

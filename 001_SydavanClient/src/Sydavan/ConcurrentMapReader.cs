@@ -49,7 +49,8 @@ namespace Client
 			private static int _readKeyCounter = 0;
 
 			private Boolean _bRebuildPartionMap = false;
-			private static StateServerException _retException = null;
+			private Boolean _currentChunkHeld = false;
+			private StateServerException _retException = null;
 
 			private readonly object _syncObj = new object();
 
@@ -101,7 +102,16 @@ namespace Client
 					return;
 
 				if (disposing) {
-					_readyChunks.Dispose (); // ensure to dispose all pending chunk buffers
+					// stop the background reads, and release the current and all queued chunk buffers
+					_readyChunks.CompleteAdding ();
+					_cancelTokenSource.Cancel ();
+					if (_currentChunkHeld) {
+						_currentChunk.GetChunkBuffer ().Release ();
+					}
+					foreach (ChunkBuffer chunkBuffer in _readyChunks.GetConsumingEnumerable ()) {
+						chunkBuffer.Release ();
+					}
+					_readyChunks.Dispose ();
 				}
 
 				_disposed = true;
@@ -150,6 +160,7 @@ namespace Client
 			/// <returns> true if more key-value pairs are available to read otherwise false</returns>
 			public Boolean ReadNext ()
 			{
+				_currentChunkHeld = false;
 				if (_keylistsReadTask == null) {
 					return false;
 				}
@@ -170,6 +181,7 @@ namespace Client
 						_cancelTokenSource.Cancel ();
 						throw _retException;
 					}
+					_currentChunkHeld = true;
 					return true;
 				}
 
@@ -242,6 +254,7 @@ namespace Client
 						_cancelTokenSource.Cancel ();
 						throw _retException;
                     }
+					_currentChunkHeld = true;
 					return true;
 				} else {
 					chunkBuffer.Release ();
@@ -304,11 +317,11 @@ namespace Client
 						token.ThrowIfCancellationRequested ();
 					}
 
+					// Mapped memory file stream.
+					ChunkBuffer ms = _useMemoryMappedFiles ? new ChunkBuffer () : null;
 					try {
 						// List of key-value chunk requests.
 						List<Task> requestedChunksTaskList = new List<Task> ();
-						// Mapped memory file stream.
-						ChunkBuffer ms = _useMemoryMappedFiles ? new ChunkBuffer () : null;
 						// Key list container.
 						KeyList<TKey, TValue> keyList = new KeyList<TKey, TValue> (172, true, _useMemoryMappedFiles, ms);
 
@@ -352,6 +365,11 @@ namespace Client
 						// close the request handler after an exception
 						_requestHandler.Close ();
 						throw;
+					} finally {
+						// deallocate memory mapped file also when a partition failed
+						if (ms != null) {
+							ms.DeallocateMMF ();
+						}
 					}
 
 					return default(TValue);
@@ -669,7 +687,8 @@ namespace Client
 
 				HostToPartitionsMapping hpm = (HostToPartitionsMapping)o;
 
-				if (!_mapping.Equals (hpm._mapping))
+				if (_mapping.Count != hpm._mapping.Count
+				   || _mapping.Any (e => !hpm._mapping.ContainsKey (e.Key) || !hpm._mapping [e.Key].SetEquals (e.Value)))
 					return false;
 
 				return true;
@@ -677,7 +696,7 @@ namespace Client
 
 			public override int GetHashCode ()
 			{
-				return _mapping.GetHashCode ();
+				return _numberOfPartitions;
 			}
 
 			public override String ToString ()
