@@ -144,12 +144,13 @@ namespace Sydavan.Client.Concurrent
                 }
             }
 
-            // Results of 16777213 and from 6 to 16777213 count as success; anything else throws
-            // and the buffer is not released by the sending task.
+            // Results of 16777213 and from 6 to 16777213 count as success; anything else gives
+            // the buffer back to the pool, as the sending task cannot, and throws.
             if (remainingSize == 16777215
                 || remainingSize < 6
                 || remainingSize > 16777213)
             {
+                _chunkBuffer.Release();
                 throw new BulkLoaderException(String.Format("Error occurred while writing the key-value chunk. Return code: {0}", remainingSize));
             }
 
