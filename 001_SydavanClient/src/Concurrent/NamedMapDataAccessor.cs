@@ -45,11 +45,11 @@ namespace Sydavan.Client.Concurrent
                 }
                 CMapKVAccessor cmKVAccessor = new CMapKVAccessor(stateServerKey);
                 readResult = cmKVAccessor.Read(klistBytes, klistLength, mmfKey.Value, flags, out resFlags);
-                // On an error or an empty reply an empty ReadResult is returned, and the buffer
-                // keeps its current mapping.
+                // On an error the server's result, and on an empty reply an empty ReadResult, is
+                // returned, and the buffer keeps its current mapping.
                 if (readResult.Status != StateServerResult.NO_ERROR)
                 {
-                    return new ReadResult();
+                    return readResult;
                 }
                 else if (readResult.Bytes.Length == 0)
                 {
