@@ -223,6 +223,27 @@ namespace Sydavan.Tests
             }
         }
 
+        [Serializable]
+        public class ThrowingMapper : WordMapper
+        {
+            public override void Map(int key, string line, IContext<string, int> context)
+            {
+                throw new InvalidOperationException("map");
+            }
+        }
+
+        [Fact]
+        public void JobsWhoseMapperThrowsFailWithItsExceptionAndLeaveTheReadBuffersToLaterJobs()
+        {
+            NamedMap<int, string> lines = NewLines();
+            var counts = new NamedMap<string, int>("MapReduceTests-counts-" + Guid.NewGuid());
+            for (int i = 0; i < 3; i++)
+            {
+                var e = Assert.Throws<MethodInvocationException>(() => lines.RunMapReduce(counts, new ThrowingMapper(), null, new SumReducer(), TimeSpan.FromSeconds(20)));
+                Assert.IsType<InvalidOperationException>(e.InnerException);
+            }
+        }
+
         /// <summary>
         /// Holds every Map call until a given time.
         /// </summary>

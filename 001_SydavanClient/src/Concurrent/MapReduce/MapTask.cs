@@ -52,12 +52,19 @@ namespace Sydavan.Client.Concurrent.MapReduce
 
             // Setup runs once per split, before any Map call, and Cleanup once after the reader is
             // exhausted; an exception in Map skips Cleanup.
-            mapper.Setup(context);
-            while (reader.ReadNext())
+            try
             {
-                mapper.Map(reader.Key, reader.Value, context);
+                mapper.Setup(context);
+                while (reader.ReadNext())
+                {
+                    mapper.Map(reader.Key, reader.Value, context);
+                }
+                mapper.Cleanup(context);
             }
-            mapper.Cleanup(context);
+            finally
+            {
+                reader.Dispose();
+            }
         }
 
         /// <summary>
