@@ -12,7 +12,7 @@ using Xunit;
 namespace Sydavan.Tests
 {
    /// <summary>
-   /// Drives 002_SessionTest/Default.aspx through the host that 002_SessionTest/start.sh starts.
+   /// Drives SessionTest/Default.aspx through the host that SessionTest/start.sh starts.
    /// </summary>
    public class SessionTestPageTests
    {
@@ -23,7 +23,7 @@ namespace Sydavan.Tests
       public void CreateValidateTerminateHoldsTheSessionAcrossPostbacks()
       {
          int port = FreePort();
-         string site = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../002_SessionTest"));
+         string site = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../SessionTest"));
          var start = new ProcessStartInfo("/bin/sh", "\"" + Path.Combine(site, "start.sh") + "\"") { UseShellExecute = false };
          start.EnvironmentVariables["SESSIONTEST_PORT"] = port.ToString();
          start.EnvironmentVariables["SESSIONTEST_FCGI_PORT"] = FreePort().ToString();
