@@ -62,11 +62,11 @@ namespace Sydavan.Client {
 
       private static String DescribeCode(Int32 code) {
          switch (code) {
-            case -108: return "The object already exists.";
-            case -109: return "The object was not found.";
-            case -110: return "A read-through load of the object is pending.";
+            case ObjectExistsException.Code: return "The object already exists.";
+            case ObjectNotFoundException.Code: return "The object was not found.";
+            case ReadThroughPendingException.Code: return "A read-through load of the object is pending.";
             case -111: return "The object's version does not match the expected version.";
-            case -112: return "The object is locked.";
+            case ObjectLockedException.Code: return "The object is locked.";
             default: return "The operation failed with status " + code + ".";
          }
       }
