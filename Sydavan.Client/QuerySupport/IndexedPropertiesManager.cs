@@ -271,8 +271,7 @@ namespace Sydavan.Client.QuerySupport
       HashSet<System.Reflection.PropertyInfo> propertiesForInterfaces = new HashSet<System.Reflection.PropertyInfo>();
       foreach( var iface in t.GetInterfaces() )
       {
-        var props = GetFilteredAndSortedIndexProperties( iface );
-        foreach( var p in props )
+        foreach( var p in GetFilteredAndSortedIndexProperties( iface ) )
         {
           propertiesForInterfaces.Add( p );
         }
@@ -315,7 +314,7 @@ namespace Sydavan.Client.QuerySupport
       }
 
       // only properties annotated as SydavanIndex are candidates to be returned as an IndexProperty
-      var properties = t.GetProperties( System.Reflection.BindingFlags.NonPublic |
+      return t.GetProperties( System.Reflection.BindingFlags.NonPublic |
                                         System.Reflection.BindingFlags.DeclaredOnly |
                                         System.Reflection.BindingFlags.Public |
                                         System.Reflection.BindingFlags.Instance )
@@ -324,8 +323,6 @@ namespace Sydavan.Client.QuerySupport
                      ( pi.CanRead ) &&
                      ( pi.GetIndexParameters().Length == 0 ) )
         .OrderBy( pi => pi.Name );
-
-      return properties;
     }
 
     /// <summary>
@@ -334,7 +331,7 @@ namespace Sydavan.Client.QuerySupport
     /// </summary>
     private IEnumerable<System.Reflection.PropertyInfo> GetIndexPropertiesInBaseClasses( Type t )
     {
-      var properties = t.GetProperties( System.Reflection.BindingFlags.NonPublic |
+      return t.GetProperties( System.Reflection.BindingFlags.NonPublic |
                                         System.Reflection.BindingFlags.DeclaredOnly |
                                         System.Reflection.BindingFlags.Public |
                                         System.Reflection.BindingFlags.Instance )
@@ -342,7 +339,6 @@ namespace Sydavan.Client.QuerySupport
                                         IsHidingMember( pi ) &&
                                         pi.CanRead  &&
                                         pi.GetIndexParameters().Length == 0 ) );
-      return properties;
     }
 
     /// <summary>

@@ -47,8 +47,7 @@ namespace Sydavan.Client.QuerySupport
             }
 
             linqExpression = expression;
-            var partial = PartialEvaluator.Eval(expression);
-            Visit(partial);
+            Visit(PartialEvaluator.Eval(expression));
 
             CompareValuesExpression typeCheckExpression;
             if (typeIndexInfo.IsHashed)
@@ -651,8 +650,7 @@ namespace Sydavan.Client.QuerySupport
         protected override Expression VisitBinary(BinaryExpression b)
         {
             Expression left = b.Left, right = b.Right;
-            ExpressionType opType = b.NodeType;
-            switch (opType)
+            switch (b.NodeType)
             {
                 case ExpressionType.And:
                 case ExpressionType.AndAlso:

@@ -61,8 +61,7 @@ namespace Sydavan.Client.QuerySupport
                 // returnType is not used. RunQueryAsync<TResult> is typed directly by the caller's
                 // TResult instead.
                 Type returnType = queryTranslation.ClientSideTransforms.Method.ReturnType;
-                TResult returnValue = await RunQueryAsync<TResult>(queryTranslation, cancellationToken);
-                return returnValue;
+                return await RunQueryAsync<TResult>(queryTranslation, cancellationToken);
             }
             catch (TargetInvocationException tiex)
             {
@@ -113,8 +112,7 @@ namespace Sydavan.Client.QuerySupport
                     }
                     // The reflection call wraps anything the helper throws in
                     // TargetInvocationException, which the catch below unwraps.
-                    object returnValue = method.Invoke(this, new object[] { queryTranslation });
-                    return returnValue;
+                    return method.Invoke(this, new object[] { queryTranslation });
                 }
                 else
                 {
@@ -124,15 +122,13 @@ namespace Sydavan.Client.QuerySupport
                     { 
                         Type returnTypeCnt = queryTranslation.ClientSideTransforms.Method.ReturnType;
                         MethodInfo methodCnt = runCount.MakeGenericMethod(returnTypeCnt);
-                        object returnValueCnt = methodCnt.Invoke(this, new object[] { queryTranslation });
-                        return returnValueCnt;
+                        return methodCnt.Invoke(this, new object[] { queryTranslation });
                     }
                     else
                     {
                         Type returnType = queryTranslation.ClientSideTransforms.Method.ReturnType;
                         MethodInfo method = runQuery.MakeGenericMethod(returnType);
-                        object returnValue = method.Invoke(this, new object[] { queryTranslation });
-                        return returnValue;
+                        return method.Invoke(this, new object[] { queryTranslation });
                     }
                 }
             }
