@@ -841,13 +841,13 @@ namespace Sydavan.Client.QuerySupport
         {
             if (left != null && right != null)
             {
-                ComparisonOperator type = GetComparisonOp(b);
+                ComparisonOperator comparisonOperator = GetComparisonOp(b);
 
                 // A constant on the left is swapped to the right and the operator is mirrored. For
                 // 5 < x the result is x > 5.
                 if (left.OperandType == SydavanOperandType.QuerySpecValue)
                 {
-                    type = ReverseOp(type);
+                    comparisonOperator = ReverseOp(comparisonOperator);
                     SydavanOperand temp = left;
                     left = right;
                     right = temp;
@@ -857,15 +857,15 @@ namespace Sydavan.Client.QuerySupport
                 {
                     // Only an equality test on a hashed property uses the hash lookup. Other
                     // operators fall back to a value comparison.
-                    var IsHashableMatch = type == ComparisonOperator.Equal && ((PropertySpecOperand)left).IsHashed;
-                    if (IsHashableMatch)
+                    var isHashableMatch = comparisonOperator == ComparisonOperator.Equal && ((PropertySpecOperand)left).IsHashed;
+                    if (isHashableMatch)
                         return new HashableCompareExpression(
                                ((PropertySpecOperand)left).PropSpecIndex,
                                ((QuerySpecOperand)right).TypedIndexValue.ConvertTo(((PropertySpecOperand)left).ReturnType),
                                ((PropertySpecOperand)left).HashtableNumber);
                     else
                         return new CompareValuesExpression(
-               type,
+               comparisonOperator,
                ((PropertySpecOperand)left).PropSpecIndex,
                ((QuerySpecOperand)right).TypedIndexValue.ConvertTo(((PropertySpecOperand)left).ReturnType));
                 }
@@ -874,7 +874,7 @@ namespace Sydavan.Client.QuerySupport
                     PropertySpecOperand leftOperand = (PropertySpecOperand)left;
                     PropertySpecOperand rightOperand = (PropertySpecOperand)right;
                     return new CompareValuesExpression(
-                        type, leftOperand.PropSpecIndex, rightOperand.PropSpecIndex);
+                        comparisonOperator, leftOperand.PropSpecIndex, rightOperand.PropSpecIndex);
                 }
             }
             ThrowNotSupported(b);
