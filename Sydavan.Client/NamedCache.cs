@@ -51,8 +51,7 @@ namespace Sydavan.Client
 
             public static async Task<IEnumerable<CachedObjectId<TElement>>> ExecuteAsync(QueryProvider<TElement> provider, Expression queryExpression, CancellationToken cancellationToken)
             {
-                var result = await provider.ExecuteAsync<IEnumerable<CachedObjectId<TElement>>>(queryExpression, cancellationToken);
-                return result;
+                return await provider.ExecuteAsync<IEnumerable<CachedObjectId<TElement>>>(queryExpression, cancellationToken);
             }
         }
 
@@ -1792,8 +1791,7 @@ namespace Sydavan.Client
             // reflection.
             if (query.Provider is QueryProvider<T> queryProvider)
             {
-                var result = await queryProvider.ExecuteAsync<IEnumerable<T>>(query.Expression, cancellationToken);
-                return result;
+                return await queryProvider.ExecuteAsync<IEnumerable<T>>(query.Expression, cancellationToken);
             }
 
             var providerType = query.Provider.GetType();
@@ -1819,9 +1817,7 @@ namespace Sydavan.Client
                     _coercionHelpers.TryAdd(providerTypeParam, resultQueryHelper);
                 }
 
-                var result = (Task<IEnumerable<T>>)resultQueryHelper(query.Provider, query.Expression, cancellationToken);
-                var bigger = await result;
-                return bigger;
+                return await (Task<IEnumerable<T>>)resultQueryHelper(query.Provider, query.Expression, cancellationToken);
             }
 
             // Only queries created by QueryObjects or QueryKeys on a NamedCache are accepted.
@@ -2406,8 +2402,7 @@ namespace Sydavan.Client
 
             // The invocation runs only after the serializers are published and the parameter is
             // stored.
-            var result = invokeAction(paramHolder);
-            return result;
+            return invokeAction(paramHolder);
         }
 
         private R SingleObjectInvoke<P, R>(CachedObjectId objectId, P param, Delegate evalMethod, TimeSpan invokeTimeout)
@@ -2479,9 +2474,8 @@ namespace Sydavan.Client
             PublishCustomSerializationMethods(_appId, callbackHolder);
 
             var paramHolder = new InvokeParamHolder(param, new InvokeParamHolder.ParamSerializer(SerializeInvokeParam));
-            var result = ApplicationNamespace.InvokeMethod(objectId.Key, EffectiveInvocationGridId,
+            return ApplicationNamespace.InvokeMethod(objectId.Key, EffectiveInvocationGridId,
                 paramHolder, GetIndexFor(evalMethod), GetMethodListVersion(), invokeTimeout);
-            return result;
         }
 
         private void SerializeInvokeParam(Stream stream, object obj)
@@ -2596,9 +2590,7 @@ namespace Sydavan.Client
             {
                 paramAccessor.Create(param);
                 // A null grid is sent as id 0.
-                var result = ApplicationNamespace.InvokeOnce((uint)(ig == null ? 0 : ig.GridId), paramHolder, GetIndexFor(evalMethod), GetIndexFor(mergeMethod), GetMethodListVersion(), invokeTimeout);
-
-                return result;
+                return ApplicationNamespace.InvokeOnce((uint)(ig == null ? 0 : ig.GridId), paramHolder, GetIndexFor(evalMethod), GetIndexFor(mergeMethod), GetMethodListVersion(), invokeTimeout);
             }
         }
 
@@ -2947,9 +2939,8 @@ namespace Sydavan.Client
 
             var paramHolder = new InvokeParamHolder(param, PostedEventSerializer.Serialize);
             // Grid id 0 falls back to this cache's grid, which itself is 0 when no grid is set.
-            var result = ApplicationNamespace.InvokeEvent(objectId.Key, gridId != 0 ? gridId : EffectiveInvocationGridId,
+            return ApplicationNamespace.InvokeEvent(objectId.Key, gridId != 0 ? gridId : EffectiveInvocationGridId,
                 paramHolder, GetMethodListVersion(), invokeTimeout);
-            return result;
         }
         #endregion
 
