@@ -697,7 +697,7 @@ namespace Sydavan.Client
                 {
                     // Any other status code is rethrown, as is an existing object when
                     // updateIfExists is false or when no retries are left.
-                    if ((int)e.StatusCode != ObjectExistsStatusCode || !updateIfExists || retry == INSERT_RETRY_COUNT - 1)
+                    if (e.StatusCode != ObjectExistsStatusCode || !updateIfExists || retry == INSERT_RETRY_COUNT - 1)
                         throw;
 
                     try
@@ -2585,7 +2585,7 @@ namespace Sydavan.Client
 
             // No parameter serializer is given; the parameter is written by the accessor's
             // Create(param) below.
-            var paramHolder = new InvokeParamHolder(param, (InvokeParamHolder.ParamSerializer)null);
+            var paramHolder = new InvokeParamHolder(param, null);
             using (var paramAccessor = new InvokeParamObjectAccessor(paramHolder, true, invokeTimeout, callbackHolder, callbackHolder))
             {
                 paramAccessor.Create(param);
