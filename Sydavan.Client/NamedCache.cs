@@ -108,7 +108,7 @@ namespace Sydavan.Client
         /// Insert compares a StateServerException's status code against this value to detect an
         /// object that already exists.
         /// </summary>
-        private const int ObjectExistsStatusCode = -108;
+        private const int ObjectExistsStatusCode = ObjectExistsException.Code;
 
         #endregion
         #region Constructors
