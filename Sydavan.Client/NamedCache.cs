@@ -97,7 +97,7 @@ namespace Sydavan.Client
         private bool _allowClientCaching = true;
         private GeoServerReadMode _defaultGeoServerReadMode = GeoServerReadMode.LocalDoNotThrowOnStaleData;
         private int _maxLockAttempts = 20000;
-        private int _sleepInterval = 5;
+        private int _lockRetryInterval = 5;
         private int _maxReadThroughPendingAttempts = 2400;
         private int _readPendingRetryInterval = 50;
         private int _maxRemoteStoreRegistrationAttempts = 20;
@@ -406,14 +406,14 @@ namespace Sydavan.Client
         /// </summary>
         public int LockRetryInterval
         {
-            get { return _sleepInterval; }
+            get { return _lockRetryInterval; }
             set
             {
                 if (value < 0)
                 {
                     throw new ArgumentOutOfRangeException("LockRetryInterval", StringResources.ERR_LockRetryIntervalRange);
                 }
-                _sleepInterval = value;
+                _lockRetryInterval = value;
             }
         }
 
