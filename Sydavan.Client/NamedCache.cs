@@ -2321,10 +2321,10 @@ namespace Sydavan.Client
                     if (result.ResultKey.IsNullKey)
                     {
                         // This should not happen if there are no exceptions.
-                        var onrException =
+                        var notFoundException =
                             new ObjectNotFoundException("Invoke", result.ResultKey.ToString(), StringResources.ERR_NoPmiResults);
-                        var mieException = new MethodInvocationException(StringResources.ERR_NoPmiResults, onrException);
-                        mieException.Data["MethodInvocationExceptions"] = new Exception[] { onrException };
+                        var mieException = new MethodInvocationException(StringResources.ERR_NoPmiResults, notFoundException);
+                        mieException.Data["MethodInvocationExceptions"] = new Exception[] { notFoundException };
                         throw mieException;
                     }
 
@@ -3330,18 +3330,18 @@ namespace Sydavan.Client
                 bool objectMustExist)
             {
                 ReadResult readResult;
-                var ro = ReadOptions.AllowCaching;
+                var readOptions = ReadOptions.AllowCaching;
                 // The lock flag follows LockWhenReading. Metadata is requested only when the
                 // object is allowed to be missing.
                 if (LockWhenReading)
                 {
-                    ro |= ReadOptions.Lock;
+                    readOptions |= ReadOptions.Lock;
                 }
                 if (!objectMustExist)
                 {
-					ro |= ReadOptions.Metadata;
+					readOptions |= ReadOptions.Metadata;
 				}
-                var result = base.ReadObject(ro, out readResult);
+                var result = base.ReadObject(readOptions, out readResult);
                 var versionHolder = result as IOptimisticConcurrencyVersionHolder;
                 if (versionHolder != null)
                 {
