@@ -51,8 +51,7 @@ namespace Sydavan.Client
 
             public static async Task<IEnumerable<CachedObjectId<TElement>>> ExecuteAsync(QueryProvider<TElement> provider, Expression queryExpression, CancellationToken cancellationToken)
             {
-                var result = await provider.ExecuteAsync<IEnumerable<CachedObjectId<TElement>>>(queryExpression, cancellationToken);
-                return result;
+                return await provider.ExecuteAsync<IEnumerable<CachedObjectId<TElement>>>(queryExpression, cancellationToken);
             }
         }
 
@@ -98,7 +97,7 @@ namespace Sydavan.Client
         private bool _allowClientCaching = true;
         private GeoServerReadMode _defaultGeoServerReadMode = GeoServerReadMode.LocalDoNotThrowOnStaleData;
         private int _maxLockAttempts = 20000;
-        private int _sleepInterval = 5;
+        private int _lockRetryInterval = 5;
         private int _maxReadThroughPendingAttempts = 2400;
         private int _readPendingRetryInterval = 50;
         private int _maxRemoteStoreRegistrationAttempts = 20;
@@ -109,7 +108,7 @@ namespace Sydavan.Client
         /// Insert compares a StateServerException's status code against this value to detect an
         /// object that already exists.
         /// </summary>
-        private const int ObjectExistsStatusCode = -108;
+        private const int ObjectExistsStatusCode = ObjectExistsException.Code;
 
         #endregion
         #region Constructors
@@ -407,14 +406,14 @@ namespace Sydavan.Client
         /// </summary>
         public int LockRetryInterval
         {
-            get { return _sleepInterval; }
+            get { return _lockRetryInterval; }
             set
             {
                 if (value < 0)
                 {
                     throw new ArgumentOutOfRangeException("LockRetryInterval", StringResources.ERR_LockRetryIntervalRange);
                 }
-                _sleepInterval = value;
+                _lockRetryInterval = value;
             }
         }
 
@@ -698,7 +697,7 @@ namespace Sydavan.Client
                 {
                     // Any other status code is rethrown, as is an existing object when
                     // updateIfExists is false or when no retries are left.
-                    if ((int)e.StatusCode != ObjectExistsStatusCode || !updateIfExists || retry == INSERT_RETRY_COUNT - 1)
+                    if (e.StatusCode != ObjectExistsStatusCode || !updateIfExists || retry == INSERT_RETRY_COUNT - 1)
                         throw;
 
                     try
@@ -1792,8 +1791,7 @@ namespace Sydavan.Client
             // reflection.
             if (query.Provider is QueryProvider<T> queryProvider)
             {
-                var result = await queryProvider.ExecuteAsync<IEnumerable<T>>(query.Expression, cancellationToken);
-                return result;
+                return await queryProvider.ExecuteAsync<IEnumerable<T>>(query.Expression, cancellationToken);
             }
 
             var providerType = query.Provider.GetType();
@@ -1819,9 +1817,7 @@ namespace Sydavan.Client
                     _coercionHelpers.TryAdd(providerTypeParam, resultQueryHelper);
                 }
 
-                var result = (Task<IEnumerable<T>>)resultQueryHelper(query.Provider, query.Expression, cancellationToken);
-                var bigger = await result;
-                return bigger;
+                return await (Task<IEnumerable<T>>)resultQueryHelper(query.Provider, query.Expression, cancellationToken);
             }
 
             // Only queries created by QueryObjects or QueryKeys on a NamedCache are accepted.
@@ -2325,10 +2321,10 @@ namespace Sydavan.Client
                     if (result.ResultKey.IsNullKey)
                     {
                         // This should not happen if there are no exceptions.
-                        var onrException =
+                        var notFoundException =
                             new ObjectNotFoundException("Invoke", result.ResultKey.ToString(), StringResources.ERR_NoPmiResults);
-                        var mieException = new MethodInvocationException(StringResources.ERR_NoPmiResults, onrException);
-                        mieException.Data["MethodInvocationExceptions"] = new Exception[] { onrException };
+                        var mieException = new MethodInvocationException(StringResources.ERR_NoPmiResults, notFoundException);
+                        mieException.Data["MethodInvocationExceptions"] = new Exception[] { notFoundException };
                         throw mieException;
                     }
 
@@ -2406,8 +2402,7 @@ namespace Sydavan.Client
 
             // The invocation runs only after the serializers are published and the parameter is
             // stored.
-            var result = invokeAction(paramHolder);
-            return result;
+            return invokeAction(paramHolder);
         }
 
         private R SingleObjectInvoke<P, R>(CachedObjectId objectId, P param, Delegate evalMethod, TimeSpan invokeTimeout)
@@ -2479,9 +2474,8 @@ namespace Sydavan.Client
             PublishCustomSerializationMethods(_appId, callbackHolder);
 
             var paramHolder = new InvokeParamHolder(param, new InvokeParamHolder.ParamSerializer(SerializeInvokeParam));
-            var result = ApplicationNamespace.InvokeMethod(objectId.Key, EffectiveInvocationGridId,
+            return ApplicationNamespace.InvokeMethod(objectId.Key, EffectiveInvocationGridId,
                 paramHolder, GetIndexFor(evalMethod), GetMethodListVersion(), invokeTimeout);
-            return result;
         }
 
         private void SerializeInvokeParam(Stream stream, object obj)
@@ -2591,14 +2585,12 @@ namespace Sydavan.Client
 
             // No parameter serializer is given; the parameter is written by the accessor's
             // Create(param) below.
-            var paramHolder = new InvokeParamHolder(param, (InvokeParamHolder.ParamSerializer)null);
+            var paramHolder = new InvokeParamHolder(param, null);
             using (var paramAccessor = new InvokeParamObjectAccessor(paramHolder, true, invokeTimeout, callbackHolder, callbackHolder))
             {
                 paramAccessor.Create(param);
                 // A null grid is sent as id 0.
-                var result = ApplicationNamespace.InvokeOnce((uint)(ig == null ? 0 : ig.GridId), paramHolder, GetIndexFor(evalMethod), GetIndexFor(mergeMethod), GetMethodListVersion(), invokeTimeout);
-
-                return result;
+                return ApplicationNamespace.InvokeOnce((uint)(ig == null ? 0 : ig.GridId), paramHolder, GetIndexFor(evalMethod), GetIndexFor(mergeMethod), GetMethodListVersion(), invokeTimeout);
             }
         }
 
@@ -2947,9 +2939,8 @@ namespace Sydavan.Client
 
             var paramHolder = new InvokeParamHolder(param, PostedEventSerializer.Serialize);
             // Grid id 0 falls back to this cache's grid, which itself is 0 when no grid is set.
-            var result = ApplicationNamespace.InvokeEvent(objectId.Key, gridId != 0 ? gridId : EffectiveInvocationGridId,
+            return ApplicationNamespace.InvokeEvent(objectId.Key, gridId != 0 ? gridId : EffectiveInvocationGridId,
                 paramHolder, GetMethodListVersion(), invokeTimeout);
-            return result;
         }
         #endregion
 
@@ -3339,18 +3330,18 @@ namespace Sydavan.Client
                 bool objectMustExist)
             {
                 ReadResult readResult;
-                var ro = ReadOptions.AllowCaching;
+                var readOptions = ReadOptions.AllowCaching;
                 // The lock flag follows LockWhenReading. Metadata is requested only when the
                 // object is allowed to be missing.
                 if (LockWhenReading)
                 {
-                    ro |= ReadOptions.Lock;
+                    readOptions |= ReadOptions.Lock;
                 }
                 if (!objectMustExist)
                 {
-					ro |= ReadOptions.Metadata;
+					readOptions |= ReadOptions.Metadata;
 				}
-                var result = base.ReadObject(ro, out readResult);
+                var result = base.ReadObject(readOptions, out readResult);
                 var versionHolder = result as IOptimisticConcurrencyVersionHolder;
                 if (versionHolder != null)
                 {
