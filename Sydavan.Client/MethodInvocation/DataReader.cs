@@ -236,7 +236,7 @@ namespace Sydavan.Client.MethodInvocation
         /// An IObjectReader that deserializes the result
         /// generally going to the "next" one in the chain.
         /// </summary>
-        private class DeserialingObjectReader : IDataReader
+        private class DeserializingObjectReader : IDataReader
         {
             #region Private Fields
 
@@ -251,7 +251,7 @@ namespace Sydavan.Client.MethodInvocation
             /// Constructor
             /// </summary>
             /// <param name="innerReader">The inner object reader on which to actually do the read</param>
-            public DeserialingObjectReader(IDataReader innerReader, Deserializer deserializer)
+            public DeserializingObjectReader(IDataReader innerReader, Deserializer deserializer)
             {
                 this.innerReader = innerReader;
                 this.deserializer = deserializer;
@@ -387,19 +387,19 @@ namespace Sydavan.Client.MethodInvocation
             public void Dispose()
             {
                 // The swap to null lets only the first Dispose release the handles.
-                ThreadLocal<StateServerHandle> tmp = Interlocked.Exchange(ref tlsHandles, null);
-                if (tmp == null)
+                ThreadLocal<StateServerHandle> handles = Interlocked.Exchange(ref tlsHandles, null);
+                if (handles == null)
                 {
                     return;
                 }
-                foreach (StateServerHandle h in tmp.Values)
+                foreach (StateServerHandle h in handles.Values)
                 {
                     if (h != null)
                     {
                         h.Dispose();
                     }
                 }
-                tmp.Dispose();
+                handles.Dispose();
             }
 
             /// <summary>
@@ -580,7 +580,7 @@ namespace Sydavan.Client.MethodInvocation
                     {
                         ReadResult result;
                         // The accessor returns an already deserialized object, so this path needs
-                        // no DeserialingObjectReader. Any failure is returned in the result.
+                        // no DeserializingObjectReader. Any failure is returned in the result.
                         T obj = (T)accessor.ReadObject(options, out result);
                         return new DataReaderResult<T> { ReadResult = result, Target = obj };
                     }
@@ -624,7 +624,7 @@ namespace Sydavan.Client.MethodInvocation
             else
             {
                 storeObjectReader = new StoreObjectReader(options);
-                composite = new DeserialingObjectReader(storeObjectReader, deserializer);
+                composite = new DeserializingObjectReader(storeObjectReader, deserializer);
             }
 
             // Lock takes precedence: a locking read never goes through the cache, even with

@@ -180,17 +180,17 @@ namespace Sydavan.Client.MethodInvocation
 
     private static int[] HashStringToInt(string s)
     {
-      byte[] ab = HashString(s);
+      byte[] digest = HashString(s);
 
-      if (ab.Length != 32)
-        throw new InvalidOperationException("Hashing error. Length = " + ab.Length);
+      if (digest.Length != 32)
+        throw new InvalidOperationException("Hashing error. Length = " + digest.Length);
 
       // Only bytes 0 to 15 of the 32-byte digest are used, read as four integers in platform byte
       // order.
-      int[] a = new int[4] {BitConverter.ToInt32(ab, 0), 
-                           BitConverter.ToInt32(ab, 4),
-                           BitConverter.ToInt32(ab, 8),
-                           BitConverter.ToInt32(ab, 12)};
+      int[] a = new int[4] {BitConverter.ToInt32(digest, 0), 
+                           BitConverter.ToInt32(digest, 4),
+                           BitConverter.ToInt32(digest, 8),
+                           BitConverter.ToInt32(digest, 12)};
 
       return a;
     }

@@ -19,11 +19,11 @@ namespace Sydavan.Client.MethodInvocation
       using (InvokeObjectAccessor target = new InvokeObjectAccessor(mergeArgs.ResultKey1, mergeArgs.InvokeTimeout, GetSerializer(appId), GetDeserializer(appId)))
       using (InvokeObjectAccessor subtarget = new InvokeObjectAccessor(mergeArgs.ResultKey2, mergeArgs.InvokeTimeout, GetSerializer(appId), GetDeserializer(appId)))
       {
-        bool dontcare;
-        object source = subtarget.GetExistingObject<object>(true, out dontcare);
+        bool sourceExists;
+        object source = subtarget.GetExistingObject<object>(true, out sourceExists);
         // This throws if there is no source object at ResultKey2, because there is nothing to
         // merge.
-        if (!dontcare)
+        if (!sourceExists)
           throw new InvalidOperationException(StringResources.ERR_MergeCalledWithNothingToMerge);
 
         bool createdNew;

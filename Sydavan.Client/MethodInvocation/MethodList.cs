@@ -305,18 +305,18 @@ namespace Sydavan.Client.MethodInvocation
 			{
 				if(this.appIdToSerializerMap != null)
 				{
-					Serializer found;
-					if(this.appIdToSerializerMap.TryGetValue(appId, out found))
+					Serializer foundSerializer;
+					if(this.appIdToSerializerMap.TryGetValue(appId, out foundSerializer))
 					{
-						if(serializer.Equals(found))
+						if(serializer.Equals(foundSerializer))
 						{
 							// Fast 'n easy ret if we already have this
 							if(this.appIdToDeserializerMap != null)
 							{
-								Deserializer found2;
-								if(this.appIdToDeserializerMap.TryGetValue(appId, out found2))
+								Deserializer foundDeserializer;
+								if(this.appIdToDeserializerMap.TryGetValue(appId, out foundDeserializer))
 								{
-									if(deserializer.Equals(found2))
+									if(deserializer.Equals(foundDeserializer))
 									{
 										return;
 									}
@@ -343,20 +343,20 @@ namespace Sydavan.Client.MethodInvocation
 					UpdateLocalListFromPersistedList(cachedCopy);
 					bool mustUpdatePersisted = false;
 
-					Serializer found;
+					Serializer foundSerializer;
 					if(this.appIdToSerializerMap != null)
 					{
-						if(!this.appIdToSerializerMap.TryGetValue(appId, out found))
+						if(!this.appIdToSerializerMap.TryGetValue(appId, out foundSerializer))
 						{
-							found = null;
+							foundSerializer = null;
 						}
 					}
 					else
 					{
-						found = null;
+						foundSerializer = null;
 					}
 
-					if(found == null || !serializer.Equals(found))
+					if(foundSerializer == null || !serializer.Equals(foundSerializer))
 					{
 						// No current entry in local List. Add
 						this.innerList.Add(new SerializationDelegateHolder(appId, serializer));
@@ -368,19 +368,19 @@ namespace Sydavan.Client.MethodInvocation
 						mustUpdatePersisted = true;
 					}
 
-					Deserializer found2;
+					Deserializer foundDeserializer;
 					if(this.appIdToDeserializerMap != null)
 					{
-						if(!this.appIdToDeserializerMap.TryGetValue(appId, out found2))
+						if(!this.appIdToDeserializerMap.TryGetValue(appId, out foundDeserializer))
 						{
-							found2 = null;
+							foundDeserializer = null;
 						}
 					}
 					else
 					{
-						found2 = null;
+						foundDeserializer = null;
 					}
-					if(found2 == null || !deserializer.Equals(found2))
+					if(foundDeserializer == null || !deserializer.Equals(foundDeserializer))
 					{
 						// No current entry in local List. Add
 						this.innerList.Add(new SerializationDelegateHolder(appId, deserializer));

@@ -125,12 +125,12 @@ namespace Sydavan.Client.MethodInvocation
                 }
                 else
                 {
-                    Exception ind = ex;
-                    while (ind.GetType() == typeof(System.Reflection.TargetInvocationException) && ind.InnerException != null)
+                    Exception innermost = ex;
+                    while (innermost.GetType() == typeof(System.Reflection.TargetInvocationException) && innermost.InnerException != null)
                     {
-                        ind = ind.InnerException;
+                        innermost = innermost.InnerException;
                     }
-                    actualExceptions = new Exception[] { ind };
+                    actualExceptions = new Exception[] { innermost };
                 }
                 Log("({0}): failed while updating result: {1}", invokeArgs.CallbackContext, actualExceptions[0]);
                 // The failed result update counts as one more failed key.

@@ -59,45 +59,45 @@ namespace Sydavan.Client.MethodInvocation
 
     private void WorkCompletedNoReturn(WorkQueue wq)
     {
-      SingleObjectNoResultWorkQueue wqb = (SingleObjectNoResultWorkQueue)wq;
-      MethodInvocationArgs invokeArgs = (MethodInvocationArgs)wqb.CallbackState;
+      SingleObjectNoResultWorkQueue queue = (SingleObjectNoResultWorkQueue)wq;
+      MethodInvocationArgs invokeArgs = (MethodInvocationArgs)queue.CallbackState;
 
       // The counts are captured before the exception list is written. UpdateExceptionList may
       // change jobsFailed.
-      uint jobCreated = (uint)wqb.CompletedCount;
-      uint jobsFailed = (uint)(wqb.FailedWorkItems == null ? 0 : wqb.FailedWorkItems.Count);
+      uint jobsCompleted = (uint)queue.CompletedCount;
+      uint jobsFailed = (uint)(queue.FailedWorkItems == null ? 0 : queue.FailedWorkItems.Count);
       try
       {
-        if (wqb.FailedWorkItems != null)
+        if (queue.FailedWorkItems != null)
         {
-          UpdateExceptionList(invokeArgs.ExceptionListKey, invokeArgs.InvokeTimeout, wqb.FailedWorkItems.Select(wi => wi.Exception), invokeArgs.AppId, ref jobsFailed);
+          UpdateExceptionList(invokeArgs.ExceptionListKey, invokeArgs.InvokeTimeout, queue.FailedWorkItems.Select(wi => wi.Exception), invokeArgs.AppId, ref jobsFailed);
         }
       }
       finally
       {
         // Completion is signalled even if writing the exception list throws, so the caller is
         // never left waiting.
-        MethodInvocationCallbackHelper.SignalCallbackComplete(invokeArgs, jobCreated, jobsFailed);
+        MethodInvocationCallbackHelper.SignalCallbackComplete(invokeArgs, jobsCompleted, jobsFailed);
       }
     }
 
     private static void WorkCompletedWithReturn(WorkQueue wq)
     {
-      SingleObjectWithResultWorkQueue wqb = (SingleObjectWithResultWorkQueue)wq;
-      MethodInvocationArgs invokeArgs = (MethodInvocationArgs)wqb.CallbackState;
+      SingleObjectWithResultWorkQueue queue = (SingleObjectWithResultWorkQueue)wq;
+      MethodInvocationArgs invokeArgs = (MethodInvocationArgs)queue.CallbackState;
 
-      uint jobCreated = (uint)wqb.CompletedCount;
-      uint jobsFailed = (uint)(wqb.FailedWorkItems == null ? 0 : wqb.FailedWorkItems.Count);
+      uint jobsCompleted = (uint)queue.CompletedCount;
+      uint jobsFailed = (uint)(queue.FailedWorkItems == null ? 0 : queue.FailedWorkItems.Count);
       try
       {
         // A result object is only created when no work item failed.
-        if (wqb.FailedWorkItems != null)
+        if (queue.FailedWorkItems != null)
         {
-          UpdateExceptionList(invokeArgs.ExceptionListKey, invokeArgs.InvokeTimeout, wqb.FailedWorkItems.Select(wi => wi.Exception), invokeArgs.AppId, ref jobsFailed);
+          UpdateExceptionList(invokeArgs.ExceptionListKey, invokeArgs.InvokeTimeout, queue.FailedWorkItems.Select(wi => wi.Exception), invokeArgs.AppId, ref jobsFailed);
         }
         else
         {
-          object result = wqb.GetResult();
+          object result = queue.GetResult();
 
           uint appId = invokeArgs.AppId;
           using(InvokeObjectAccessor accessor = new InvokeObjectAccessor(invokeArgs.ResultObjectKey, invokeArgs.InvokeTimeout, GetSerializer(appId), GetDeserializer(appId)))
@@ -106,7 +106,7 @@ namespace Sydavan.Client.MethodInvocation
       }
       finally
       {
-        MethodInvocationCallbackHelper.SignalCallbackComplete(invokeArgs, jobCreated, jobsFailed);
+        MethodInvocationCallbackHelper.SignalCallbackComplete(invokeArgs, jobsCompleted, jobsFailed);
       }
     }
   }
