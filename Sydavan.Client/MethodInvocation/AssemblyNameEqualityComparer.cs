@@ -38,8 +38,7 @@ namespace Sydavan.Client.MethodInvocation
         fn = obj.FullName;
       }
 
-      int hashCode = fn.GetHashCode();
-      return hashCode;
+      return fn.GetHashCode();
     }
   }
 }

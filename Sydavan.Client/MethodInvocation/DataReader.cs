@@ -201,8 +201,7 @@ namespace Sydavan.Client.MethodInvocation
                     CacheEntry sydavanCacheEntry = ClientCache.Instance[key];
                     if (sydavanCacheEntry != null)
                     {
-                        int sydavanVersion = (int)sydavanCacheEntry.ObjectVersion;
-                        if (sydavanVersion == keyRefAndVersion.Version)
+                        if ((int)sydavanCacheEntry.ObjectVersion == keyRefAndVersion.Version)
                         {
                             // Current cache
                             return new DataReaderResult<T> { ReadResult = new ReadResult(StateServerResult.OK, sydavanCacheEntry.CachedObject, keyRefAndVersion.Version, (int)sydavanCacheEntry.ObjectSize, false), Target = (T)sydavanCacheEntry.CachedObject };

@@ -129,8 +129,7 @@ namespace Sydavan.Client.MethodInvocation
         throw new InvalidOperationException("Hashing error. Length = " + h.Length);
       // The hash of the first 16 bytes of the SHA-256 digest is folded pairwise: (h0,h3) and
       // (h2,h1) are hashed, then hashed together.
-      int retval = Hash_hash(Hash_hash(h[0], h[3]), Hash_hash(h[2], h[1]));
-      return retval;
+      return Hash_hash(Hash_hash(h[0], h[3]), Hash_hash(h[2], h[1]));
     }
 
     /// <summary>
@@ -187,12 +186,10 @@ namespace Sydavan.Client.MethodInvocation
 
       // Only bytes 0 to 15 of the 32-byte digest are used, read as four integers in platform byte
       // order.
-      int[] a = new int[4] {BitConverter.ToInt32(digest, 0), 
+      return new int[4] {BitConverter.ToInt32(digest, 0), 
                            BitConverter.ToInt32(digest, 4),
                            BitConverter.ToInt32(digest, 8),
                            BitConverter.ToInt32(digest, 12)};
-
-      return a;
     }
   }
 }

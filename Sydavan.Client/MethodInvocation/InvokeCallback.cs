@@ -382,7 +382,7 @@ namespace Sydavan.Client.MethodInvocation
 										   GetSerializer(appId),
 										   GetDeserializer(appId)))
 		{
-		    ExceptionList exceptionList = exceptionListObjAcc.GetOrCreateObject<ExceptionList>(true) as ExceptionList;
+		    ExceptionList exceptionList = exceptionListObjAcc.GetOrCreateObject<ExceptionList>(true);
 		    
 		    foreach(Exception ex in exceptionsToAdd)		
 			exceptionList.Add(ex);
@@ -419,14 +419,12 @@ namespace Sydavan.Client.MethodInvocation
 
 	protected static Serializer GetSerializer(uint appId)
 	{
-	    MethodList map = MethodListAccessor.GetCachedMap();
-	    return map.GetSerializerFor(appId);
+	    return MethodListAccessor.GetCachedMap().GetSerializerFor(appId);
 	}
 
 	protected static Deserializer GetDeserializer(uint appId)
 	{
-	    MethodList map = MethodListAccessor.GetCachedMap();
-	    return map.GetDeserializerFor(appId);
+	    return MethodListAccessor.GetCachedMap().GetDeserializerFor(appId);
 	}
 
 	[Conditional("DEBUG")]

@@ -312,7 +312,7 @@ namespace Sydavan.Client.MethodInvocation
             
 	    byte[] buffer = input.GetBuffer();
 
-	    PutResult res = Put(parms, newValue, buffer, 0, (int)input.Length);
+	    Put(parms, newValue, buffer, 0, (int)input.Length);
 	}
 
 	public T GetExistingObject<T>(bool readWithLock, out bool objectExists)

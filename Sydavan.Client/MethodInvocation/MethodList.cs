@@ -173,8 +173,7 @@ namespace Sydavan.Client.MethodInvocation
 			{
 				try
 				{
-					DelegateHolder dh = this.innerList[ii];
-					AddMethodToLocalMaps (ii, dh);
+					AddMethodToLocalMaps (ii, this.innerList[ii]);
 				}
 				catch(SerializationException)
 				{

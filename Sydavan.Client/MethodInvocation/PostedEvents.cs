@@ -57,7 +57,7 @@ namespace Sydavan.Client.MethodInvocation
         internal void Unsubscribe(long subscriptionKey)
         {
             IObserver<Event> evtObserver;
-            bool _ = _observers.TryRemove(subscriptionKey, out evtObserver);
+            _observers.TryRemove(subscriptionKey, out evtObserver);
         }
     }
 
