@@ -491,7 +491,7 @@ namespace Sydavan.Client.MethodInvocation
                 // These two codes become plain results only when the matching option is set. Any
                 // other code, or these codes without the option, is returned as an exception in
                 // the result rather than thrown.
-                if (result == -109)
+                if (result == ObjectNotFoundException.Code)
                 {
                     // special case: not found
                     if (options.HasFlag(ReadOptions.IgnoreNotFound))
@@ -499,7 +499,7 @@ namespace Sydavan.Client.MethodInvocation
                         return new DataReaderResult<T> { ReadResult = new ReadResult(StateServerResult.NotFound) };
                     }
                 }
-                else if (result == -112)
+                else if (result == ObjectLockedException.Code)
                 {
                     if (options.HasFlag(ReadOptions.ReturnLocked))
                     {

@@ -10,17 +10,17 @@ namespace Sydavan.Client.MethodInvocation
     /// Every constructor reports operation "invoke" with error code -118.
     /// </summary>
     internal InvocationGridTimeoutException()
-      : base("invoke", -118, null)
+      : base("invoke", TimeoutException.Code, null)
     {
     }
 
     internal InvocationGridTimeoutException(string message)
-      : base("invoke", -118, null, message)
+      : base("invoke", TimeoutException.Code, null, message)
     {
     }
 
     internal InvocationGridTimeoutException(string message, Exception inner)
-      : base("invoke", -118, null, message, inner)
+      : base("invoke", TimeoutException.Code, null, message, inner)
     {
     }
 
