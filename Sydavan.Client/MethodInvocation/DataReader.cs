@@ -201,8 +201,7 @@ namespace Sydavan.Client.MethodInvocation
                     CacheEntry sydavanCacheEntry = ClientCache.Instance[key];
                     if (sydavanCacheEntry != null)
                     {
-                        int sydavanVersion = (int)sydavanCacheEntry.ObjectVersion;
-                        if (sydavanVersion == keyRefAndVersion.Version)
+                        if ((int)sydavanCacheEntry.ObjectVersion == keyRefAndVersion.Version)
                         {
                             // Current cache
                             return new DataReaderResult<T> { ReadResult = new ReadResult(StateServerResult.OK, sydavanCacheEntry.CachedObject, keyRefAndVersion.Version, (int)sydavanCacheEntry.ObjectSize, false), Target = (T)sydavanCacheEntry.CachedObject };
@@ -236,7 +235,7 @@ namespace Sydavan.Client.MethodInvocation
         /// An IObjectReader that deserializes the result
         /// generally going to the "next" one in the chain.
         /// </summary>
-        private class DeserialingObjectReader : IDataReader
+        private class DeserializingObjectReader : IDataReader
         {
             #region Private Fields
 
@@ -251,7 +250,7 @@ namespace Sydavan.Client.MethodInvocation
             /// Constructor
             /// </summary>
             /// <param name="innerReader">The inner object reader on which to actually do the read</param>
-            public DeserialingObjectReader(IDataReader innerReader, Deserializer deserializer)
+            public DeserializingObjectReader(IDataReader innerReader, Deserializer deserializer)
             {
                 this.innerReader = innerReader;
                 this.deserializer = deserializer;
@@ -387,19 +386,19 @@ namespace Sydavan.Client.MethodInvocation
             public void Dispose()
             {
                 // The swap to null lets only the first Dispose release the handles.
-                ThreadLocal<StateServerHandle> tmp = Interlocked.Exchange(ref tlsHandles, null);
-                if (tmp == null)
+                ThreadLocal<StateServerHandle> handles = Interlocked.Exchange(ref tlsHandles, null);
+                if (handles == null)
                 {
                     return;
                 }
-                foreach (StateServerHandle h in tmp.Values)
+                foreach (StateServerHandle h in handles.Values)
                 {
                     if (h != null)
                     {
                         h.Dispose();
                     }
                 }
-                tmp.Dispose();
+                handles.Dispose();
             }
 
             /// <summary>
@@ -492,7 +491,7 @@ namespace Sydavan.Client.MethodInvocation
                 // These two codes become plain results only when the matching option is set. Any
                 // other code, or these codes without the option, is returned as an exception in
                 // the result rather than thrown.
-                if (result == -109)
+                if (result == ObjectNotFoundException.Code)
                 {
                     // special case: not found
                     if (options.HasFlag(ReadOptions.IgnoreNotFound))
@@ -500,7 +499,7 @@ namespace Sydavan.Client.MethodInvocation
                         return new DataReaderResult<T> { ReadResult = new ReadResult(StateServerResult.NotFound) };
                     }
                 }
-                else if (result == -112)
+                else if (result == ObjectLockedException.Code)
                 {
                     if (options.HasFlag(ReadOptions.ReturnLocked))
                     {
@@ -580,7 +579,7 @@ namespace Sydavan.Client.MethodInvocation
                     {
                         ReadResult result;
                         // The accessor returns an already deserialized object, so this path needs
-                        // no DeserialingObjectReader. Any failure is returned in the result.
+                        // no DeserializingObjectReader. Any failure is returned in the result.
                         T obj = (T)accessor.ReadObject(options, out result);
                         return new DataReaderResult<T> { ReadResult = result, Target = obj };
                     }
@@ -624,7 +623,7 @@ namespace Sydavan.Client.MethodInvocation
             else
             {
                 storeObjectReader = new StoreObjectReader(options);
-                composite = new DeserialingObjectReader(storeObjectReader, deserializer);
+                composite = new DeserializingObjectReader(storeObjectReader, deserializer);
             }
 
             // Lock takes precedence: a locking read never goes through the cache, even with

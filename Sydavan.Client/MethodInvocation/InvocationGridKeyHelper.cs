@@ -129,8 +129,7 @@ namespace Sydavan.Client.MethodInvocation
         throw new InvalidOperationException("Hashing error. Length = " + h.Length);
       // The hash of the first 16 bytes of the SHA-256 digest is folded pairwise: (h0,h3) and
       // (h2,h1) are hashed, then hashed together.
-      int retval = Hash_hash(Hash_hash(h[0], h[3]), Hash_hash(h[2], h[1]));
-      return retval;
+      return Hash_hash(Hash_hash(h[0], h[3]), Hash_hash(h[2], h[1]));
     }
 
     /// <summary>
@@ -180,19 +179,17 @@ namespace Sydavan.Client.MethodInvocation
 
     private static int[] HashStringToInt(string s)
     {
-      byte[] ab = HashString(s);
+      byte[] digest = HashString(s);
 
-      if (ab.Length != 32)
-        throw new InvalidOperationException("Hashing error. Length = " + ab.Length);
+      if (digest.Length != 32)
+        throw new InvalidOperationException("Hashing error. Length = " + digest.Length);
 
       // Only bytes 0 to 15 of the 32-byte digest are used, read as four integers in platform byte
       // order.
-      int[] a = new int[4] {BitConverter.ToInt32(ab, 0), 
-                           BitConverter.ToInt32(ab, 4),
-                           BitConverter.ToInt32(ab, 8),
-                           BitConverter.ToInt32(ab, 12)};
-
-      return a;
+      return new int[4] {BitConverter.ToInt32(digest, 0), 
+                           BitConverter.ToInt32(digest, 4),
+                           BitConverter.ToInt32(digest, 8),
+                           BitConverter.ToInt32(digest, 12)};
     }
   }
 }
