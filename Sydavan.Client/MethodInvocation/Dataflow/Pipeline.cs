@@ -147,8 +147,8 @@ namespace Sydavan.Client.MethodInvocation.Dataflow {
 
 			// A positive timeout makes the token cancel itself after that span. Zero or negative
 			// means no timeout, and only Cancel ends the run early.
-			if (((InvocationArgs)invokeArgs).InvokeTimeout > TimeSpan.Zero) {
-				_cancellationTokenSource = new CancellationTokenSource(((InvocationArgs)invokeArgs).InvokeTimeout);
+			if (invokeArgs.InvokeTimeout > TimeSpan.Zero) {
+				_cancellationTokenSource = new CancellationTokenSource(invokeArgs.InvokeTimeout);
 			} else {
 				_cancellationTokenSource = new CancellationTokenSource();
 			}
@@ -207,8 +207,8 @@ namespace Sydavan.Client.MethodInvocation.Dataflow {
 		}
 
 		public MethodInvocationArgs InvokeArgs { get; private set; }
-		public TimeSpan InvokeTimeout => ((InvocationArgs)this.InvokeArgs).InvokeTimeout;
-		public int TotalKeyCount => ((MethodInvocationArgs)this.InvokeArgs).KeyCount;
+		public TimeSpan InvokeTimeout => this.InvokeArgs.InvokeTimeout;
+		public int TotalKeyCount => this.InvokeArgs.KeyCount;
 		internal ReadOptions ReadOptions => _readOptions;
 
 		protected ISourceBlock<WorkItem> PipelineSource => _pipelineSource;

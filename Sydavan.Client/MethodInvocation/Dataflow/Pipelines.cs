@@ -46,7 +46,7 @@ namespace Sydavan.Client.MethodInvocation.Dataflow {
 
         protected override R PerformEvalAction(WorkItem workItem) {
             T workItemObject = workItem.GetCachedObjectID<T, TT>();
-            return workItem.Eval(_evalMethod, workItemObject, (P)this._paramObject);
+            return workItem.Eval(_evalMethod, workItemObject, this._paramObject);
         }
     }
 
