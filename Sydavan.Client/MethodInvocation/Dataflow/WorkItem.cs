@@ -65,16 +65,16 @@ namespace Sydavan.Client.MethodInvocation.Dataflow
             }
             else if (readResult.ReadResult.Status == StateServerResult.ObjectNotFound)
             {
-                throw new ObjectNotFoundException("read", -109, _keyRefAndVersion.SskFromKeyRef.GetKeyString() );
+                throw new ObjectNotFoundException("read", ObjectNotFoundException.Code, _keyRefAndVersion.SskFromKeyRef.GetKeyString() );
             }
             else if (readResult.ReadResult.Status == StateServerResult.ObjectLocked)
             {
-                throw new ObjectLockedException("read", -112, _keyRefAndVersion.SskFromKeyRef.GetKeyString());
+                throw new ObjectLockedException("read", ObjectLockedException.Code, _keyRefAndVersion.SskFromKeyRef.GetKeyString());
             }
             else
             {
                 // Any other failed status is reported as a lock exception with its own code.
-                throw new ObjectLockedException("read", -115, _keyRefAndVersion.SskFromKeyRef.GetKeyString());
+                throw new ObjectLockedException("read", (int)StateServerResult.FAILURE, _keyRefAndVersion.SskFromKeyRef.GetKeyString());
             }
         }
 

@@ -256,7 +256,7 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
     class RetriesExhaustedException : StateServerException
     {
         public RetriesExhaustedException(string message, string key, Exception innerException)
-            : base("retry", -112, key, message, innerException) { }
+            : base("retry", ObjectLockedException.Code, key, message, innerException) { }
 
         protected RetriesExhaustedException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
             : base(info, context) { }
