@@ -177,11 +177,11 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
             if (_fastReadVersion != null && DataAccessor.LockWhenReading == false)
             {
                 ReadOptions option = ReadOptions.NoKeyCheck | ReadOptions.NoLocking;
-                ReadResult rr;
-                target = DataAccessor.ReadObject(option, (int)_fastReadVersion, out rr);
+                ReadResult readResult;
+                target = DataAccessor.ReadObject(option, (int)_fastReadVersion, out readResult);
                 // The fast path reports a missing object through the result status, so it is
                 // turned into the same exception other reads give.
-                if (rr.Status == StateServerResult.NotFound)
+                if (readResult.Status == StateServerResult.NotFound)
                     throw new ObjectNotFoundException(key.GetKeyString());
             }
 

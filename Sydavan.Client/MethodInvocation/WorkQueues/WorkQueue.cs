@@ -297,7 +297,7 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
         public virtual void Cancel(StateServerException exception)
         {
             bool inMotion = true;
-            ManualResetEvent wh = null;
+            ManualResetEvent waitHandle = null;
             WorkCompletedHandler workCompleted = null;
 
             lock (SyncRoot)
@@ -312,7 +312,7 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
                     if (inMotion)
                     {
                         _allDone = true;
-                        wh = _waitHandle;
+                        waitHandle = _waitHandle;
                         _waitHandle = null;
                         // Take the handlers inside the lock and call them outside, so callbacks
                         // never run while holding SyncRoot.
@@ -329,8 +329,8 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
             }
             if (inMotion)
             {
-                if (wh != null)
-                    wh.Set();
+                if (waitHandle != null)
+                    waitHandle.Set();
 
                 if (workCompleted != null)
                     workCompleted(this);
@@ -418,12 +418,12 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
 
             else if (restartQueue)
             {
-                // Backoff grows with the retry round: round 2 gives t = 160, so the delay is 160
+                // Backoff grows with the retry round: round 2 gives minDelay = 160, so the delay is 160
                 // to 319 ms; round 5 gives 1280 to 2559 ms.
-                int t = (4 << retryCount) * 10;
-                int i = new Random().Next(t, t * 2);
+                int minDelay = (4 << retryCount) * 10;
+                int delay = new Random().Next(minDelay, minDelay * 2);
 
-                timer = new Timer(new TimerCallback(RetryCallback), null, i, Timeout.Infinite);
+                timer = new Timer(new TimerCallback(RetryCallback), null, delay, Timeout.Infinite);
             }
         }
 
@@ -467,10 +467,10 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
             {
                 try
                 {
-                    string tString = ConfigurationManager.AppSettings.Get("sydavan_MaxInvokeWorkerThreads");
-                    if (tString != null)
+                    string maxThreadsSetting = ConfigurationManager.AppSettings.Get("sydavan_MaxInvokeWorkerThreads");
+                    if (maxThreadsSetting != null)
                     {
-                        maxThreads = int.Parse(tString);
+                        maxThreads = int.Parse(maxThreadsSetting);
                         int io, min;
                         ThreadPool.GetMinThreads(out min, out io);
                         if (maxThreads > min)
@@ -533,7 +533,7 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
                     // it's possible that this thread runner will finish while
                     // we're constantly adding new work queues
                     // thread-specific queue removal is removed from step outside the lock
-                    WorkItem w = null;
+                    WorkItem workItem = null;
 
                     lock (workQueues)
                     {
@@ -543,29 +543,29 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
                             break;
                         // Work is taken before the thread starts so no thread starts without
                         // anything to do.
-                        w = GetWorkToDo();
-                        if (w == null)
+                        workItem = GetWorkToDo();
+                        if (workItem == null)
                             break;
                         doWork = true;
                         currentThreadCount++;
                     }
                     if (doWork)
-                        ThreadPool.QueueUserWorkItem(new WaitCallback(DoWork), w);
+                        ThreadPool.QueueUserWorkItem(new WaitCallback(DoWork), workItem);
                 }
                 return;
             }
 
             private void DoWork(object state)
             {
-                WorkItem w = null;
+                WorkItem workItem = null;
                 try
                 {
                     // A thread keeps taking items from any queue until none are left, then exits.
-                    for (w = (WorkItem)state; w != null; w = GetWorkToDo())
+                    for (workItem = (WorkItem)state; workItem != null; workItem = GetWorkToDo())
                     {
                         try
                         {
-                            w.Exec();
+                            workItem.Exec();
                         }
                         catch (ThreadAbortException)
                         {
@@ -581,7 +581,7 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
                         {
                             // Always report completion, even on failure, so the queue's
                             // in-progress count reaches zero.
-                            w.WorkQueue.WorkItemComplete();
+                            workItem.WorkQueue.WorkItemComplete();
                         }
                     }
                 }

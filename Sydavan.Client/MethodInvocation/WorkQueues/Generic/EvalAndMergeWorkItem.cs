@@ -30,12 +30,12 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues.Generic
                 // at once; order is arbitrary, so merge must be associative and commutative.
                 while (true)
                 {
-                    R c;
+                    R storedResult;
                         lock (WorkQueue)
                         {
                             if (WorkQueue.HasResult)
                             {
-                                c = WorkQueue.ResultObject;
+                                storedResult = WorkQueue.ResultObject;
                                 WorkQueue.HasResult = false;
                             }
                             else
@@ -45,7 +45,7 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues.Generic
                                 break;
                             }
                         }
-                   current = WorkQueue.MergeMethod(current, c);
+                   current = WorkQueue.MergeMethod(current, storedResult);
                 }
             }
         }
