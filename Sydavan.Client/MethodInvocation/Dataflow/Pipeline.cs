@@ -186,8 +186,8 @@ namespace Sydavan.Client.MethodInvocation.Dataflow {
 			// For example, 10,000 keys over 8 threads gives 1,250, which is capped to 250. 100
 			// keys gives 12, and fewer keys than threads gives 1. The last partial batch is still
 			// emitted when the source completes.
-			var keyCount = invokeArgs.KeyCount < MaxInvokeWorkerThreads ? 1 : invokeArgs.KeyCount / MaxInvokeWorkerThreads; // Auto batching
-			var batchSize = keyCount < 250 ? keyCount : 250; // cap batch size at 250
+			var keysPerThread = invokeArgs.KeyCount < MaxInvokeWorkerThreads ? 1 : invokeArgs.KeyCount / MaxInvokeWorkerThreads; // Auto batching
+			var batchSize = keysPerThread < 250 ? keysPerThread : 250; // cap batch size at 250
 			_workItemBatcher = new BatchBlock<WorkItem>(batchSize);
 			_pipelineSource.LinkTo(_workItemBatcher, DataflowLinkOptions);
 		}

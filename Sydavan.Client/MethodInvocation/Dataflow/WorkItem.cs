@@ -190,9 +190,9 @@ namespace Sydavan.Client.MethodInvocation.Dataflow
 
         internal BodyState GetBodyState()
         {
-            var evalArgs = new BodyState(_keyRefAndVersion.SskFromKeyRef);
-            _evalArgs = evalArgs;
-            return evalArgs;
+            var bodyState = new BodyState(_keyRefAndVersion.SskFromKeyRef);
+            _evalArgs = bodyState;
+            return bodyState;
         }
 
     }
