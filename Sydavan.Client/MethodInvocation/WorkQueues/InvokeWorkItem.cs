@@ -176,9 +176,8 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
             // and no lock, so the read cannot raise ObjectLockedException.
             if (_fastReadVersion != null && DataAccessor.LockWhenReading == false)
             {
-                ReadOptions option = ReadOptions.NoKeyCheck | ReadOptions.NoLocking;
                 ReadResult readResult;
-                target = DataAccessor.ReadObject(option, (int)_fastReadVersion, out readResult);
+                target = DataAccessor.ReadObject(ReadOptions.NoKeyCheck | ReadOptions.NoLocking, (int)_fastReadVersion, out readResult);
                 // The fast path reports a missing object through the result status, so it is
                 // turned into the same exception other reads give.
                 if (readResult.Status == StateServerResult.NotFound)
