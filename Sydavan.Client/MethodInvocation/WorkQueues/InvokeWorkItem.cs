@@ -176,12 +176,11 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
             // and no lock, so the read cannot raise ObjectLockedException.
             if (_fastReadVersion != null && DataAccessor.LockWhenReading == false)
             {
-                ReadOptions option = ReadOptions.NoKeyCheck | ReadOptions.NoLocking;
-                ReadResult rr;
-                target = DataAccessor.ReadObject(option, (int)_fastReadVersion, out rr);
+                ReadResult readResult;
+                target = DataAccessor.ReadObject(ReadOptions.NoKeyCheck | ReadOptions.NoLocking, (int)_fastReadVersion, out readResult);
                 // The fast path reports a missing object through the result status, so it is
                 // turned into the same exception other reads give.
-                if (rr.Status == StateServerResult.NotFound)
+                if (readResult.Status == StateServerResult.NotFound)
                     throw new ObjectNotFoundException(key.GetKeyString());
             }
 
@@ -256,7 +255,7 @@ namespace Sydavan.Client.MethodInvocation.WorkQueues
     class RetriesExhaustedException : StateServerException
     {
         public RetriesExhaustedException(string message, string key, Exception innerException)
-            : base("retry", -112, key, message, innerException) { }
+            : base("retry", ObjectLockedException.Code, key, message, innerException) { }
 
         protected RetriesExhaustedException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
             : base(info, context) { }
