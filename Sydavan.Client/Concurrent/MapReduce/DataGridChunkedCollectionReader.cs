@@ -32,7 +32,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
         private DataGridChunkedCollectionReader(int partitionNumber, uint appId,
             CustomSerializer<TKey> keyDeserializer, CustomSerializer<TValue> valueDeserializer, bool sortKeys,
             bool useMemoryMappedFiles, bool autoCorrectStreamPosition, int numOfSlots)
-            : base(ChunkBufferPoolFactory.CreateOrGetBufferPool("ChunkedCollectionReader", 100 * numOfSlots, 1024 * 1024, useMemoryMappedFiles), 100000)
+            : base(ChunkBufferPoolFactory.CreateOrGetBufferPool("ChunkedCollectionReader", NamedMapConstants.REDUCE_CHUNKSTOREADAHEAD * numOfSlots, NamedMapConstants.REDUCE_INPUTCHUNKSIZE_KB * 1024, useMemoryMappedFiles), NamedMapConstants.REDUCE_CHUNKREADTIMEOUT)
         {
             _useMemoryMappedFiles = useMemoryMappedFiles;
             AutoCorrectStreamPosition = autoCorrectStreamPosition;

@@ -153,7 +153,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
 
         private void SetUpChunkHeader(MemoryStream buffer, int numberOfKeysInTheChunk)
         {
-            SetUpChunkHeader(buffer, (byte) (_fixedValueLength ? 1 : 0), _hashTableSize, numberOfKeysInTheChunk,
+            SetUpChunkHeader(buffer, (byte) (_fixedValueLength ? NamedMapConstants.KVL_FLAG_FIXED_VALLEN : 0), _hashTableSize, numberOfKeysInTheChunk,
                 _fixedValueLength ? _expectedValueLength : 0);
         }
 
@@ -167,7 +167,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
             // The header is written at offset 0, into the space InitializeBuffer skipped, once the
             // entry count is known.
             SetUpChunkHeader(chunk, numberOfEntries);
-            StateServerKey grid = NamedMapServerTransport<MK, MV>.GetStateServerKey(_appId, _partitionNumber, 167 /* mapReduce partition family */, true);
+            StateServerKey grid = NamedMapServerTransport<MK, MV>.GetStateServerKey(_appId, _partitionNumber, NamedMapConstants.HSV_IS_KVPS, true);
             ObjectArray<object> array = new ObjectArray<object>(chunk.ToArray(), 0, (int)chunk.Length);
             CMapKVAccessor accessor = new CMapKVAccessor(grid);
             int retVal = NamedMapConstants.SOSSLIB_PUT_GENERIC_RETURN_FAILED;

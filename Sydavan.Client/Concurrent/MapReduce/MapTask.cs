@@ -100,7 +100,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
             {
                 // Keys are hashed into 1024 grid slots; this count must match the one the grid
                 // uses, or keys would be looked up on the wrong host.
-                int numberOfSlots = 1024;
+                int numberOfSlots = NamedMapTransportConstants.PartitionCount;
                 CustomSerializer<MK> middlekeySerializer =
                     (CustomSerializer<MK>)Utils.Instantiate(((IMapperWrapper<IK, IV, MK, MV>)this).KeySerializer);
                 return new MapTaskPartitioner<IK, IV, MK, MV>(middlekeySerializer, numberOfSlots, _reducePartitionMapping);

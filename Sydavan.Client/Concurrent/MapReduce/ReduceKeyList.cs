@@ -12,12 +12,11 @@ namespace Sydavan.Client.Concurrent.MapReduce
         private CustomSerializer<TKey> _serialize;
 
         /// <summary>
-        /// The second base argument is the inverse of sorting; the meaning of 168 is not shown
-        /// here.
+        /// The second base argument is the inverse of sorting.
         /// </summary>
         public ReduceKeyList(bool enableSorting, bool useMemoryMappedFile, ChunkBuffer memoryMappedFile,
                             CustomSerializer<TKey> keyDeserializer) :
-                            base(168, !enableSorting, useMemoryMappedFile, memoryMappedFile)
+                            base(NamedMapConstants.HSV_RDKYS_OP, !enableSorting, useMemoryMappedFile, memoryMappedFile)
         {
             _enableSorting = enableSorting;
             _serialize = keyDeserializer;

@@ -41,7 +41,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
             // Defaults are used for the constants passed to the constructor.
             _runMapContext = new RunMapContext<IK, IV, MK, MV>(
                             invocationParameters.HadoopPartitionToSydavanPartitionMapping, _invocationId,
-                            128, 60000, 500000, false, 0, _mapperWrapper, _mapperWrapper.Partitioner);
+                            NamedMapConstants.MAP_OUTPUTCHUNKSIZE_KB, NamedMapConstants.MAP_HASHTABLESIZE, NamedMapConstants.MAP_MAXTEMPMEMORY_KB, false, 0, _mapperWrapper, _mapperWrapper.Partitioner);
             _isSingleResultOptimization = invocationParameters.IsSingleResultOptimization;
 
             _inputSplitList = invocationParameters.InputSplits;
