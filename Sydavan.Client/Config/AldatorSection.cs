@@ -25,9 +25,7 @@ namespace Sydavan.Client.Config
         {
             get
             {
-                CacheConfigCollection cacheConfigurations = 
-                    this["cacheConfigs"] as CacheConfigCollection;
-                return cacheConfigurations;
+                return this["cacheConfigs"] as CacheConfigCollection;
             }
         }
     }

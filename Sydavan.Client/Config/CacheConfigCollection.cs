@@ -33,15 +33,14 @@ namespace Sydavan.Client.Config
         /// </summary>
         protected override object GetElementKey(ConfigurationElement element)
         {
-            var cacheConfig = element as CacheConfig;
-            return cacheConfig.CacheConfigName;
+            return (element as CacheConfig).CacheConfigName;
         }
 
         public void Add(CacheConfig item)
         {
             // Passing true makes an element whose name already exists replace the old one instead
             // of throwing.
-            this.BaseAdd(item as ConfigurationElement, true);
+            this.BaseAdd(item, true);
         }
 
         public void Clear()
@@ -53,8 +52,7 @@ namespace Sydavan.Client.Config
         {
             // Only the name is compared, so an item whose name matches is reported as present even
             // if its other settings differ.
-            var configuration = this.BaseGet(item.CacheConfigName);
-            return configuration != null;
+            return this.BaseGet(item.CacheConfigName) != null;
         }
 
         public void CopyTo(CacheConfig[] array, int arrayIndex)
@@ -122,7 +120,7 @@ namespace Sydavan.Client.Config
         /// </summary>
         IEnumerator<CacheConfig> IEnumerable<CacheConfig>.GetEnumerator()
         {
-            var enumerator = base.GetEnumerator() as IEnumerator;
+            var enumerator = base.GetEnumerator();
             while (enumerator.MoveNext())
             {
                 yield return enumerator.Current as CacheConfig;

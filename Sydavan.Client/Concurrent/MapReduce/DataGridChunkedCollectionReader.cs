@@ -74,8 +74,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
         {
             // Returns null once the requests are used up, which tells the base reader that there
             // are no chunks left.
-            ChunkDescriptor<TKey, TValue> result = _chunkRequests.MoveNext() ? new ChunkDescriptor<TKey, TValue>(this, _chunkRequests.Current, _followUpChunks) : null;
-            return result;
+            return _chunkRequests.MoveNext() ? new ChunkDescriptor<TKey, TValue>(this, _chunkRequests.Current, _followUpChunks) : null;
         }
 
         /// <summary>

@@ -100,8 +100,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
             {
                 byte[] serializedKey;
                 var partition = PartitionerWrapper.GetPartition(key, out serializedKey);
-                var partitions = Partitions.GetGridTransport(partition);
-                partitions.Add(key, serializedKey, value);
+                Partitions.GetGridTransport(partition).Add(key, serializedKey, value);
             }
             else
             {
@@ -163,8 +162,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
                 {
                     byte[] serializedKey;
                     var partition = PartitionerWrapper.GetPartition(key, out serializedKey);
-                    var partitions = Partitions.GetGridTransport(partition);
-                    partitions.Add(key, serializedKey, value);
+                    Partitions.GetGridTransport(partition).Add(key, serializedKey, value);
                 }
             }
             Partitions.Close();

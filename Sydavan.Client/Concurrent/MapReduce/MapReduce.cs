@@ -80,8 +80,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
         /// </summary>
         private InvocationParameters(SerializationInfo info, StreamingContext context)
         {
-            MemoryStream ms = (MemoryStream)info.GetValue("InvocationParameters", typeof(MemoryStream));
-            DeserializeObject(ms);
+            DeserializeObject((MemoryStream)info.GetValue("InvocationParameters", typeof(MemoryStream)));
         }
 
         /// <summary>
@@ -420,8 +419,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
             // every generic instantiation's own static lock.
             lock (_taskLock)
             {
-                RunMapper<IK, IV, MK, MV, OK, OV> runMapper = new RunMapper<IK, IV, MK, MV, OK, OV>(param);
-                return runMapper.Execute();
+                return new RunMapper<IK, IV, MK, MV, OK, OV>(param).Execute();
             }
         }
 
@@ -766,7 +764,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
                                  this.HasResult,
                                  this._result,
                                  this._serializedResult != null && this._serializedResult.Length > 0 ? string.Join(",", this._serializedResult.Select(x => x.ToString()).ToArray()) : "(empty)",
-                                 (int)_numberOfSplitsProcessed,
+                                 _numberOfSplitsProcessed,
                                  this.GetProcessingTimes());
         }
     }

@@ -88,8 +88,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
         {
             if (_configuration.Combiner != null)
             {
-                Combiner<MK, MV> combiner = _configuration.Combiner;
-                return new CombinerWrapper<IK, IV, MK, MV>(combiner, consumer);
+                return new CombinerWrapper<IK, IV, MK, MV>(_configuration.Combiner, consumer);
             }
             return null;
         }

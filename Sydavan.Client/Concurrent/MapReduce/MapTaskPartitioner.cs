@@ -48,9 +48,8 @@ namespace Sydavan.Client.Concurrent.MapReduce
         private int GetPartitionImpl(MK key, out byte[] keySerializedBytes)
         {
             int partition = 0;
-            byte[] keySerialized = NamedMapServerTransport<MK, MV>.SerializeKeyAndGetPartition(key,
+            keySerializedBytes = NamedMapServerTransport<MK, MV>.SerializeKeyAndGetPartition(key,
                 keySerializer, true, this.NumberOfPartitions, out partition);
-            keySerializedBytes = keySerialized;
             IPAddress hostAddress = _hostToPartitionMapping.GetHostIPForPartition(partition);
             // Throws KeyNotFoundException if the key's host owns no reduce partition.
             List<int?> reducePartitions = _hostToReducePartitions[hostAddress];

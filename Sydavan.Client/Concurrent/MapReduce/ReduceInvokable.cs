@@ -117,8 +117,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
                     try
                     {
                         Logger.LogInfo(String.Format("Reducing partition: {0}, thread id: {1}", sydavanPartition, Thread.CurrentThread.ManagedThreadId), false);
-                        IReducerWrapper<MK, MV> reduceTask = new ReduceTask<IK, IV, MK, MV, OK, OV>(invocationParameters, sydavanPartition, numberOfSlots, loader);
-                        reduceTask.RunReducer();
+                        new ReduceTask<IK, IV, MK, MV, OK, OV>(invocationParameters, sydavanPartition, numberOfSlots, loader).RunReducer();
                     }
                     finally
                     {

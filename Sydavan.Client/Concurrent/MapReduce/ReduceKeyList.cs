@@ -80,8 +80,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
                 // error.
                 if (key1 is IComparable<TKey>)
                 {
-                    IComparable<TKey> comparableKey = key1 as IComparable<TKey>;
-                    return comparableKey.CompareTo(key2);
+                    return (key1 as IComparable<TKey>).CompareTo(key2);
                 }
                 else
                 {

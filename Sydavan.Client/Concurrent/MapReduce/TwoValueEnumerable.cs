@@ -51,11 +51,10 @@ namespace Sydavan.Client.Concurrent.MapReduce
         public IEnumerator<TValue> GetEnumerator()
         {
             // Clone ourselves
-            var enumerator = new TwoValueEnumerable<TValue>(_v1, _v2);
             // Each enumeration gets its own copy positioned before the first value. A later
             // Reset(v1, v2) on the shared instance does not disturb an enumerator already handed
             // out.
-            return enumerator;
+            return new TwoValueEnumerable<TValue>(_v1, _v2);
         }
 
         /// <summary>
