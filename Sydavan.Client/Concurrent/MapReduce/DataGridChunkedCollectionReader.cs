@@ -45,12 +45,12 @@ namespace Sydavan.Client.Concurrent.MapReduce
             // sockets none is passed.
             ReduceKeyList<TKey, TValue> keyList = new ReduceKeyList<TKey, TValue>(sortKeys, _useMemoryMappedFiles, _useMemoryMappedFiles ? new ChunkBuffer() : null, _keyDeserializer);
 
-            // The key list returns a buffer carrying a log string that must be returned to its
+            // The key list returns the buffer it read the keys into, which must be returned to its
             // pool, even though it is not used here.
-            ChunkBuffer logString = keyList.Initialize(partitionNumber, appId);
-            if (logString != null)
+            ChunkBuffer keyListChunk = keyList.Initialize(partitionNumber, appId);
+            if (keyListChunk != null)
             {
-                logString.Release();
+                keyListChunk.Release();
             }
 
             // Requests are built once up front; the enumerator is advanced one chunk at a time by

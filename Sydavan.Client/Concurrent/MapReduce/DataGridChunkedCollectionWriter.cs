@@ -54,7 +54,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
             long skipKeyBytesPosition;
 
             long startWritingEntryPosition;
-            long startWritingKeyPosition;
+            long entryEndPosition;
             long startWritingValuePosition;
             startWritingEntryPosition = byteBuffer.Position;
 
@@ -122,7 +122,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
             // Remember the value length
             startWritingValuePosition = byteBuffer.Position - startWritingValuePosition;
 
-            startWritingKeyPosition = byteBuffer.Position;
+            entryEndPosition = byteBuffer.Position;
             // Go back to the entry start to write the header, then return to the end so the next
             // entry is appended after this one.
             byteBuffer.Position = startWritingEntryPosition;
@@ -140,7 +140,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
             {
                 Structures.write_HSV_KVAL_HDR(byteBuffer, (int)skipKeyBytesPosition, 0, (int)startWritingValuePosition);
             }
-            byteBuffer.Position = startWritingKeyPosition;
+            byteBuffer.Position = entryEndPosition;
 
             return true;
         }
@@ -167,9 +167,9 @@ namespace Sydavan.Client.Concurrent.MapReduce
             // The header is written at offset 0, into the space InitializeBuffer skipped, once the
             // entry count is known.
             SetUpChunkHeader(chunk, numberOfEntries);
-            StateServerKey grid = NamedMapServerTransport<MK, MV>.GetStateServerKey(_appId, _partitionNumber, NamedMapConstants.HSV_IS_KVPS, true);
+            StateServerKey chunkKey = NamedMapServerTransport<MK, MV>.GetStateServerKey(_appId, _partitionNumber, NamedMapConstants.HSV_IS_KVPS, true);
             ObjectArray<object> array = new ObjectArray<object>(chunk.ToArray(), 0, (int)chunk.Length);
-            CMapKVAccessor accessor = new CMapKVAccessor(grid);
+            CMapKVAccessor accessor = new CMapKVAccessor(chunkKey);
             int retVal = NamedMapConstants.SOSSLIB_PUT_GENERIC_RETURN_FAILED;
             int chunkCount = 0;
             int expectedVersion = 0;

@@ -116,15 +116,15 @@ namespace Sydavan.Client.Concurrent.MapReduce
             MEMORYSTATUSEX memInfo = new MEMORYSTATUSEX();
             if (Utils.GlobalMemoryStatusEx(memInfo))
             {
-                ulong totalMemory = memInfo.ullTotalPhys - memInfo.ullAvailPhys;
+                ulong usedMemory = memInfo.ullTotalPhys - memInfo.ullAvailPhys;
                 // Memory in use over the threshold fraction of physical memory; e.g. 16 GB total
                 // with a 0.8 threshold means low once more than 12.8 GB is used.
-                _lowMemory = totalMemory > _lowMemoryThreshold * memInfo.ullTotalPhys;
+                _lowMemory = usedMemory > _lowMemoryThreshold * memInfo.ullTotalPhys;
                 if (_lowMemory)
                 {
                     Logger.LogWarning(
                         String.Format("Low memory condition detected; threshold: {0} %, in use: {1} MB, available physical memory: {2} MB",
-                        NamedMapConstants.MAP_LOW_MEMORY_THRESHOLD, (int)(totalMemory / BYTES_IN_MB), (int)(memInfo.ullAvailPhys / BYTES_IN_MB))
+                        NamedMapConstants.MAP_LOW_MEMORY_THRESHOLD, (int)(usedMemory / BYTES_IN_MB), (int)(memInfo.ullAvailPhys / BYTES_IN_MB))
                         );
                 }
             }

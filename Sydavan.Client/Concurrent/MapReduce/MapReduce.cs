@@ -169,8 +169,8 @@ namespace Sydavan.Client.Concurrent.MapReduce
                 bytes = ObjectArray<Type>.Serialize(_splitType);
                 bw.Write(bytes.Length);
                 bw.Write(bytes);
-                bool useCustomSereialization = false;
-                bw.Write(useCustomSereialization);
+                bool useCustomSerialization = false;
+                bw.Write(useCustomSerialization);
                 bw.Write(InputSplits.Count);
                 foreach (var split in InputSplits)
                 {
@@ -206,11 +206,11 @@ namespace Sydavan.Client.Concurrent.MapReduce
                 // bytes, so ids above int.MaxValue come back to the same value.
                 AppId = (uint)br.ReadInt32();
 
-                int tempInt = br.ReadInt32();
+                int mappingLength = br.ReadInt32();
                 // The array length is written ahead of the elements, so an empty mapping
                 // round-trips as a zero-length array rather than null.
-                HadoopPartitionToSydavanPartitionMapping = new int[tempInt];
-                for (int i = 0; i < tempInt; i++)
+                HadoopPartitionToSydavanPartitionMapping = new int[mappingLength];
+                for (int i = 0; i < mappingLength; i++)
                     HadoopPartitionToSydavanPartitionMapping[i] = br.ReadInt32();
 
 
@@ -231,7 +231,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
                     
                     // The flag is read only to keep the stream position in step with the writer,
                     // which always writes false here.
-                    bool useCustomSereialization = br.ReadBoolean();
+                    bool useCustomSerialization = br.ReadBoolean();
                     int splitCount = br.ReadInt32();
                     InputSplits = new List<TSplit>(splitCount);
                     for (int i = 0; i < splitCount; i++)
@@ -893,10 +893,10 @@ namespace Sydavan.Client.Concurrent.MapReduce
                 // core 4 => (2)
                 HashSet<int?> partitions = hostToPartitionsMapping.GetPartitions(ip);
                 // Splits per host are formed by grouping partitions: every split gets
-                // minPartionsPerNode partitions and the first extraPartitions splits get one more.
+                // minPartitionsPerSplit partitions and the first extraPartitions splits get one more.
                 // For example 10 partitions with 4 splits per node gives 2 per split plus 2 extra,
                 // so splits of 3,3,2,2.
-                int minPartionsPerNode = partitions.Count / splitsCountPerNode;
+                int minPartitionsPerSplit = partitions.Count / splitsCountPerNode;
                 int extraPartitions = partitions.Count % splitsCountPerNode;
 
                 // create splits for each host
@@ -908,11 +908,11 @@ namespace Sydavan.Client.Concurrent.MapReduce
                 foreach (int partition in partitions)
                 {
                     split.AddPartition(partition);
-                    // A split is closed when the counter hits minPartionsPerNode - 1. When a host
-                    // has fewer partitions than splitsCountPerNode, minPartionsPerNode is 0, so
+                    // A split is closed when the counter hits minPartitionsPerSplit - 1. When a host
+                    // has fewer partitions than splitsCountPerNode, minPartitionsPerSplit is 0, so
                     // each partition closes its own split and the host gets as many splits as
                     // partitions.
-                    if (nSplit++ == minPartionsPerNode - 1)
+                    if (nSplit++ == minPartitionsPerSplit - 1)
                     {
                         // The split's index in the global namedMapSplits list is recorded, so
                         // assignments refer to positions across all hosts, not per host.
@@ -1057,46 +1057,46 @@ namespace Sydavan.Client.Concurrent.MapReduce
         /// Turns an invocation result into either its value or an exception: user exceptions first,
         /// then failed or missing hosts, then a null result.
         /// </summary>
-        protected TResult CheckAndGetInvocationResult<TResult>(string strInvocationType, int expectedNumberOfInvokes, NamedCache.InvokeOnceResult<TResult> mapInvokeResult)
+        protected TResult CheckAndGetInvocationResult<TResult>(string strInvocationType, int expectedNumberOfInvokes, NamedCache.InvokeOnceResult<TResult> invokeResult)
         {
-            if (mapInvokeResult.ExceptionList != null && mapInvokeResult.ExceptionList.Count > 0)
+            if (invokeResult.ExceptionList != null && invokeResult.ExceptionList.Count > 0)
             {
                 MethodInvocationException pmiException;
                 // The enclosing check already requires at least one exception, so only the single
                 // and multiple cases are reached; the first exception becomes the inner exception.
-                switch (mapInvokeResult.ExceptionList.Count)
+                switch (invokeResult.ExceptionList.Count)
                 {
                     case 0: 
                         pmiException = new MethodInvocationException(StringResources.ERR_InternalPmiException);
                         break; 
                     case 1: 
-                        pmiException = new MethodInvocationException(StringResources.ERR_UserPmiException, mapInvokeResult.ExceptionList[0]);
+                        pmiException = new MethodInvocationException(StringResources.ERR_UserPmiException, invokeResult.ExceptionList[0]);
                         break; 
                     default: 
-                        pmiException = new MethodInvocationException(string.Format(StringResources.ERR_UserPmiExceptions, mapInvokeResult.ExceptionList.Count), mapInvokeResult.ExceptionList[0]);
+                        pmiException = new MethodInvocationException(string.Format(StringResources.ERR_UserPmiExceptions, invokeResult.ExceptionList.Count), invokeResult.ExceptionList[0]);
                         break; 
                 }
                 // The full list of exceptions is attached so callers can inspect every host's
                 // failure, not just the first.
-                pmiException.Data["MethodInvocationExceptions"] = mapInvokeResult.ExceptionList;
+                pmiException.Data["MethodInvocationExceptions"] = invokeResult.ExceptionList;
                 throw pmiException;
             }
 
             // Success must come from exactly the expected number of hosts; both failures and a
             // mismatched success count are treated as failure.
-            if (mapInvokeResult.FailureCount > 0 || mapInvokeResult.SuccessCount != expectedNumberOfInvokes)
+            if (invokeResult.FailureCount > 0 || invokeResult.SuccessCount != expectedNumberOfInvokes)
             {
                 throw new MethodInvocationException(string.Format("The {0} invocation failed, the number of failed hosts: {1}",
-                    strInvocationType, expectedNumberOfInvokes - mapInvokeResult.SuccessCount));
+                    strInvocationType, expectedNumberOfInvokes - invokeResult.SuccessCount));
             }
 
-            if (mapInvokeResult.Result == null)
+            if (invokeResult.Result == null)
             {
                 throw new MethodInvocationException(string.Format("The {0} invocation failed, the result object is NULL",
                     strInvocationType));
             }
 
-            return mapInvokeResult.Result;
+            return invokeResult.Result;
         }
     }
 

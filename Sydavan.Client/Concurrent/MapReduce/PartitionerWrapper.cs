@@ -6,12 +6,12 @@ namespace Sydavan.Client.Concurrent.MapReduce
     /// </summary>
     internal class PartitionerWrapper<MK, MV>
     {
-        public delegate TResult MyFunc<T1, T2, TResult>(T1 obj1, out T2 obj2);
+        public delegate TResult PartitionFunc<T1, T2, TResult>(T1 key, out T2 serializedKey);
 
         /// <summary>
         /// Must be assigned by a subclass before use; it is null otherwise.
         /// </summary>
-        public MyFunc<MK, byte[], int> GetPartition;
+        public PartitionFunc<MK, byte[], int> GetPartition;
 
         public int NumberOfPartitions { get; private set; }
 

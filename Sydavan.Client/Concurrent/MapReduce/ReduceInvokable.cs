@@ -98,11 +98,11 @@ namespace Sydavan.Client.Concurrent.MapReduce
 
             // We have a ReduceTask for each Hadoop partition.
             MapReduceConfiguration<IK, IV, MK, MV, OK, OV> configuration = (MapReduceConfiguration<IK, IV, MK, MV, OK, OV>)invocationParameters.JobParameter;
-            CustomSerializer<OK> outKSer = (CustomSerializer<OK>)Utils.Instantiate(configuration.OKSerializerType);
-            CustomSerializer<OV> outVSer = (CustomSerializer<OV>)Utils.Instantiate(configuration.OVSerializerType);
+            CustomSerializer<OK> outputKeySerializer = (CustomSerializer<OK>)Utils.Instantiate(configuration.OKSerializerType);
+            CustomSerializer<OV> outputValueSerializer = (CustomSerializer<OV>)Utils.Instantiate(configuration.OVSerializerType);
             // One loader is shared by all reduce tasks on this host and closed only after every
             // task has ended.
-            BulkLoader<OK, OV> loader = new NamedMap<OK, OV>(configuration.OutputMapName, outKSer, outVSer).CreateBulkLoader();
+            BulkLoader<OK, OV> loader = new NamedMap<OK, OV>(configuration.OutputMapName, outputKeySerializer, outputValueSerializer).CreateBulkLoader();
 
             foreach (int reducePartition in reducePartitions)
             {

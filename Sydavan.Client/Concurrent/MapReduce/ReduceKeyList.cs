@@ -9,7 +9,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
     internal class ReduceKeyList<TKey, TValue> : KeyList<TKey, TValue>
     {
         private bool _enableSorting;
-        private CustomSerializer<TKey> _serialize;
+        private CustomSerializer<TKey> _keyDeserializer;
 
         /// <summary>
         /// The second base argument is the inverse of sorting.
@@ -19,7 +19,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
                             base(NamedMapConstants.HSV_RDKYS_OP, !enableSorting, useMemoryMappedFile, memoryMappedFile)
         {
             _enableSorting = enableSorting;
-            _serialize = keyDeserializer;
+            _keyDeserializer = keyDeserializer;
         }
 
         public override ChunkBuffer Initialize(int partitionNumber, uint appId)
@@ -55,9 +55,9 @@ namespace Sydavan.Client.Concurrent.MapReduce
                 try
                 {
                     bufferInputStream.InnerMemoryStream.Position = _keyOffsets[o1];
-                    key1 = _serialize.Deserialize(bufferInputStream.InnerMemoryStream);
+                    key1 = _keyDeserializer.Deserialize(bufferInputStream.InnerMemoryStream);
                     bufferInputStream.InnerMemoryStream.Position = _keyOffsets[o2];
-                    key2 = _serialize.Deserialize(bufferInputStream.InnerMemoryStream);
+                    key2 = _keyDeserializer.Deserialize(bufferInputStream.InnerMemoryStream);
                 }
                 catch (System.Runtime.Serialization.SerializationException se)
                 {

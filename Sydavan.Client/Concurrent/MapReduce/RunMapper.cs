@@ -118,16 +118,16 @@ namespace Sydavan.Client.Concurrent.MapReduce
                     }
                 };
                 
-                WrappingMapOutputAccumulator<IK, IV, MK, MV> toCombiner = mergeTree.Execute(tFactory);
-				toCombiner.Close();
+                WrappingMapOutputAccumulator<IK, IV, MK, MV> mergedAccumulator = mergeTree.Execute(tFactory);
+				mergedAccumulator.Close();
                 
                 // The single-result path assumes the merged accumulator is a
                 // SingleKeyMapOutputAccumulator; RunSlot guarantees this.
                 if (true == _isSingleResultOptimization)
                 {
-                    aggregatedValue = ((SingleKeyMapOutputAccumulator<IK, IV, MK, MV>)toCombiner).GetAggregateValue();
+                    aggregatedValue = ((SingleKeyMapOutputAccumulator<IK, IV, MK, MV>)mergedAccumulator).GetAggregateValue();
                     RunMapper<IK, IV, MK, MV, OK, OV>.CombinerCacheByInvocationId.TryAdd(
-                                    _invocationId, ((SingleKeyMapOutputAccumulator<IK, IV, MK, MV>)toCombiner));
+                                    _invocationId, ((SingleKeyMapOutputAccumulator<IK, IV, MK, MV>)mergedAccumulator));
                     isAggResultSet = true;
                 }
             }
@@ -136,11 +136,11 @@ namespace Sydavan.Client.Concurrent.MapReduce
                 LinkedList<Task> threadList = new LinkedList<Task>();
                 // Created only to reach the shared writer cache, to reset it before and close it
                 // after all workers finish.
-                PassthruMapOutputAccumulator<IK, IV, MK, MV> mapContext =
+                PassthruMapOutputAccumulator<IK, IV, MK, MV> accumulator =
                                     new PassthruMapOutputAccumulator<IK, IV, MK, MV>(_runMapContext);
 
                 // Must run before workers start, so writers from an earlier run are not reused.
-                mapContext.Partitions.Reset(_runMapContext);
+                accumulator.Partitions.Reset(_runMapContext);
                 // Start all threads
                 for (int i = 0; i < this._numberOfWorkers; i++)
                 {
@@ -167,7 +167,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
                     }
                 }
 
-                mapContext.Close();
+                accumulator.Close();
                 failure?.Throw();
             }
 
@@ -182,7 +182,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
         /// </summary>
         private WrappingMapOutputAccumulator<IK, IV, MK, MV> RunSlot()
         {
-            MapOutputAccumulator<IK, IV, MK, MV> mapContext = null;
+            MapOutputAccumulator<IK, IV, MK, MV> accumulator = null;
 
             if (true == _isSingleResultOptimization)
             {
@@ -190,24 +190,24 @@ namespace Sydavan.Client.Concurrent.MapReduce
                 {
                     throw new MapReduceException("Single result optimization requires specifying a combiner");
                 }
-                mapContext = new SingleKeyMapOutputAccumulator<IK, IV, MK, MV>(_runMapContext);
+                accumulator = new SingleKeyMapOutputAccumulator<IK, IV, MK, MV>(_runMapContext);
             }
             else if (true == _mapperWrapper.HasCombiner)
             {
-                mapContext = new IncrementalMapOutputAccumulator<IK, IV, MK, MV>(_runMapContext);
+                accumulator = new IncrementalMapOutputAccumulator<IK, IV, MK, MV>(_runMapContext);
             }
             else
             {
-                mapContext = new PassthruMapOutputAccumulator<IK, IV, MK, MV>(_runMapContext);
+                accumulator = new PassthruMapOutputAccumulator<IK, IV, MK, MV>(_runMapContext);
             }
 
             // The shared queue hands each split to exactly one worker.
             while (_splitIndexesForThisHost.TryDequeue(out int splitIndex))
             {
-                _mapperWrapper.RunSplit(mapContext, _inputSplitList[splitIndex], splitIndex);
+                _mapperWrapper.RunSplit(accumulator, _inputSplitList[splitIndex], splitIndex);
             }
 
-            return (WrappingMapOutputAccumulator<IK, IV, MK, MV>)mapContext;
+            return (WrappingMapOutputAccumulator<IK, IV, MK, MV>)accumulator;
         }
     }
 }
