@@ -32,7 +32,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
         private DataGridChunkedCollectionReader(int partitionNumber, uint appId,
             CustomSerializer<TKey> keyDeserializer, CustomSerializer<TValue> valueDeserializer, bool sortKeys,
             bool useMemoryMappedFiles, bool autoCorrectStreamPosition, int numOfSlots)
-            : base(ChunkBufferPoolFactory.CreateOrGetBufferPool("ChunkedCollectionReader", 100 * numOfSlots, 1024 * 1024, useMemoryMappedFiles), 100000)
+            : base(ChunkBufferPoolFactory.CreateOrGetBufferPool("ChunkedCollectionReader", NamedMapConstants.REDUCE_CHUNKSTOREADAHEAD * numOfSlots, NamedMapConstants.REDUCE_INPUTCHUNKSIZE_KB * 1024, useMemoryMappedFiles), NamedMapConstants.REDUCE_CHUNKREADTIMEOUT)
         {
             _useMemoryMappedFiles = useMemoryMappedFiles;
             AutoCorrectStreamPosition = autoCorrectStreamPosition;
@@ -45,12 +45,12 @@ namespace Sydavan.Client.Concurrent.MapReduce
             // sockets none is passed.
             ReduceKeyList<TKey, TValue> keyList = new ReduceKeyList<TKey, TValue>(sortKeys, _useMemoryMappedFiles, _useMemoryMappedFiles ? new ChunkBuffer() : null, _keyDeserializer);
 
-            // The key list returns a buffer carrying a log string that must be returned to its
+            // The key list returns the buffer it read the keys into, which must be returned to its
             // pool, even though it is not used here.
-            ChunkBuffer logString = keyList.Initialize(partitionNumber, appId);
-            if (logString != null)
+            ChunkBuffer keyListChunk = keyList.Initialize(partitionNumber, appId);
+            if (keyListChunk != null)
             {
-                logString.Release();
+                keyListChunk.Release();
             }
 
             // Requests are built once up front; the enumerator is advanced one chunk at a time by
@@ -74,8 +74,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
         {
             // Returns null once the requests are used up, which tells the base reader that there
             // are no chunks left.
-            ChunkDescriptor<TKey, TValue> result = _chunkRequests.MoveNext() ? new ChunkDescriptor<TKey, TValue>(this, _chunkRequests.Current, _followUpChunks) : null;
-            return result;
+            return _chunkRequests.MoveNext() ? new ChunkDescriptor<TKey, TValue>(this, _chunkRequests.Current, _followUpChunks) : null;
         }
 
         /// <summary>

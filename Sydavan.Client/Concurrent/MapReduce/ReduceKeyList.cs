@@ -9,18 +9,17 @@ namespace Sydavan.Client.Concurrent.MapReduce
     internal class ReduceKeyList<TKey, TValue> : KeyList<TKey, TValue>
     {
         private bool _enableSorting;
-        private CustomSerializer<TKey> _serialize;
+        private CustomSerializer<TKey> _keyDeserializer;
 
         /// <summary>
-        /// The second base argument is the inverse of sorting; the meaning of 168 is not shown
-        /// here.
+        /// The second base argument is the inverse of sorting.
         /// </summary>
         public ReduceKeyList(bool enableSorting, bool useMemoryMappedFile, ChunkBuffer memoryMappedFile,
                             CustomSerializer<TKey> keyDeserializer) :
-                            base(168, !enableSorting, useMemoryMappedFile, memoryMappedFile)
+                            base(NamedMapConstants.HSV_RDKYS_OP, !enableSorting, useMemoryMappedFile, memoryMappedFile)
         {
             _enableSorting = enableSorting;
-            _serialize = keyDeserializer;
+            _keyDeserializer = keyDeserializer;
         }
 
         public override ChunkBuffer Initialize(int partitionNumber, uint appId)
@@ -56,9 +55,9 @@ namespace Sydavan.Client.Concurrent.MapReduce
                 try
                 {
                     bufferInputStream.InnerMemoryStream.Position = _keyOffsets[o1];
-                    key1 = _serialize.Deserialize(bufferInputStream.InnerMemoryStream);
+                    key1 = _keyDeserializer.Deserialize(bufferInputStream.InnerMemoryStream);
                     bufferInputStream.InnerMemoryStream.Position = _keyOffsets[o2];
-                    key2 = _serialize.Deserialize(bufferInputStream.InnerMemoryStream);
+                    key2 = _keyDeserializer.Deserialize(bufferInputStream.InnerMemoryStream);
                 }
                 catch (System.Runtime.Serialization.SerializationException se)
                 {
@@ -81,8 +80,7 @@ namespace Sydavan.Client.Concurrent.MapReduce
                 // error.
                 if (key1 is IComparable<TKey>)
                 {
-                    IComparable<TKey> comparableKey = key1 as IComparable<TKey>;
-                    return comparableKey.CompareTo(key2);
+                    return (key1 as IComparable<TKey>).CompareTo(key2);
                 }
                 else
                 {
