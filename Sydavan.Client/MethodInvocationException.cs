@@ -20,17 +20,17 @@ namespace Sydavan.Client
         /// </summary>
         public const string AllExceptionsKey = "MethodInvocationExceptions";
         internal MethodInvocationException()
-            : base ("invoke", -115, (string)null)
+            : base ("invoke", -115, null)
 		{
         }
 
 		internal MethodInvocationException(string message)
-            : base("invoke", -115, (string)null, message)
+            : base("invoke", -115, null, message)
 		{
         }
 
 		internal MethodInvocationException(string message, Exception inner)
-            : base("invoke", -115, (string)null, message, inner)
+            : base("invoke", -115, null, message, inner)
 		{
         }
 

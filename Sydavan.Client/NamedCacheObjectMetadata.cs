@@ -81,9 +81,7 @@ namespace Sydavan.Client
     /// </summary>
     public IndexCollection IndexCollection
     {
-      // IndexCollection is read through an explicit cast to ObjectMetadata, so the base-class
-      // member is used even if ExtendedObjectMetadata declares its own member with that name.
-      get { return ( ( ObjectMetadata ) _metadata ).IndexCollection; }
+      get { return _metadata.IndexCollection; }
     }
 
     /// <summary>
