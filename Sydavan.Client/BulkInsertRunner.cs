@@ -338,8 +338,7 @@ namespace Sydavan.Client
             }
             else if (type == typeof(CachedObjectId))
             {
-                CachedObjectId id = (CachedObjectId)key;
-                SSKey = id.Key;
+                SSKey = ((CachedObjectId)key).Key;
             }
             else
             {

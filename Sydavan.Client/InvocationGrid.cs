@@ -98,9 +98,7 @@ namespace Sydavan.Client
             stream.Position += InvocationGrid.MAX_GRID_NAME_LENGTH + 4 + InvocationGrid.JVM_PARAMS_LENGTH + 4;
             
             var bf = new BinaryFormatter();
-            var ig = (InvocationGrid)bf.Deserialize(stream);
-
-            return ig;
+            return (InvocationGrid)bf.Deserialize(stream);
         }
         internal void Serialize(Stream stream)
         {

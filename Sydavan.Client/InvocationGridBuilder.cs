@@ -128,11 +128,9 @@ namespace Sydavan.Client
 			}
 			set
 			{
-				int? num = value;
-				int? num2 = 0;
 				// Null is allowed and means unset; only negative values are rejected, and 0 is
 				// accepted.
-				if (num.GetValueOrDefault() < num2.GetValueOrDefault() && num.HasValue)
+				if (value.GetValueOrDefault() < 0 && value.HasValue)
 				{
 					throw new ArgumentOutOfRangeException("MaxWorkerCacheKB", StringResources.ERR_InvalidMaxWorkerCacheKB);
 				}
@@ -607,8 +605,7 @@ namespace Sydavan.Client
 					}
 				}))
 				{
-					ActiveGridList existingList = invokeObjectAccessor.GetExistingObject<ActiveGridList>(readWithLock: false, out bool _);
-					activeGridList = existingList;
+					activeGridList = invokeObjectAccessor.GetExistingObject<ActiveGridList>(readWithLock: false, out bool _);
 					if (activeGridList != null)
 					{
 						foreach (StateServerKey item in activeGridList)
