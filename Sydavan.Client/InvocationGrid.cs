@@ -40,9 +40,9 @@ namespace Sydavan.Client
             {
                 if (_initializer == null && _serializedInitializer != null && _serializedInitializer.Length != 0)
                 {
-                    var tuple = ActionHolder.FromBytes(_serializedInitializer);
-                    _initializer = tuple.Action;
-                    _initializerArgument = tuple.ActionParameter;
+                    var holder = ActionHolder.FromBytes(_serializedInitializer);
+                    _initializer = holder.Action;
+                    _initializerArgument = holder.ActionParameter;
                 }
                 return _initializer;
             }
@@ -65,9 +65,9 @@ namespace Sydavan.Client
             {
                 if (_initializerArgument == null && _serializedInitializer != null && _serializedInitializer.Length != 0)
                 {
-                    var tuple = ActionHolder.FromBytes(_serializedInitializer);
-                    _initializer = tuple.Action;
-                    _initializerArgument = tuple.ActionParameter;
+                    var holder = ActionHolder.FromBytes(_serializedInitializer);
+                    _initializer = holder.Action;
+                    _initializerArgument = holder.ActionParameter;
                 }
                 return _initializerArgument;
             }
@@ -105,10 +105,10 @@ namespace Sydavan.Client
             var bw = new BinaryWriter(stream);
             var bytes = System.Text.Encoding.UTF8.GetBytes(this.GridName);
             bw.Write(bytes, 0, bytes.Length);
-            var dummy = new byte[Math.Max(MAX_GRID_NAME_LENGTH, JVM_PARAMS_LENGTH)];
-            bw.Write(dummy, 0, MAX_GRID_NAME_LENGTH - bytes.Length);
+            var padding = new byte[Math.Max(MAX_GRID_NAME_LENGTH, JVM_PARAMS_LENGTH)];
+            bw.Write(padding, 0, MAX_GRID_NAME_LENGTH - bytes.Length);
             bw.Write(this.GridId);
-            bw.Write(dummy, 0, JVM_PARAMS_LENGTH);
+            bw.Write(padding, 0, JVM_PARAMS_LENGTH);
             bw.Write(this.AssemblyDirectory.Count);
             bw.Flush();
             var bf = new BinaryFormatter();
@@ -167,12 +167,12 @@ namespace Sydavan.Client
         {
             get
             {
-                using (var aorh = new InvokeObjectAccessor(this.GridKey, this.LingerTime, false, null, null))
+                using (var accessor = new InvokeObjectAccessor(this.GridKey, this.LingerTime, false, null, null))
                 {
                     try
                     {
-                        var rmr = aorh.ReadMetadata(ReadOptions.UnloadImageIfRemoved);
-                        return rmr.Status == StateServerResult.Removed;
+                        var metadataResult = accessor.ReadMetadata(ReadOptions.UnloadImageIfRemoved);
+                        return metadataResult.Status == StateServerResult.Removed;
                     }
                     catch { return false; }
                 }
@@ -216,9 +216,9 @@ namespace Sydavan.Client
                 return false;
             if (dependency.IsGenericType)
             {
-                foreach (var td in dependency.GetGenericArguments())
+                foreach (var typeArgument in dependency.GetGenericArguments())
                 {
-                    if (!ContainsCodeDependency(td))
+                    if (!ContainsCodeDependency(typeArgument))
                         return false;
                 }
             }
@@ -232,10 +232,10 @@ namespace Sydavan.Client
             if (InvocationGridBuilder.IsAldaTorPublicKey(dependency.GetName().GetPublicKey()))
                 return true;
 
-            Guid assemKey;
-            var an = dependency.GetName();
-            return (AssemblyDirectory.TryGetValue(an, out assemKey)
-                     && assemKey == dependency.ManifestModule.ModuleVersionId);
+            Guid moduleVersionId;
+            var assemblyName = dependency.GetName();
+            return (AssemblyDirectory.TryGetValue(assemblyName, out moduleVersionId)
+                     && moduleVersionId == dependency.ManifestModule.ModuleVersionId);
         }
 
         /// <summary>

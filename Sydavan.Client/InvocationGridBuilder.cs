@@ -223,15 +223,15 @@ namespace Sydavan.Client
 			{
 				return;
 			}
-			Guid value;
+			Guid moduleVersionId;
 			// The presence check before recursing stops cycles in the reference graph and avoids
 			// uploading the same assembly twice.
-			if (Dependencies.TryGetValue(manifestAssemblyName, out value))
+			if (Dependencies.TryGetValue(manifestAssemblyName, out moduleVersionId))
 			{
 				return;
 			}
-			value = dependency.ManifestModule.ModuleVersionId;
-			Dependencies.Add(manifestAssemblyName, value);
+			moduleVersionId = dependency.ManifestModule.ModuleVersionId;
+			Dependencies.Add(manifestAssemblyName, moduleVersionId);
 			AssemblyName[] referencedAssemblies = dependency.GetReferencedAssemblies();
 			foreach (AssemblyName assemblyName in referencedAssemblies)
 			{
@@ -351,18 +351,18 @@ namespace Sydavan.Client
 			InvocationGrid invocationGridInstance = new InvocationGrid(this);
 			CreateInfo createInfo = new CreateInfo(LingerTime, autoVersion: false, ObjectPreemptionPriority.NotPreemptable, null, allowUpdateOnCall: true);
 			bool lockAcquired = false;
-			using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(GridId), createInfo, lockWhenReading: false, null, null))
+			using (InvokeObjectAccessor lockAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(GridId), createInfo, lockWhenReading: false, null, null))
 			{
 				try
 				{
-					invokeObjectAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
+					lockAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
 					lockAcquired = true;
-					using (InvokeObjectAccessor invokeObjectAccessor2 = new InvokeObjectAccessor(invocationGridInstance.GridKey, createInfo, lockWhenReading: false, delegate(Stream stream, object obj)
+					using (InvokeObjectAccessor gridAccessor = new InvokeObjectAccessor(invocationGridInstance.GridKey, createInfo, lockWhenReading: false, delegate(Stream stream, object obj)
 					{
 						((InvocationGrid)obj).Serialize(stream);
 					}, (Stream stream) => InvocationGrid.Deserialize(stream)))
 					{
-						InvocationGrid existingObject = invokeObjectAccessor2.GetExistingObject<InvocationGrid>(readWithLock: false, out bool found);
+						InvocationGrid existingObject = gridAccessor.GetExistingObject<InvocationGrid>(readWithLock: false, out bool found);
 						if (found && existingObject != null)
 						{
 							return existingObject;
@@ -375,7 +375,7 @@ namespace Sydavan.Client
 					{
 						try
 						{
-							invokeObjectAccessor.Delete();
+							lockAccessor.Delete();
 						}
 						catch
 						{
@@ -393,19 +393,19 @@ namespace Sydavan.Client
 			TimeSpan lingerTime = TimeSpan.FromSeconds(5.0);
 			CreateInfo createInfo = new CreateInfo(lingerTime, autoVersion: false, ObjectPreemptionPriority.NotPreemptable, null, allowUpdateOnCall: true);
 			bool lockAcquired = false;
-			using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(GridId), createInfo, lockWhenReading: false, null, null))
+			using (InvokeObjectAccessor lockAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(GridId), createInfo, lockWhenReading: false, null, null))
 			{
 				try
 				{
-					invokeObjectAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
+					lockAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
 					lockAcquired = true;
-					CreateInfo createInfo2 = new CreateInfo(MinLingerTime, autoVersion: false, ObjectPreemptionPriority.NotPreemptable, null, allowUpdateOnCall: true);
-					using (InvokeObjectAccessor invokeObjectAccessor2 = new InvokeObjectAccessor(invocationGridInstance.GridKey, createInfo2, lockWhenReading: false, delegate(Stream stream, object obj)
+					CreateInfo gridCreateInfo = new CreateInfo(MinLingerTime, autoVersion: false, ObjectPreemptionPriority.NotPreemptable, null, allowUpdateOnCall: true);
+					using (InvokeObjectAccessor gridAccessor = new InvokeObjectAccessor(invocationGridInstance.GridKey, gridCreateInfo, lockWhenReading: false, delegate(Stream stream, object obj)
 					{
 						((InvocationGrid)obj).Serialize(stream);
 					}, (Stream stream) => InvocationGrid.Deserialize(stream)))
 					{
-						return invokeObjectAccessor2.GetAndUpdateInvocationGrid<InvocationGrid>(trigger);
+						return gridAccessor.GetAndUpdateInvocationGrid<InvocationGrid>(trigger);
 					}
 				}
 				finally
@@ -414,7 +414,7 @@ namespace Sydavan.Client
 					{
 						try
 						{
-							invokeObjectAccessor.Delete();
+							lockAccessor.Delete();
 						}
 						catch
 						{
@@ -460,7 +460,7 @@ namespace Sydavan.Client
 							else
 							{
 								stringBuilder.Append("One or more InvocationGrid workers failed to start. Workers started: ");
-								invokeOnceResult.Result.Aggregate(stringBuilder, (StringBuilder sb, string mn) => sb.Append((sb.Length == 0) ? "" : ", ").Append(mn));
+								invokeOnceResult.Result.Aggregate(stringBuilder, (StringBuilder sb, string machineName) => sb.Append((sb.Length == 0) ? "" : ", ").Append(machineName));
 							}
 							throw new InvocationGridTimeoutException(stringBuilder.ToString());
 						}
@@ -489,12 +489,12 @@ namespace Sydavan.Client
 
 		internal static void Unload(InvocationGrid grid)
 		{
-			using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(grid.GridId), grid.LingerTime, lockWhenReading: false, null, null))
+			using (InvokeObjectAccessor lockAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(grid.GridId), grid.LingerTime, lockWhenReading: false, null, null))
 			{
 				bool lockAcquired = false;
 				try
 				{
-					invokeObjectAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
+					lockAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
 					lockAcquired = true;
 					// Caches are detached from the grid before its objects are deleted. A key that
 					// is already gone is ignored, so Unload can be repeated.
@@ -508,9 +508,9 @@ namespace Sydavan.Client
 					{
 						try
 						{
-							using (InvokeObjectAccessor invokeObjectAccessor2 = new InvokeObjectAccessor(key, grid.LingerTime, lockWhenReading: false, null, null))
+							using (InvokeObjectAccessor keyAccessor = new InvokeObjectAccessor(key, grid.LingerTime, lockWhenReading: false, null, null))
 							{
-								invokeObjectAccessor2.Delete();
+								keyAccessor.Delete();
 							}
 						}
 						catch (ObjectNotFoundException)
@@ -528,7 +528,7 @@ namespace Sydavan.Client
 					{
 						try
 						{
-							invokeObjectAccessor.Delete();
+							lockAccessor.Delete();
 						}
 						catch
 						{
@@ -628,19 +628,19 @@ namespace Sydavan.Client
 			bool lockAcquired = false;
 			// The lock key is derived from the hash of the stored key. This only matches the lock
 			// used by Load if that hash equals the grid id.
-			using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(gridKey.StorlibKey.GetHashCode()), createInfo, lockWhenReading: false, null, null))
+			using (InvokeObjectAccessor lockAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(gridKey.StorlibKey.GetHashCode()), createInfo, lockWhenReading: false, null, null))
 			{
 				try
 				{
-					invokeObjectAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
+					lockAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
 					lockAcquired = true;
-					CreateInfo createInfo2 = new CreateInfo(MinLingerTime, autoVersion: false, ObjectPreemptionPriority.NotPreemptable, null, allowUpdateOnCall: true);
-					using (InvokeObjectAccessor invokeObjectAccessor2 = new InvokeObjectAccessor(gridKey, createInfo2, lockWhenReading: false, delegate(Stream stream, object obj)
+					CreateInfo gridCreateInfo = new CreateInfo(MinLingerTime, autoVersion: false, ObjectPreemptionPriority.NotPreemptable, null, allowUpdateOnCall: true);
+					using (InvokeObjectAccessor gridAccessor = new InvokeObjectAccessor(gridKey, gridCreateInfo, lockWhenReading: false, delegate(Stream stream, object obj)
 					{
 						((InvocationGrid)obj).Serialize(stream);
 					}, (Stream stream) => InvocationGrid.Deserialize(stream)))
 					{
-						invokeObjectAccessor2.GetAndUpdateInvocationGrid<InvocationGrid>(SignalingTrigger.UpdateIGObjectMetadata);
+						gridAccessor.GetAndUpdateInvocationGrid<InvocationGrid>(SignalingTrigger.UpdateIGObjectMetadata);
 					}
 				}
 				finally
@@ -649,7 +649,7 @@ namespace Sydavan.Client
 					{
 						try
 						{
-							invokeObjectAccessor.Delete();
+							lockAccessor.Delete();
 						}
 						catch
 						{
