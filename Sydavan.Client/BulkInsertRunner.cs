@@ -143,7 +143,7 @@ namespace Sydavan.Client
 
             while (true)
             {
-                DictionaryEntry kvp;
+                DictionaryEntry entry;
                 lock (this)
                 {
                     // Workers that find the enumerator exhausted leave without signalling; only
@@ -152,10 +152,10 @@ namespace Sydavan.Client
                     {
                         break;
                     }
-                    kvp = (DictionaryEntry)_jobEnumerator.Current;
+                    entry = (DictionaryEntry)_jobEnumerator.Current;
                 }
 
-                this.InsertObject(kvp, defaultCreateInfo, addToClientCache);
+                this.InsertObject(entry, defaultCreateInfo, addToClientCache);
 
                 lock (this)
                 {

@@ -135,7 +135,7 @@ namespace Sydavan.Client
         /// has returned, we guarantee that further get-or-creates on this appId will return
         /// the same NamedCache instance.
         /// </summary>
-        private static NamedCache GetOrCreateNamedCache(uint appId, NamedCacheCreator nsCreator)
+        private static NamedCache GetOrCreateNamedCache(uint appId, NamedCacheCreator cacheCreator)
         {
             NamedCache cache;
 
@@ -178,7 +178,7 @@ namespace Sydavan.Client
             //
             try
             {
-                if (nsCreator == null)
+                if (cacheCreator == null)
                 {
                     // Runs outside the lock so a slow constructor does not block lookups of other
                     // AppIds.
@@ -186,7 +186,7 @@ namespace Sydavan.Client
                 }
                 else
                 {
-                    cache = nsCreator(appId);
+                    cache = cacheCreator(appId);
                 }
 
                 // Fire event after cache is instantiated

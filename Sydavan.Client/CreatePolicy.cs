@@ -487,10 +487,10 @@ namespace Sydavan.Client
                 // to NotSupportedException.
                 if (_coherencyPolicy.GetType() == typeof(PollingCoherencyPolicy))
                 {
-                    PollingCoherencyPolicy polPolicy = _coherencyPolicy as PollingCoherencyPolicy;
+                    PollingCoherencyPolicy pollingPolicy = _coherencyPolicy as PollingCoherencyPolicy;
 
                     createInfo.DefaultCoherencyPolicy = GeoServerCoherencyPolicy.Polling;
-                    createInfo.CoherencyInterval = polPolicy.CoherencyInterval;
+                    createInfo.CoherencyInterval = pollingPolicy.CoherencyInterval;
                 }
                 else if (_coherencyPolicy.GetType() == typeof(NotifyCoherencyPolicy))
                 {

@@ -80,18 +80,18 @@ namespace Sydavan.Client
         
         private void DecodeParams()
         {
-            int eiLength = BitConverter.ToInt32(_invokeParam, 0);
-            if (eiLength > 0)
+            int eventInfoLength = BitConverter.ToInt32(_invokeParam, 0);
+            if (eventInfoLength > 0)
             {
                 System.Text.Encoding enc = new System.Text.UTF8Encoding(false, true);
-                this._eventInfo = enc.GetString(_invokeParam, 4, eiLength);
+                this._eventInfo = enc.GetString(_invokeParam, 4, eventInfoLength);
             }
             else
             {
                 _eventInfo = string.Empty;
             }
-            this._payload = new byte[_invokeParam.Length - 4 - eiLength];
-            Buffer.BlockCopy(_invokeParam, 4 + eiLength, _payload, 0, this._payload.Length);
+            this._payload = new byte[_invokeParam.Length - 4 - eventInfoLength];
+            Buffer.BlockCopy(_invokeParam, 4 + eventInfoLength, _payload, 0, this._payload.Length);
             _invokeParam = null;
             _paramDecoded = true;
         }

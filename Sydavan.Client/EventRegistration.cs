@@ -139,15 +139,15 @@ namespace Sydavan.Client
                             NamedCache.ObjectExpiredEventHandler eventHandler = this.handlers;
                             if (eventHandler != null)
                             {
-                                NamedCacheObjExpiredEventArgs daArgsFixup = new NamedCacheObjExpiredEventArgs(daArgs.Key, daArgs.AppId, daArgs.EventCode);
+                                NamedCacheObjExpiredEventArgs cacheEventArgs = new NamedCacheObjExpiredEventArgs(daArgs.Key, daArgs.AppId, daArgs.EventCode);
                                 try
                                 {
-                                    eventHandler(namedCache, daArgsFixup);
+                                    eventHandler(namedCache, cacheEventArgs);
                                 }
                                 catch // exceptions from handler delegates are ignored
                                 {                                    
                                 }
-                                daArgs.ObjectDisposition = daArgsFixup.NamedCacheObjDisposition;
+                                daArgs.ObjectDisposition = cacheEventArgs.NamedCacheObjDisposition;
                             }
                             break;
                         }

@@ -166,16 +166,16 @@ namespace Sydavan.Client
       {
         // A new collection is built on every read, so each call returns a fresh snapshot and
         // changes to the server-side parent list are not seen by earlier results.
-        Collection<CachedObjectId> c = new Collection<CachedObjectId>();
+        Collection<CachedObjectId> parents = new Collection<CachedObjectId>();
         foreach ( StateServerKey k in _metadata.Parents )
         {
           // Each StateServerKey parent is wrapped as a CachedObjectId; an empty parent list yields
           // an empty collection, not null.
-          c.Add( new CachedObjectId( k ) );
+          parents.Add( new CachedObjectId( k ) );
         }
         // Wrapping in ReadOnlyCollection stops callers from adding or removing parents through the
         // returned value.
-        return new ReadOnlyCollection<CachedObjectId>( c );
+        return new ReadOnlyCollection<CachedObjectId>( parents );
       }
     }
 
