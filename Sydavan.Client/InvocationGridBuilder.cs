@@ -80,7 +80,7 @@ namespace Sydavan.Client
 				}
 				// Limit is in UTF-8 bytes, not characters, and is exclusive: at most 255 bytes are
 				// allowed.
-				if (Encoding.UTF8.GetByteCount(value) >= 256)
+				if (Encoding.UTF8.GetByteCount(value) >= MAX_GRID_NAME_LENGTH)
 				{
 					throw new ArgumentException("UTF-8 representation of Invocation Grid Name exceeds allowable length", "name");
 				}
@@ -704,7 +704,7 @@ namespace Sydavan.Client
 
 		private static readonly System.Threading.SemaphoreSlim s_invokeSemaphore = new System.Threading.SemaphoreSlim(MAX_CONCURRENT_INVOKES, MAX_CONCURRENT_INVOKES);
 
-		private static readonly TimeSpan InfiniteTimeSpan = new TimeSpan(0, 0, 0, 0, -1);
+		private static readonly TimeSpan InfiniteTimeSpan = new TimeSpan(0, 0, 0, 0, Timeout.Infinite);
 
 		/// <summary>
 		/// Blocks until a slot is free. Each successful call must be paired with exactly one
