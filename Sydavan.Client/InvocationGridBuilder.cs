@@ -80,7 +80,7 @@ namespace Sydavan.Client
 				}
 				// Limit is in UTF-8 bytes, not characters, and is exclusive: at most 255 bytes are
 				// allowed.
-				if (Encoding.UTF8.GetByteCount(value) >= 256)
+				if (Encoding.UTF8.GetByteCount(value) >= MAX_GRID_NAME_LENGTH)
 				{
 					throw new ArgumentException("UTF-8 representation of Invocation Grid Name exceeds allowable length", "name");
 				}
@@ -128,11 +128,9 @@ namespace Sydavan.Client
 			}
 			set
 			{
-				int? num = value;
-				int? num2 = 0;
 				// Null is allowed and means unset; only negative values are rejected, and 0 is
 				// accepted.
-				if (num.GetValueOrDefault() < num2.GetValueOrDefault() && num.HasValue)
+				if (value.GetValueOrDefault() < 0 && value.HasValue)
 				{
 					throw new ArgumentOutOfRangeException("MaxWorkerCacheKB", StringResources.ERR_InvalidMaxWorkerCacheKB);
 				}
@@ -225,15 +223,15 @@ namespace Sydavan.Client
 			{
 				return;
 			}
-			Guid value;
+			Guid moduleVersionId;
 			// The presence check before recursing stops cycles in the reference graph and avoids
 			// uploading the same assembly twice.
-			if (Dependencies.TryGetValue(manifestAssemblyName, out value))
+			if (Dependencies.TryGetValue(manifestAssemblyName, out moduleVersionId))
 			{
 				return;
 			}
-			value = dependency.ManifestModule.ModuleVersionId;
-			Dependencies.Add(manifestAssemblyName, value);
+			moduleVersionId = dependency.ManifestModule.ModuleVersionId;
+			Dependencies.Add(manifestAssemblyName, moduleVersionId);
 			AssemblyName[] referencedAssemblies = dependency.GetReferencedAssemblies();
 			foreach (AssemblyName assemblyName in referencedAssemblies)
 			{
@@ -353,18 +351,18 @@ namespace Sydavan.Client
 			InvocationGrid invocationGridInstance = new InvocationGrid(this);
 			CreateInfo createInfo = new CreateInfo(LingerTime, autoVersion: false, ObjectPreemptionPriority.NotPreemptable, null, allowUpdateOnCall: true);
 			bool lockAcquired = false;
-			using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(GridId), createInfo, lockWhenReading: false, null, null))
+			using (InvokeObjectAccessor lockAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(GridId), createInfo, lockWhenReading: false, null, null))
 			{
 				try
 				{
-					invokeObjectAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
+					lockAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
 					lockAcquired = true;
-					using (InvokeObjectAccessor invokeObjectAccessor2 = new InvokeObjectAccessor(invocationGridInstance.GridKey, createInfo, lockWhenReading: false, delegate(Stream stream, object obj)
+					using (InvokeObjectAccessor gridAccessor = new InvokeObjectAccessor(invocationGridInstance.GridKey, createInfo, lockWhenReading: false, delegate(Stream stream, object obj)
 					{
 						((InvocationGrid)obj).Serialize(stream);
 					}, (Stream stream) => InvocationGrid.Deserialize(stream)))
 					{
-						InvocationGrid existingObject = invokeObjectAccessor2.GetExistingObject<InvocationGrid>(readWithLock: false, out bool found);
+						InvocationGrid existingObject = gridAccessor.GetExistingObject<InvocationGrid>(readWithLock: false, out bool found);
 						if (found && existingObject != null)
 						{
 							return existingObject;
@@ -377,7 +375,7 @@ namespace Sydavan.Client
 					{
 						try
 						{
-							invokeObjectAccessor.Delete();
+							lockAccessor.Delete();
 						}
 						catch
 						{
@@ -395,19 +393,19 @@ namespace Sydavan.Client
 			TimeSpan lingerTime = TimeSpan.FromSeconds(5.0);
 			CreateInfo createInfo = new CreateInfo(lingerTime, autoVersion: false, ObjectPreemptionPriority.NotPreemptable, null, allowUpdateOnCall: true);
 			bool lockAcquired = false;
-			using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(GridId), createInfo, lockWhenReading: false, null, null))
+			using (InvokeObjectAccessor lockAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(GridId), createInfo, lockWhenReading: false, null, null))
 			{
 				try
 				{
-					invokeObjectAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
+					lockAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
 					lockAcquired = true;
-					CreateInfo createInfo2 = new CreateInfo(MinLingerTime, autoVersion: false, ObjectPreemptionPriority.NotPreemptable, null, allowUpdateOnCall: true);
-					using (InvokeObjectAccessor invokeObjectAccessor2 = new InvokeObjectAccessor(invocationGridInstance.GridKey, createInfo2, lockWhenReading: false, delegate(Stream stream, object obj)
+					CreateInfo gridCreateInfo = new CreateInfo(MinLingerTime, autoVersion: false, ObjectPreemptionPriority.NotPreemptable, null, allowUpdateOnCall: true);
+					using (InvokeObjectAccessor gridAccessor = new InvokeObjectAccessor(invocationGridInstance.GridKey, gridCreateInfo, lockWhenReading: false, delegate(Stream stream, object obj)
 					{
 						((InvocationGrid)obj).Serialize(stream);
 					}, (Stream stream) => InvocationGrid.Deserialize(stream)))
 					{
-						return invokeObjectAccessor2.GetAndUpdateInvocationGrid<InvocationGrid>(trigger);
+						return gridAccessor.GetAndUpdateInvocationGrid<InvocationGrid>(trigger);
 					}
 				}
 				finally
@@ -416,7 +414,7 @@ namespace Sydavan.Client
 					{
 						try
 						{
-							invokeObjectAccessor.Delete();
+							lockAccessor.Delete();
 						}
 						catch
 						{
@@ -462,7 +460,7 @@ namespace Sydavan.Client
 							else
 							{
 								stringBuilder.Append("One or more InvocationGrid workers failed to start. Workers started: ");
-								invokeOnceResult.Result.Aggregate(stringBuilder, (StringBuilder sb, string mn) => sb.Append((sb.Length == 0) ? "" : ", ").Append(mn));
+								invokeOnceResult.Result.Aggregate(stringBuilder, (StringBuilder sb, string machineName) => sb.Append((sb.Length == 0) ? "" : ", ").Append(machineName));
 							}
 							throw new InvocationGridTimeoutException(stringBuilder.ToString());
 						}
@@ -491,12 +489,12 @@ namespace Sydavan.Client
 
 		internal static void Unload(InvocationGrid grid)
 		{
-			using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(grid.GridId), grid.LingerTime, lockWhenReading: false, null, null))
+			using (InvokeObjectAccessor lockAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(grid.GridId), grid.LingerTime, lockWhenReading: false, null, null))
 			{
 				bool lockAcquired = false;
 				try
 				{
-					invokeObjectAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
+					lockAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
 					lockAcquired = true;
 					// Caches are detached from the grid before its objects are deleted. A key that
 					// is already gone is ignored, so Unload can be repeated.
@@ -510,9 +508,9 @@ namespace Sydavan.Client
 					{
 						try
 						{
-							using (InvokeObjectAccessor invokeObjectAccessor2 = new InvokeObjectAccessor(key, grid.LingerTime, lockWhenReading: false, null, null))
+							using (InvokeObjectAccessor keyAccessor = new InvokeObjectAccessor(key, grid.LingerTime, lockWhenReading: false, null, null))
 							{
-								invokeObjectAccessor2.Delete();
+								keyAccessor.Delete();
 							}
 						}
 						catch (ObjectNotFoundException)
@@ -530,7 +528,7 @@ namespace Sydavan.Client
 					{
 						try
 						{
-							invokeObjectAccessor.Delete();
+							lockAccessor.Delete();
 						}
 						catch
 						{
@@ -607,8 +605,7 @@ namespace Sydavan.Client
 					}
 				}))
 				{
-					ActiveGridList existingList = invokeObjectAccessor.GetExistingObject<ActiveGridList>(readWithLock: false, out bool _);
-					activeGridList = existingList;
+					activeGridList = invokeObjectAccessor.GetExistingObject<ActiveGridList>(readWithLock: false, out bool _);
 					if (activeGridList != null)
 					{
 						foreach (StateServerKey item in activeGridList)
@@ -631,19 +628,19 @@ namespace Sydavan.Client
 			bool lockAcquired = false;
 			// The lock key is derived from the hash of the stored key. This only matches the lock
 			// used by Load if that hash equals the grid id.
-			using (InvokeObjectAccessor invokeObjectAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(gridKey.StorlibKey.GetHashCode()), createInfo, lockWhenReading: false, null, null))
+			using (InvokeObjectAccessor lockAccessor = new InvokeObjectAccessor(InvocationGridKeyHelper.GetLockObjectKey(gridKey.StorlibKey.GetHashCode()), createInfo, lockWhenReading: false, null, null))
 			{
 				try
 				{
-					invokeObjectAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
+					lockAccessor.CreateLockedObject(SydavanNull.Value, LockObjectWaitTimeout);
 					lockAcquired = true;
-					CreateInfo createInfo2 = new CreateInfo(MinLingerTime, autoVersion: false, ObjectPreemptionPriority.NotPreemptable, null, allowUpdateOnCall: true);
-					using (InvokeObjectAccessor invokeObjectAccessor2 = new InvokeObjectAccessor(gridKey, createInfo2, lockWhenReading: false, delegate(Stream stream, object obj)
+					CreateInfo gridCreateInfo = new CreateInfo(MinLingerTime, autoVersion: false, ObjectPreemptionPriority.NotPreemptable, null, allowUpdateOnCall: true);
+					using (InvokeObjectAccessor gridAccessor = new InvokeObjectAccessor(gridKey, gridCreateInfo, lockWhenReading: false, delegate(Stream stream, object obj)
 					{
 						((InvocationGrid)obj).Serialize(stream);
 					}, (Stream stream) => InvocationGrid.Deserialize(stream)))
 					{
-						invokeObjectAccessor2.GetAndUpdateInvocationGrid<InvocationGrid>(SignalingTrigger.UpdateIGObjectMetadata);
+						gridAccessor.GetAndUpdateInvocationGrid<InvocationGrid>(SignalingTrigger.UpdateIGObjectMetadata);
 					}
 				}
 				finally
@@ -652,7 +649,7 @@ namespace Sydavan.Client
 					{
 						try
 						{
-							invokeObjectAccessor.Delete();
+							lockAccessor.Delete();
 						}
 						catch
 						{
@@ -707,7 +704,7 @@ namespace Sydavan.Client
 
 		private static readonly System.Threading.SemaphoreSlim s_invokeSemaphore = new System.Threading.SemaphoreSlim(MAX_CONCURRENT_INVOKES, MAX_CONCURRENT_INVOKES);
 
-		private static readonly TimeSpan InfiniteTimeSpan = new TimeSpan(0, 0, 0, 0, -1);
+		private static readonly TimeSpan InfiniteTimeSpan = new TimeSpan(0, 0, 0, 0, Timeout.Infinite);
 
 		/// <summary>
 		/// Blocks until a slot is free. Each successful call must be paired with exactly one
