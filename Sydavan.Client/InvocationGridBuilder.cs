@@ -130,7 +130,7 @@ namespace Sydavan.Client
 			{
 				// Null is allowed and means unset; only negative values are rejected, and 0 is
 				// accepted.
-				if (value.GetValueOrDefault() < 0 && value.HasValue)
+				if (value < 0)
 				{
 					throw new ArgumentOutOfRangeException("MaxWorkerCacheKB", StringResources.ERR_InvalidMaxWorkerCacheKB);
 				}
