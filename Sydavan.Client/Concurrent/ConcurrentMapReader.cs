@@ -318,12 +318,12 @@ namespace Client
 					}
 
 					// Mapped memory file stream.
-					ChunkBuffer ms = _useMemoryMappedFiles ? new ChunkBuffer () : null;
+					ChunkBuffer mmfBuffer = _useMemoryMappedFiles ? new ChunkBuffer () : null;
 					try {
 						// List of key-value chunk requests.
 						List<Task> requestedChunksTaskList = new List<Task> ();
 						// Key list container.
-						KeyList<TKey, TValue> keyList = new KeyList<TKey, TValue> (172, true, _useMemoryMappedFiles, ms);
+						KeyList<TKey, TValue> keyList = new KeyList<TKey, TValue> (172, true, _useMemoryMappedFiles, mmfBuffer);
 
 						foreach (int part in partitions) {
 							keyList.Initialize (part, _mapId, false);
@@ -338,8 +338,8 @@ namespace Client
 						}
 
 						// deallocate memory mapped file since hasn't been used by any MemoryStream
-						if (ms != null) {
-							ms.DeallocateMMF();
+						if (mmfBuffer != null) {
+							mmfBuffer.DeallocateMMF();
 						}
 
 						// Wait for all outstanding tasks to complete.
@@ -367,8 +367,8 @@ namespace Client
 						throw;
 					} finally {
 						// deallocate memory mapped file also when a partition failed
-						if (ms != null) {
-							ms.DeallocateMMF ();
+						if (mmfBuffer != null) {
+							mmfBuffer.DeallocateMMF ();
 						}
 					}
 
@@ -409,12 +409,12 @@ namespace Client
 							true
 						);
 
-						int iDownVersion = 0;
+						int responseFlags = 0;
 
 						// create data accessor
 						NamedMapDataAccessor dataAccessor = new NamedMapDataAccessor ();
 						ReadResult readResult = dataAccessor.ReadData (mapKey,
-							requestBuffer.GetBuffer (), (int)requestBuffer.Length, ref emptyResponseBuffer, out iDownVersion);
+							requestBuffer.GetBuffer (), (int)requestBuffer.Length, ref emptyResponseBuffer, out responseFlags);
 
 						// process response
 						if (readResult.Status != StateServerResult.RESULT_SUCCESS) {
@@ -423,7 +423,7 @@ namespace Client
 								string.Format ("Cannot read a key-value chunk: {0}", readResult.Status.ToString ()));
 						}
 
-						if ((iDownVersion & 0x4) > 0) {
+						if ((responseFlags & 0x4) > 0) {
 							_bRebuildPartionMap = true;
 						}
 
@@ -490,8 +490,8 @@ namespace Client
 			/// <returns>a deserialized object</returns>
 			public override T Deserialize (Stream stream)
 			{
-				BinaryFormatter grabber = new BinaryFormatter ();
-				T result = (T)grabber.Deserialize (stream);
+				BinaryFormatter deserializer = new BinaryFormatter ();
+				T result = (T)deserializer.Deserialize (stream);
 				return result;
 			}
 
@@ -653,22 +653,22 @@ namespace Client
 
 				HashSet<int?> usedPartition = new HashSet<int?> ();
 				HashSet<int?> partitions = new HashSet<int?> ();
-				int[] partsitionToRead = new int[numItems];
+				int[] partitionsToRead = new int[numItems];
 				int currentItemIndex = 0;
 
 				// Host by host, pick an unused partition whose remainder
 				// matches the next index to fill.
 				do {
-					foreach (System.Net.IPAddress seed in _mapping.Keys) {				
-						_mapping.TryGetValue (seed, out partitions);
+					foreach (System.Net.IPAddress host in _mapping.Keys) {				
+						_mapping.TryGetValue (host, out partitions);
 						foreach (int item in partitions) {
 							if (!usedPartition.Contains (item)) {
 								if (item % numItems == currentItemIndex) {
 									usedPartition.Add (item);		
-									partsitionToRead [currentItemIndex] = item;
+									partitionsToRead [currentItemIndex] = item;
 									currentItemIndex++;
 									if (currentItemIndex == numItems) {
-										return partsitionToRead;
+										return partitionsToRead;
 									}
 									break;
 								}

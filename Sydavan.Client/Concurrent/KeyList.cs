@@ -104,24 +104,24 @@ namespace Sydavan.Client.Concurrent
             this._valueLengths = new int[_numKeys];
             this._keyOrder = new int[_numKeys];
 
-            Structures.HSV_KVAL_HDR h_kvlal_hdr = new Structures.HSV_KVAL_HDR();
-            Structures.HSV_KVAL_FIXEDVAL_HDR h_kvlal_fixed_hdr = new Structures.HSV_KVAL_FIXEDVAL_HDR();
+            Structures.HSV_KVAL_HDR h_kval_hdr = new Structures.HSV_KVAL_HDR();
+            Structures.HSV_KVAL_FIXEDVAL_HDR h_kval_fixed_hdr = new Structures.HSV_KVAL_FIXEDVAL_HDR();
 
             for (int i = 0; i < _numKeys; i++)
             {
                 if (hasFixedValues)
                 {
-                    Structures.read_HSV_KVAL_FIXEDVAL_HDR(keylist, h_kvlal_fixed_hdr);
-                    this._keyIds[i] = h_kvlal_fixed_hdr.key_id;
-                    this._keyLengths[i] = h_kvlal_fixed_hdr.keylen;
+                    Structures.read_HSV_KVAL_FIXEDVAL_HDR(keylist, h_kval_fixed_hdr);
+                    this._keyIds[i] = h_kval_fixed_hdr.key_id;
+                    this._keyLengths[i] = h_kval_fixed_hdr.keylen;
                     this._valueLengths[i] = maxValueLength;
                 }
                 else
                 {
-                    Structures.read_HSV_KVAL_HDR(keylist, h_kvlal_hdr);
-                    this._keyIds[i] = h_kvlal_hdr.key_id;
-                    this._keyLengths[i] = h_kvlal_hdr.keylen;
-                    this._valueLengths[i] = h_kvlal_hdr.vallen;
+                    Structures.read_HSV_KVAL_HDR(keylist, h_kval_hdr);
+                    this._keyIds[i] = h_kval_hdr.key_id;
+                    this._keyLengths[i] = h_kval_hdr.keylen;
+                    this._valueLengths[i] = h_kval_hdr.vallen;
                 }
                 // The offset points just past the entry header, at the key bytes; ReadKeys seeks
                 // here to deserialize.
@@ -145,7 +145,7 @@ namespace Sydavan.Client.Concurrent
             // and body disagree.
             if (keylist.Position != keylist.Length)
             {
-                throw new KeyListException(String.Format("There is more data in the key list to be read, after all keys were read - buffer's position: {0}, buffer's length: {1}, key's length: {2}", keylist.Position, keylist.Length, h_kvlal_hdr.keylen));
+                throw new KeyListException(String.Format("There is more data in the key list to be read, after all keys were read - buffer's position: {0}, buffer's length: {1}, key's length: {2}", keylist.Position, keylist.Length, h_kval_hdr.keylen));
             }
 
             return buf;
@@ -283,11 +283,11 @@ namespace Sydavan.Client.Concurrent
 
                 // Loop through all entries in key-list stream
 
-                for (int keyLists = 0; keyLists < _numKeys; keyLists++)
+                for (int keyIndex = 0; keyIndex < _numKeys; keyIndex++)
                 {
                     TKey key;
                     try {
-                        byteBufferInputStream.InnerMemoryStream.Position = _keyOffsets[keyLists];
+                        byteBufferInputStream.InnerMemoryStream.Position = _keyOffsets[keyIndex];
 
                         key = customSerializer.Deserialize(byteBufferInputStream.InnerMemoryStream);
                     } catch (SerializationException e) {
@@ -312,7 +312,7 @@ namespace Sydavan.Client.Concurrent
 
                     // The deserializer must consume exactly the key's recorded length, otherwise
                     // the serializer and stored bytes disagree.
-                    if ((keyListStream.Position - _keyOffsets[keyLists]) != _keyLengths[keyLists])
+                    if ((keyListStream.Position - _keyOffsets[keyIndex]) != _keyLengths[keyIndex])
                     {
                         throw new KeyListException("Unable to deserialize key, the key's length is incorrect");
                     }

@@ -35,20 +35,20 @@ namespace Sydavan.Client.Concurrent
 
             using (MemoryStream descMs = new MemoryStream(descriptor))
             {
-                byte[] tempVarAlignedLength = new byte[sizeof(long)];
+                byte[] longBytes = new byte[sizeof(long)];
                 // The descriptor has the byte length at offset 12 and two handle halves at 24 and
                 // 32, each 8 bytes read in machine byte order.
                 descMs.Position = 12; //file contigious length
-                descMs.Read(tempVarAlignedLength, 0, sizeof(long));
-                long alineLen = BitConverter.ToInt64(tempVarAlignedLength, 0);
+                descMs.Read(longBytes, 0, sizeof(long));
+                long alignedLength = BitConverter.ToInt64(longBytes, 0);
 
                 descMs.Position = 24;
-                descMs.Read(tempVarAlignedLength, 0, sizeof(long));
-                long unixHandleHi = BitConverter.ToInt64(tempVarAlignedLength, 0);
+                descMs.Read(longBytes, 0, sizeof(long));
+                long unixHandleHi = BitConverter.ToInt64(longBytes, 0);
 
                 descMs.Position = 32;
-                descMs.Read(tempVarAlignedLength, 0, sizeof(long));
-                long unixHandleLo = BitConverter.ToInt64(tempVarAlignedLength, 0);
+                descMs.Read(longBytes, 0, sizeof(long));
+                long unixHandleLo = BitConverter.ToInt64(longBytes, 0);
 
                 // The section name is the prefix followed by both handle halves as lowercase hex,
                 // with no padding.
@@ -57,14 +57,14 @@ namespace Sydavan.Client.Concurrent
                 //Support for only LocalHost for now
                 MemoryMappedFile mmf = MemoryMappedFile.OpenExisting(shmoArea, MemoryMappedFileRights.FullControl);
 
-                buffer = new byte[alineLen];
+                buffer = new byte[alignedLength];
                 using (MemoryMappedViewStream stream = mmf.CreateViewStream())
                 {
                     BinaryReader reader = new BinaryReader(stream);
                     // The mapped bytes are copied into a managed array, so the returned stream
                     // does not depend on the view staying open; lengths above int range are cut by
                     // the cast.
-                    reader.Read(buffer, 0, (int)alineLen);
+                    reader.Read(buffer, 0, (int)alignedLength);
                 }
                 mmf.Dispose();
 

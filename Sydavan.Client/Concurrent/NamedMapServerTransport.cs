@@ -113,9 +113,9 @@ namespace Sydavan.Client.Concurrent
                 flags |= (byte)HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_FIXED_VALUE_SIZE;
             HsvProtocol.Structures.write_HSV_KVLIST_HDR(memoryStream, flags, NamedMapConstants.HASHTABLE_SIZE, 1, _fixedValueLength ? _valueLength : 0);
 
-            StateServerKey key2 = GetStateServerKey(_appId, partition, NamedMapTransportConstants.MapPutOperation, true);            
+            StateServerKey serverKey = GetStateServerKey(_appId, partition, NamedMapTransportConstants.MapPutOperation, true);            
 
-            var returnCode = WriteChunkOut(key2, memoryStream, numberOfEntries: 1, numberOfBlocks: numBlocks, availabilityModel: this.AvailabilityMode);            
+            var returnCode = WriteChunkOut(serverKey, memoryStream, numberOfEntries: 1, numberOfBlocks: numBlocks, availabilityMode: this.AvailabilityMode);            
             return returnCode;
         }
 
@@ -169,7 +169,7 @@ namespace Sydavan.Client.Concurrent
 
             byte[] keySerializedBytes = SerializeKeyAndGetPartition((TKey)key, _keySerializer, true, NamedMapTransportConstants.PartitionCount, out partition);
 
-            StateServerKey key2 = GetStateServerKey(_appId, partition, NamedMapTransportConstants.MapGetOperation, true);
+            StateServerKey serverKey = GetStateServerKey(_appId, partition, NamedMapTransportConstants.MapGetOperation, true);
 
             BufferDataOutputStream dataOutput = threadLocalRequestBufferStream.Value;
             dataOutput.Reset();
@@ -179,7 +179,7 @@ namespace Sydavan.Client.Concurrent
             // write buffer to server
             int returnCode = 0;
             NamedMapDataAccessor clientData = new NamedMapDataAccessor();
-            ReadResult readStatus = clientData.ReadData(key2, dataOutput.Buffer.GetBuffer(), (int)dataOutput.BaseStream.Length, out returnCode);
+            ReadResult readStatus = clientData.ReadData(serverKey, dataOutput.Buffer.GetBuffer(), (int)dataOutput.BaseStream.Length, out returnCode);
             if(readStatus.Status == StateServerResult.FAILURE || (readStatus.Bytes != null && readStatus.Bytes.Length == 0))
                 return null;
 
@@ -263,7 +263,7 @@ namespace Sydavan.Client.Concurrent
             return (int)(Hash.GetHash(keySerializedBytes) % numPartitions);
         }
 
-        public static int WriteChunkOut(StateServerKey key, MemoryStream chunk, int numberOfEntries, int numberOfBlocks, AvailabilityMode availabilityModel) {
+        public static int WriteChunkOut(StateServerKey key, MemoryStream chunk, int numberOfEntries, int numberOfBlocks, AvailabilityMode availabilityMode) {
             int numBytesSent = Math.Max(NamedMapTransportConstants.MinChunkBlocks, numberOfBlocks) * NamedMapTransportConstants.BlockOffsetEntrySize + HsvProtocol.Structures.sizeof_HSV_KVLIST_HDR;
             ObjectArray<Object> data = new ObjectArray<Object>(chunk.ToArray(), 0, (int)chunk.Length);
 
@@ -272,7 +272,7 @@ namespace Sydavan.Client.Concurrent
             int status = 0;
 
             for(int i = 0; i < NamedMapTransportConstants.MaxChunkWriteAttempts && returnCode == NamedMapTransportConstants.ChunkRetry; i++) {
-                cpAccessor.Put(data.bytes, data.offset, data.count, numBytesSent, numberOfEntries, (availabilityModel == AvailabilityMode.NoReplicas) ? NamedMapConstants.SOSSLIB_PUT_USE_NO_REPLICAS : 0, ref returnCode, ref status);
+                cpAccessor.Put(data.bytes, data.offset, data.count, numBytesSent, numberOfEntries, (availabilityMode == AvailabilityMode.NoReplicas) ? NamedMapConstants.SOSSLIB_PUT_USE_NO_REPLICAS : 0, ref returnCode, ref status);
             }
 
             if(returnCode == NamedMapTransportConstants.ChunkRetry) {

@@ -25,11 +25,11 @@ namespace Sydavan.Client.Concurrent
 
         private uint _appId;
         private int _partition;
-        private AvailabilityMode _availabilityModel;
+        private AvailabilityMode _availabilityMode;
         private bool _isGatewayListStale;
 
         public OutputChunk(uint appId, int partition, CustomSerializer<TKey> keySerializer, CustomSerializer<TValue> valueSerializer,
-            bool fixedValueLength, int valueLength, AvailabilityMode availabilityModel)
+            bool fixedValueLength, int valueLength, AvailabilityMode availabilityMode)
         {
             _fixedValueLength = fixedValueLength;
             _valueLength = valueLength;
@@ -38,7 +38,7 @@ namespace Sydavan.Client.Concurrent
 
             _appId = appId;
             _partition = partition;
-            _availabilityModel = availabilityModel;
+            _availabilityMode = availabilityMode;
         }
 
         public void Reset(ChunkBuffer buffer)
@@ -123,19 +123,19 @@ namespace Sydavan.Client.Concurrent
 
             ObjectArray<object> objectArray = new ObjectArray<object>(buffer.GetBuffer(), 0, (int)buffer.Length);
 
-            int remainingSize = 16777214;
+            int returnCode = 16777214;
             CMapKVAccessor accessor = new CMapKVAccessor(mapServerKey);
             // A result of 16777214 means retry; after 100 tries that value falls through to the
             // error check below.
-            for (int i = 0; i < 100 && remainingSize == 16777214; i++)
+            for (int i = 0; i < 100 && returnCode == 16777214; i++)
             {
                 int putMode = 0;
                 int pOutFlags = 0;
-                if (_availabilityModel == AvailabilityMode.NoReplicas)
+                if (_availabilityMode == AvailabilityMode.NoReplicas)
                 {
                     putMode = NamedMapConstants.SOSSLIB_PUT_USE_NO_REPLICAS;
                 }
-                accessor.Put(objectArray.bytes, objectArray.offset, objectArray.count, size, _numberOfKeys, putMode, ref remainingSize, ref pOutFlags);
+                accessor.Put(objectArray.bytes, objectArray.offset, objectArray.count, size, _numberOfKeys, putMode, ref returnCode, ref pOutFlags);
                 // Flag bit 4 asks the loader to refresh its connection pool before the next send
                 // of this chunk.
                 if ((pOutFlags & 4) > 0)
@@ -146,12 +146,12 @@ namespace Sydavan.Client.Concurrent
 
             // Results of 16777213 and from 6 to 16777213 count as success; anything else gives
             // the buffer back to the pool, as the sending task cannot, and throws.
-            if (remainingSize == 16777215
-                || remainingSize < 6
-                || remainingSize > 16777213)
+            if (returnCode == 16777215
+                || returnCode < 6
+                || returnCode > 16777213)
             {
                 _chunkBuffer.Release();
-                throw new BulkLoaderException(String.Format("Error occurred while writing the key-value chunk. Return code: {0}", remainingSize));
+                throw new BulkLoaderException(String.Format("Error occurred while writing the key-value chunk. Return code: {0}", returnCode));
             }
 
             return _chunkBuffer;

@@ -199,7 +199,7 @@ namespace Sydavan.Client.Concurrent
 
             ResultWrapper<TResult> thisSlot = new ResultWrapper<TResult>();
             ResultWrapper<TResult> mapResult = null;
-            bool callerMerge = false;
+            bool resultExists = false;
 
             CustomSerializer<TKey> keySerializer = (CustomSerializer<TKey>)Utils.Instantiate(_operationParameters.keySerializer);
             CustomSerializer<TValue> valueSerializer = (CustomSerializer<TValue>)Utils.Instantiate(_operationParameters.valueSerializer);
@@ -238,8 +238,8 @@ namespace Sydavan.Client.Concurrent
 
                     mapResult = new ResultWrapper<TResult>();
 
-                    mapResult._result = _namedMapInvokable.EvalPartialKeySet(ctx, (TParam)_invocationParameterObject, out callerMerge);
-                    if (callerMerge)
+                    mapResult._result = _namedMapInvokable.EvalPartialKeySet(ctx, (TParam)_invocationParameterObject, out resultExists);
+                    if (resultExists)
                     {
                         mapResult._initialized = true;
                         Merge(thisSlot, mapResult);
@@ -289,10 +289,10 @@ namespace Sydavan.Client.Concurrent
         {
             public ResultWrapper<TResult> Eval(int? toEval, ParallelOperationParameters param)
             {
-                RunParallelOperation<TKey, TValue, TParam, TResult> ro = new RunParallelOperation<TKey, TValue, TParam, TResult>(param);
+                RunParallelOperation<TKey, TValue, TParam, TResult> parallelOperation = new RunParallelOperation<TKey, TValue, TParam, TResult>(param);
 
-                ResultWrapper<TResult> result = ro.RunEvalForTheLocalPartitions();
-                ro.Dispose();
+                ResultWrapper<TResult> result = parallelOperation.RunEvalForTheLocalPartitions();
+                parallelOperation.Dispose();
 
                 return result;
             }
@@ -302,10 +302,10 @@ namespace Sydavan.Client.Concurrent
                 if (first._parameters == null)
                     throw new Exception("Parameters slot was not initialized while merging the results of a named map invocation.");
 
-                RunParallelOperation<TKey, TValue, TParam, TResult> ro = new RunParallelOperation<TKey, TValue, TParam, TResult>(first._parameters);
+                RunParallelOperation<TKey, TValue, TParam, TResult> parallelOperation = new RunParallelOperation<TKey, TValue, TParam, TResult>(first._parameters);
 
-                ro.Merge(first, second);
-                ro.Dispose();
+                parallelOperation.Merge(first, second);
+                parallelOperation.Dispose();
 
                 return first;
             }
@@ -417,22 +417,22 @@ namespace Sydavan.Client.Concurrent
 
             if (result.ExceptionList != null && result.ExceptionList.Count > 0)
             {
-                MethodInvocationException mix;
+                MethodInvocationException invocationException;
                 switch (result.ExceptionList.Count)
                 {
                     case 0:
-                        mix = new MethodInvocationException(StringResources.ERR_InternalPmiException);
+                        invocationException = new MethodInvocationException(StringResources.ERR_InternalPmiException);
                         break;
                     case 1:
-                        mix = new MethodInvocationException(StringResources.ERR_UserPmiException, result.ExceptionList[0]);
+                        invocationException = new MethodInvocationException(StringResources.ERR_UserPmiException, result.ExceptionList[0]);
                         break;
                     default:
-                        mix = new MethodInvocationException(String.Format(StringResources.ERR_UserPmiExceptions, result.ExceptionList.Count), result.ExceptionList[0]);
+                        invocationException = new MethodInvocationException(String.Format(StringResources.ERR_UserPmiExceptions, result.ExceptionList.Count), result.ExceptionList[0]);
                         break;
                 }
 
-                mix.Data[@"MethodInvocationExceptions"] = result.ExceptionList;
-                throw mix;
+                invocationException.Data[@"MethodInvocationExceptions"] = result.ExceptionList;
+                throw invocationException;
             }
 
             long hostCount = hostToPartitionsMapping.GetNumberOfHosts();

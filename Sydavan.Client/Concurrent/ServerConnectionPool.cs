@@ -224,14 +224,14 @@ namespace Sydavan.Client.Concurrent
             _cancelTokenSource.Cancel();
         }
 
-        protected TaskFactory GetTaskFactoryForPartition(int PartionNum)
+        protected TaskFactory GetTaskFactoryForPartition(int partitionNumber)
         {
             TaskFactory tf;
-            _taskFactoriesPerPartition.TryGetValue(PartionNum, out tf);
+            _taskFactoriesPerPartition.TryGetValue(partitionNumber, out tf);
             if (tf == null)
             {
-                System.Reflection.MethodBase methodeName = new StackTrace().GetFrame(1).GetMethod(); //Get caller name if we got null as a result
-                string methodName = methodeName.ReflectedType.Name;
+                System.Reflection.MethodBase callerMethod = new StackTrace().GetFrame(1).GetMethod(); //Get caller name if we got null as a result
+                string methodName = callerMethod.ReflectedType.Name;
                 Logger.LogError(String.Format("Null TaskFactory was retrieved. Method name: {0}, timestamp: {1}.", methodName, DateTime.Now.ToString("s", DTFI)), true);
                 tf = _localFactory;
             }
