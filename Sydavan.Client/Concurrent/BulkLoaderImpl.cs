@@ -21,7 +21,7 @@ namespace Sydavan.Client.Concurrent
         /// Indexed by the partition returned from key serialization, so that partition must stay
         /// below 1024.
         /// </summary>
-        private OutputChunk<TKey, TValue>[] _currentChunks = new OutputChunk<TKey, TValue>[1024];
+        private OutputChunk<TKey, TValue>[] _currentChunks = new OutputChunk<TKey, TValue>[NamedMapConstants.PART_DEF_MAXPART];
         private List<Task> _writingTasks = new List<Task>();
         private uint _appId;
         private bool _fixedValueLength;
@@ -45,7 +45,7 @@ namespace Sydavan.Client.Concurrent
 
             // The pool is keyed by the creating thread's id, so loaders made on the same thread
             // share one pool and must ask for the same settings or the factory throws.
-            _chunkBufferPool = ChunkBufferPoolFactory.CreateOrGetBufferPool("BulkLoader(" + System.Threading.Thread.CurrentThread.ManagedThreadId + ")", _maxPendingChunks, 128 * 1024, false);
+            _chunkBufferPool = ChunkBufferPoolFactory.CreateOrGetBufferPool("BulkLoader(" + System.Threading.Thread.CurrentThread.ManagedThreadId + ")", _maxPendingChunks, NamedMapConstants.CHUNK_SIZE_KB * 1024, false);
 
             // A positive size from the value serializer marks every value as the same length,
             // which the chunk records in its header flags.
@@ -78,7 +78,7 @@ namespace Sydavan.Client.Concurrent
             }
             int partition = 0;
             // Serializing the key also yields the partition that picks the chunk.
-            byte[] serializedKeyBytes = NamedMapServerTransport<TKey, TValue>.SerializeKeyAndGetPartition(key, _keySerializer, true, 1024, out partition);
+            byte[] serializedKeyBytes = NamedMapServerTransport<TKey, TValue>.SerializeKeyAndGetPartition(key, _keySerializer, true, NamedMapConstants.PART_DEF_MAXPART, out partition);
             OutputChunk<TKey, TValue> outputChunk;
             bool success;
             try
@@ -168,7 +168,7 @@ namespace Sydavan.Client.Concurrent
 
         public override void Close()
         {
-            for (int i = 0; i < 1024; i++)
+            for (int i = 0; i < NamedMapConstants.PART_DEF_MAXPART; i++)
             {
                 OutputChunk<TKey, TValue> outputChunk = _currentChunks[i];
                 if (outputChunk != null)
@@ -201,7 +201,7 @@ namespace Sydavan.Client.Concurrent
             }
 
             _writingTasks.Clear();
-            for (int i = 0; i < 1024; i++)
+            for (int i = 0; i < NamedMapConstants.PART_DEF_MAXPART; i++)
             {
                 _currentChunks[i] = null;
             }

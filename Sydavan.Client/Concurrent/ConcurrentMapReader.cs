@@ -323,7 +323,7 @@ namespace Client
 						// List of key-value chunk requests.
 						List<Task> requestedChunksTaskList = new List<Task> ();
 						// Key list container.
-						KeyList<TKey, TValue> keyList = new KeyList<TKey, TValue> (172, true, _useMemoryMappedFiles, mmfBuffer);
+						KeyList<TKey, TValue> keyList = new KeyList<TKey, TValue> (NamedMapConstants.HSV_CM_RDKYS_OP, true, _useMemoryMappedFiles, mmfBuffer);
 
 						foreach (int part in partitions) {
 							keyList.Initialize (part, _mapId, false);
@@ -405,7 +405,7 @@ namespace Client
 						// send request
 						StateServerKey mapKey = NamedMapServerTransport<TKey, TValue>.GetStateServerKey (
 							_mapId, chunkRequest.GetPartition (), 
-							173,
+							NamedMapConstants.HSV_CM_RDKVPS_OP,
 							true
 						);
 
@@ -423,7 +423,7 @@ namespace Client
 								string.Format ("Cannot read a key-value chunk: {0}", readResult.Status.ToString ()));
 						}
 
-						if ((responseFlags & 0x4) > 0) {
+						if ((responseFlags & NamedMapConstants.SOSSLIB_MAP_IS_STALE) > 0) {
 							_bRebuildPartionMap = true;
 						}
 
@@ -830,7 +830,7 @@ namespace Client
 				StateServerKey smapKey = new StateServerKey ();
 				CMapKVAccessor dataAccessor = new CMapKVAccessor (smapKey);
 				int[] ipMapping = dataAccessor.GetPartMap ();
-				if (ipMapping.Length != 1024) {
+				if (ipMapping.Length != NamedMapConstants.PART_DEF_MAXPART) {
 					throw new StateServerException (null, -115, null, string.Format (
 						"Cannot read a list of SYDAVAN partitions. Length = {0}", ipMapping.Length));
 				}
@@ -838,7 +838,7 @@ namespace Client
 				HashSet<int?> partitionSet = new HashSet<int?> ();
 				System.Net.IPAddress newHostIP = System.Net.IPAddress.Parse ("0.0.0.0");
 
-				for (int i = 0; i < 1024; i++) {
+				for (int i = 0; i < NamedMapConstants.PART_DEF_MAXPART; i++) {
 					newHostIP = Utils.IPAddressFromUInt (ipMapping [i]);
 					if (mapping.ContainsKey (newHostIP)) {
 						mapping.TryGetValue (newHostIP, out partitionSet);

@@ -155,7 +155,7 @@ namespace Sydavan.Client.Concurrent
         {
             MemoryStream request = new MemoryStream(Structures.sizeof_HSV_KVLIST_HDR);
             // Flag 32 asks the server to leave key bytes out of the list; 0 asks for them.
-            Structures.write_HSV_KVLIST_HDR(request, _omitKeys?(byte)32:(byte)0x00, 0, 0, 0);
+            Structures.write_HSV_KVLIST_HDR(request, _omitKeys?NamedMapConstants.KVL_FLAG_OMIT_KEYS:(byte)0x00, 0, 0, 0);
 
             var keyListKey = NamedMapServerTransport<TKey, TValue>.GetStateServerKey(appId, partitionNumber, _operation, true);
 
@@ -269,7 +269,7 @@ namespace Sydavan.Client.Concurrent
             HashSet<TKey> keysList = new HashSet<TKey>();
 
             // Get key-list from each partition
-            for (int part = 0; part < 1024; part++)
+            for (int part = 0; part < NamedMapConstants.PART_DEF_MAXPART; part++)
             {
                 ChunkBuffer keyListBuffer = Initialize(part, appId);
 

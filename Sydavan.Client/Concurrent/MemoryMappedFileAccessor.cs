@@ -52,7 +52,7 @@ namespace Sydavan.Client.Concurrent
 
                 // The section name is the prefix followed by both handle halves as lowercase hex,
                 // with no padding.
-                string shmoArea = string.Format("{0}{1}{2}", "Global\\sydavan_", unixHandleHi.ToString("X").ToLower(), unixHandleLo.ToString("X").ToLower());
+                string shmoArea = string.Format("{0}{1}{2}", NamedMapConstants.MMFNamePrefix, unixHandleHi.ToString("X").ToLower(), unixHandleLo.ToString("X").ToLower());
 
                 //Support for only LocalHost for now
                 MemoryMappedFile mmf = MemoryMappedFile.OpenExisting(shmoArea, MemoryMappedFileRights.FullControl);

@@ -129,17 +129,17 @@ namespace Sydavan.Client.Concurrent
         }
 
         public ObjectWithVersionAndTimeStamp<TValue> Put(object key, TValue value) {
-            int version = GeneralPutCall(key, null, value, 0, (byte)HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON);
+            int version = GeneralPutCall(key, null, value, NamedMapConstants.HSV_NULL_VERNO, (byte)HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON);
             return new ObjectWithVersionAndTimeStamp<TValue>(version, value);
         }
 
         public ObjectWithVersionAndTimeStamp<TValue> Put(byte[] keyBytes, TValue value) {
-            int version = GeneralPutCall(null, keyBytes, value, 0, (byte)HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON);
+            int version = GeneralPutCall(null, keyBytes, value, NamedMapConstants.HSV_NULL_VERNO, (byte)HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON);
             return new ObjectWithVersionAndTimeStamp<TValue>(version, value);
         }
 
         public ObjectWithVersionAndTimeStamp<TValue> Insert(TKey key, TValue value) {
-            int returnCode = GeneralPutCall(key, null, value, 1, (byte)HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON);
+            int returnCode = GeneralPutCall(key, null, value, NamedMapConstants.HSV_NEW_VERNO, (byte)HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON);
             if(returnCode == NamedMapTransportConstants.VersionFailed) { // NCSKV_VER_FAILED
                 return null; // version set failed
             }
@@ -148,7 +148,7 @@ namespace Sydavan.Client.Concurrent
         }
 
         public ObjectWithVersionAndTimeStamp<TValue> Update(TKey key, TValue value) {
-            int returnCode = GeneralPutCall(key, null, value, 2, (byte)HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON);
+            int returnCode = GeneralPutCall(key, null, value, NamedMapConstants.HSV_ANY_VERNO, (byte)HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON);
             if(returnCode == NamedMapTransportConstants.VersionFailed) { // NCSKV_VER_FAILED
                 return null; // version set failed
             }
@@ -161,7 +161,7 @@ namespace Sydavan.Client.Concurrent
             return returnCode != NamedMapTransportConstants.VersionFailed; // NCSKV_VER_FAILED
         }
         public void Delete(TKey key) {
-            GeneralPutCall(key, null, null, 0, (byte)(HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON | HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_UPDATE));
+            GeneralPutCall(key, null, null, NamedMapConstants.HSV_NULL_VERNO, (byte)(HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON | HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_UPDATE));
         }
 
         public ObjectWithVersionAndTimeStamp<TValue> Get(object key) {

@@ -70,7 +70,7 @@ namespace Sydavan.Client.Concurrent
                 int blockSizeInBytes = (int)_stream.Buffer.Position - _chunkEndPosition;
                 // Each pair plus 4 extra bytes is charged in 128-byte blocks; a 200-byte pair
                 // gives ceil(204 / 128) = 2 blocks.
-                _numberOfBlocks += (int)Math.Ceiling((blockSizeInBytes + 4) / 128.0);
+                _numberOfBlocks += (int)Math.Ceiling((blockSizeInBytes + 4) / (double)NamedMapConstants.HSV_DEF_BLOCK_SZ);
                 _numberOfKeys++;
                 // Only advanced after a successful write, so a failed partial write is cut off by
                 // SetLength when the chunk is sent.
@@ -99,18 +99,18 @@ namespace Sydavan.Client.Concurrent
             {
                 // The low flag bit marks fixed-length values, whose length then goes into the
                 // header.
-                flags |= 1;
+                flags |= NamedMapConstants.KVL_FLAG_FIXED_VALLEN;
             }
             Structures.write_HSV_KVLIST_HDR(buffer, flags, NamedMapConstants.HASHTABLE_SIZE, _numberOfKeys,
                 _fixedValueLength ? _valueLength : 0);
 
             // OK, we've got a chunk ready to go out.
             StateServerKey mapServerKey = NamedMapServerTransport<TKey, TValue>.GetStateServerKey(_appId, _partition,
-                170, true);
+                NamedMapConstants.HSV_CM_PUTKVPS_OP, true);
 
             // The block count is floored at 950; each block is charged 136 bytes. With 1,000
             // blocks this is 136,000 bytes plus the header.
-            int size = Math.Max(950, (_numberOfBlocks))
+            int size = Math.Max(NamedMapConstants.MIN_BLOCKS_PER_CHUNK, (_numberOfBlocks))
                 * (int)(48 + 16 + 64 + 8) + Structures.sizeof_HSV_KVLIST_HDR;
             long remaining = buffer.Length - buffer.Position;
             
@@ -123,11 +123,11 @@ namespace Sydavan.Client.Concurrent
 
             ObjectArray<object> objectArray = new ObjectArray<object>(buffer.GetBuffer(), 0, (int)buffer.Length);
 
-            int returnCode = 16777214;
+            int returnCode = NamedMapConstants.SOSSLIB_PUT_GENERIC_RETURN_FAILED;
             CMapKVAccessor accessor = new CMapKVAccessor(mapServerKey);
             // A result of 16777214 means retry; after 100 tries that value falls through to the
             // error check below.
-            for (int i = 0; i < 100 && returnCode == 16777214; i++)
+            for (int i = 0; i < NamedMapConstants.MAX_PUT_ATTEMPTS && returnCode == NamedMapConstants.SOSSLIB_PUT_GENERIC_RETURN_FAILED; i++)
             {
                 int putMode = 0;
                 int pOutFlags = 0;
@@ -138,7 +138,7 @@ namespace Sydavan.Client.Concurrent
                 accessor.Put(objectArray.bytes, objectArray.offset, objectArray.count, size, _numberOfKeys, putMode, ref returnCode, ref pOutFlags);
                 // Flag bit 4 asks the loader to refresh its connection pool before the next send
                 // of this chunk.
-                if ((pOutFlags & 4) > 0)
+                if ((pOutFlags & NamedMapConstants.SOSSLIB_MAP_IS_STALE) > 0)
                 {
                     _isGatewayListStale = true;
                 }
@@ -146,9 +146,9 @@ namespace Sydavan.Client.Concurrent
 
             // Results of 16777213 and from 6 to 16777213 count as success; anything else gives
             // the buffer back to the pool, as the sending task cannot, and throws.
-            if (returnCode == 16777215
-                || returnCode < 6
-                || returnCode > 16777213)
+            if (returnCode == NamedMapConstants.HSV_BAD_VERNO
+                || returnCode < NamedMapConstants.HSV_LOW_VERNO
+                || returnCode > NamedMapConstants.HSV_HIGH_VERNO)
             {
                 _chunkBuffer.Release();
                 throw new BulkLoaderException(String.Format("Error occurred while writing the key-value chunk. Return code: {0}", returnCode));

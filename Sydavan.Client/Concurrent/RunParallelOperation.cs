@@ -217,7 +217,7 @@ namespace Sydavan.Client.Concurrent
                 }
             }
 
-            ChunkBufferPool bufferPool = ChunkBufferPoolFactory.CreateOrGetBufferPool(GetType().Name, 10, 1048576, _operationParameters.useMemoryMappedFile);
+            ChunkBufferPool bufferPool = ChunkBufferPoolFactory.CreateOrGetBufferPool(GetType().Name, NamedMapConstants.INVOKE_NUM_PREREAD_CHUNKS, NamedMapConstants.INVOKE_READER_CHUNK_SIZE_KB * 1024, _operationParameters.useMemoryMappedFile);
             ConcurrentMapReader<TKey, TValue> mapReader = new ConcurrentMapReader<TKey, TValue>(bufferPool, namedMap.MapID, keySerializer, valueSerializer);
             mapReader.AutoCorrectStreamPosition = _operationParameters.autoCorrectStreamPosition;
 

@@ -120,7 +120,7 @@ namespace Sydavan.Client.Concurrent
 
         public Task<TValue> ScheduleWriteOperation<TValue>(object callerType, Task<TValue> operation, int partition, int maxNumberPending)
         {
-            if (partition < 0 || partition >= 1024)
+            if (partition < 0 || partition >= NamedMapConstants.PART_DEF_MAXPART)
             {
                 throw new ArgumentOutOfRangeException("Illegal partition number: " + partition);
             }
@@ -132,7 +132,7 @@ namespace Sydavan.Client.Concurrent
 
         public Task<TValue> ScheduleReadOperation<TValue>(object callerType, Task<TValue> operation, int partition)
         {
-            if (partition < 0 || partition >= 1024)
+            if (partition < 0 || partition >= NamedMapConstants.PART_DEF_MAXPART)
             {
                 throw new ArgumentOutOfRangeException("Illegal partition number: " + partition);
             }
@@ -144,7 +144,7 @@ namespace Sydavan.Client.Concurrent
         {
             if (_localFactory == null)
             {
-                return ScheduleWriteOperation<TValue>(callerType, operation, rand.Value.Next(1024), maxNumberPending);
+                return ScheduleWriteOperation<TValue>(callerType, operation, rand.Value.Next(NamedMapConstants.PART_DEF_MAXPART), maxNumberPending);
             }
 
             return ScheduleOperation<TValue>(_localFactory, callerType, operation, maxNumberPending, null);
@@ -154,7 +154,7 @@ namespace Sydavan.Client.Concurrent
         {
             if (_localFactory == null)
             {
-                return ScheduleReadOperation<TValue>(callerType, operation, rand.Value.Next(1024));
+                return ScheduleReadOperation<TValue>(callerType, operation, rand.Value.Next(NamedMapConstants.PART_DEF_MAXPART));
             } 
             
             return ScheduleOperation<TValue>(_localFactory, callerType, operation, 0, null);
@@ -164,7 +164,7 @@ namespace Sydavan.Client.Concurrent
         {
             if (_priorityLocalFactory == null)
             {
-                return ScheduleReadOperation<TValue>(callerType, operation, rand.Value.Next(1024));
+                return ScheduleReadOperation<TValue>(callerType, operation, rand.Value.Next(NamedMapConstants.PART_DEF_MAXPART));
             }
 
             return ScheduleOperation<TValue>(_priorityLocalFactory, callerType, operation, 0, null);
