@@ -172,7 +172,7 @@ namespace Client
 					} catch (Exception e) {
 						lock (_syncObj) {
 							// Initialize lock
-							_retException = new StateServerException (null, -115, null, "An error occurred while deserializing a key/value pair", e);
+							_retException = new StateServerException (null, (int)SYDAVANErrorCode.SERIALIZATION_ERROR, null, "An error occurred while deserializing a key/value pair", e);
 						}
 						Logger.LogError (String.Format ("(ReadNext-1) An error occurred while deserializing a key/value pair: {0}", e.Message));
 						// Release, and dispose of the data buffer.
@@ -242,7 +242,7 @@ namespace Client
 					} catch (Exception e) {
 						lock (_syncObj) {
 							// Initialize lock
-							_retException = new StateServerException (null, -115, null, "An error occurred while deserializing a key/value pair", e);
+							_retException = new StateServerException (null, (int)SYDAVANErrorCode.SERIALIZATION_ERROR, null, "An error occurred while deserializing a key/value pair", e);
 						}
 						Logger.LogError (String.Format ("(ReadNext-5) An error occurred while deserializing a key/value pair: {0}",
 							e.Message));
@@ -296,14 +296,14 @@ namespace Client
 				} catch (SerializationException e) {
 					Logger.LogError (String.Format ("An error occurred while deserializing a key/value pair: {0}",
 						e.Message));
-					throw new StateServerException (null, -115, null, "An error occurred while deserializing a key/value pair", e);
+					throw new StateServerException (null, (int)SYDAVANErrorCode.SERIALIZATION_ERROR, null, "An error occurred while deserializing a key/value pair", e);
 				} catch (ArgumentNullException e) {
 					Logger.LogError (String.Format ("Cannot deserialize a key/value pair, the stream was null: {0}",
 						e.Message));
-					throw new StateServerException (null, -115, null, "Cannot deserialize a key/value pair, the stream was null", e);
+					throw new StateServerException (null, (int)SYDAVANErrorCode.SERIALIZATION_ERROR, null, "Cannot deserialize a key/value pair, the stream was null", e);
 				} catch (Exception e) {
 					Logger.LogError (String.Format ("Cannot deserialize a key/value pair: {0}", e.Message));
-					throw new StateServerException (null, -115, null, "Cannot deserialize a key/value pair", e);
+					throw new StateServerException (null, (int)SYDAVANErrorCode.SERIALIZATION_ERROR, null, "Cannot deserialize a key/value pair", e);
 				}
 			}
 

@@ -292,19 +292,19 @@ namespace Sydavan.Client.Concurrent
                         key = customSerializer.Deserialize(byteBufferInputStream.InnerMemoryStream);
                     } catch (SerializationException e) {
                         throw new StateServerException(null /*we don't have a reference to the name map name in here*/
-                                , -115
+                                , (int)SYDAVANErrorCode.SERIALIZATION_ERROR
                                 , null
                                 , String.Format("An error occurred while deserializing a key. Number of keys: {0}, position in stream: {1}", _numKeys, byteBufferInputStream.InnerMemoryStream.Position)
                                 , e);
                     } catch (ArgumentNullException e) {
                         throw new StateServerException(null /*we don't have a reference to the name map name in here*/
-                                , -115
+                                , (int)SYDAVANErrorCode.SERIALIZATION_ERROR
                                 , null
                                 , String.Format("Cannot deserialize a key, the stream was null. Number of keys: {0}", _numKeys)
                                 , e);
                     } catch (Exception e) {
                         throw new StateServerException(null /*we don't have a reference to the name map name in here*/
-                                , -115
+                                , (int)SYDAVANErrorCode.SERIALIZATION_ERROR
                                 , null
                                 , String.Format("Cannot deserialize a key. Number of keys: {0}, position in stream: {1}", _numKeys, byteBufferInputStream.InnerMemoryStream.Position)
                                 , e);
