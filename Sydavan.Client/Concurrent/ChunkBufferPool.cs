@@ -114,7 +114,7 @@ namespace Sydavan.Client.Concurrent
                         CMapKVAccessor accessor = new CMapKVAccessor((StateServerKey)MemoryMappedFileDescriptor);
                         // Fields are cleared only if the removal does not throw, so a failed
                         // removal keeps the descriptor for another attempt.
-                        DeleteResult deleteResult = accessor.Remove();
+                        accessor.Remove();
                     }
                     catch (StateServerException e)
                     {

@@ -92,7 +92,7 @@ namespace Sydavan.Client.Concurrent
                     return entry.CacheValue;
 
                 // A miss returns null; a hit also marks the entry as most recently used.
-                return (TValue)null;
+                return null;
             }
             set { Set(key, value); }
         }

@@ -491,8 +491,7 @@ namespace Client
 			public override T Deserialize (Stream stream)
 			{
 				BinaryFormatter deserializer = new BinaryFormatter ();
-				T result = (T)deserializer.Deserialize (stream);
-				return result;
+				return (T)deserializer.Deserialize (stream);
 			}
 
 		} //end DefaultSerializer
@@ -505,7 +504,7 @@ namespace Client
 
 			public FindValueCondition (NamedMap<TKey, TValue> map, TValue val)
 			{
-				value = (TValue)val;
+				value = val;
 				valueSerializerType = map.ValueSerializer.GetType ();
 			}
 

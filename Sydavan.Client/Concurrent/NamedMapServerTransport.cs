@@ -115,8 +115,7 @@ namespace Sydavan.Client.Concurrent
 
             StateServerKey serverKey = GetStateServerKey(_appId, partition, NamedMapTransportConstants.MapPutOperation, true);            
 
-            var returnCode = WriteChunkOut(serverKey, memoryStream, numberOfEntries: 1, numberOfBlocks: numBlocks, availabilityMode: this.AvailabilityMode);            
-            return returnCode;
+            return WriteChunkOut(serverKey, memoryStream, numberOfEntries: 1, numberOfBlocks: numBlocks, availabilityMode: this.AvailabilityMode);            
         }
 
         public ObjectWithVersionAndTimeStamp<TValue> PutWithVersion(TKey key, TValue value, int version) {
@@ -211,7 +210,7 @@ namespace Sydavan.Client.Concurrent
             Object data;
 
             try {
-                data = (Object)_valueSerializer.Deserialize(valueMemoryStream.InnerMemoryStream);
+                data = _valueSerializer.Deserialize(valueMemoryStream.InnerMemoryStream);
             } catch(SerializationException ex) {
                 throw new StateServerException(null, NamedMapTransportConstants.UnknownError, null,
                     "An error occurred while deserializing TValue", ex);
@@ -712,13 +711,13 @@ namespace Sydavan.Client.Concurrent
 
         public NamedMapQueryResults(MemoryStream source, CustomSerializer<TKey> serializer, AutoCorrectStreamPosition eAutoCorrectStreamPosition) {
             _source = source;
-            _sourceEnumerator = (IEnumerator)this;
+            _sourceEnumerator = this;
             _serializer = serializer;
             _eAutoCorrectStreamPosition = eAutoCorrectStreamPosition;
         }
 
         public IEnumerator<TKey> GetEnumerator() {
-            return (IEnumerator<TKey>)new NamedMapQueryResults<TKey>(_source == null ? null : new MemoryStream(_source.ToArray()), _serializer, _eAutoCorrectStreamPosition);
+            return new NamedMapQueryResults<TKey>(_source == null ? null : new MemoryStream(_source.ToArray()), _serializer, _eAutoCorrectStreamPosition);
         }
 
         IEnumerator IEnumerable.GetEnumerator() {

@@ -111,7 +111,7 @@ namespace Sydavan.Client.Concurrent
             // The block count is floored at 950; each block is charged 136 bytes. With 1,000
             // blocks this is 136,000 bytes plus the header.
             int size = Math.Max(NamedMapConstants.MIN_BLOCKS_PER_CHUNK, (_numberOfBlocks))
-                * (int)(48 + 16 + 64 + 8) + Structures.sizeof_HSV_KVLIST_HDR;
+                * (48 + 16 + 64 + 8) + Structures.sizeof_HSV_KVLIST_HDR;
             long remaining = buffer.Length - buffer.Position;
             
             // Position sits right after the header here, so remaining is the pair data that must

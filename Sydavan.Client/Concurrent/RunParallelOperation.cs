@@ -49,9 +49,7 @@ namespace Sydavan.Client.Concurrent
             {
                 try
                 {
-                    CustomSerializer<TRes> resultSerializer = (CustomSerializer<TRes>)Utils.Instantiate(_parameters.resultSerializer);
-
-                    return resultSerializer;
+                    return (CustomSerializer<TRes>)Utils.Instantiate(_parameters.resultSerializer);
                 }
                 catch (Exception ex)
                 {
@@ -249,8 +247,7 @@ namespace Sydavan.Client.Concurrent
                     if (Utils.traceLevel.TraceVerbose)
                     {
                         sw.Stop();
-                        long elapsedMilliseconds = sw.ElapsedMilliseconds;
-                        Logger.LogVerboseMsg(String.Format("Stopped. Partition: {0}. ThreadId: {1}. Completed in {2} ms.", partitionNumber, System.Threading.Thread.CurrentThread.ManagedThreadId, elapsedMilliseconds), false);
+                        Logger.LogVerboseMsg(String.Format("Stopped. Partition: {0}. ThreadId: {1}. Completed in {2} ms.", partitionNumber, System.Threading.Thread.CurrentThread.ManagedThreadId, sw.ElapsedMilliseconds), false);
                     }
                 }
             }
