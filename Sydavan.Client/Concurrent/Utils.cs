@@ -24,8 +24,7 @@ namespace Sydavan.Client.Concurrent
         }
 
         /// <summary>
-        /// Prepares the grid client library for named map calls. The grid stand-in is in-process
-        /// and needs no preparing.
+        /// Prepares the grid client library for named map calls.
         /// </summary>
         public static void Sosslib_init()
         {
