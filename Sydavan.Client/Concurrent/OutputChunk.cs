@@ -67,10 +67,10 @@ namespace Sydavan.Client.Concurrent
             if (written)
             {
                 // Bytes added by this pair, counted from the end of the previous pair.
-                int blockSizeInBytes = (int)_stream.Buffer.Position - _chunkEndPosition;
+                int pairSizeInBytes = (int)_stream.Buffer.Position - _chunkEndPosition;
                 // Each pair plus 4 extra bytes is charged in 128-byte blocks; a 200-byte pair
                 // gives ceil(204 / 128) = 2 blocks.
-                _numberOfBlocks += (int)Math.Ceiling((blockSizeInBytes + 4) / (double)NamedMapConstants.HSV_DEF_BLOCK_SZ);
+                _numberOfBlocks += (int)Math.Ceiling((pairSizeInBytes + 4) / (double)NamedMapConstants.HSV_DEF_BLOCK_SZ);
                 _numberOfKeys++;
                 // Only advanced after a successful write, so a failed partial write is cut off by
                 // SetLength when the chunk is sent.

@@ -174,8 +174,8 @@ namespace Sydavan.Client.Concurrent
         {
             try
             {
-                CMapKVAccessor clusterSection = new CMapKVAccessor(new StateServerKey()); //Set to Zero
-                return Math.Max(clusterSection.GetMaxSvrConn() - 1, 2); // Reserve 1 connection for control operations
+                CMapKVAccessor accessor = new CMapKVAccessor(new StateServerKey()); //Set to Zero
+                return Math.Max(accessor.GetMaxSvrConn() - 1, 2); // Reserve 1 connection for control operations
             }
             catch (StateServerException sse)
             {
