@@ -172,7 +172,7 @@ namespace Client
 					} catch (Exception e) {
 						lock (_syncObj) {
 							// Initialize lock
-							_retException = new StateServerException (null, -115, null, "An error occurred while deserializing a key/value pair", e);
+							_retException = new StateServerException (null, (int)SYDAVANErrorCode.SERIALIZATION_ERROR, null, "An error occurred while deserializing a key/value pair", e);
 						}
 						Logger.LogError (String.Format ("(ReadNext-1) An error occurred while deserializing a key/value pair: {0}", e.Message));
 						// Release, and dispose of the data buffer.
@@ -242,7 +242,7 @@ namespace Client
 					} catch (Exception e) {
 						lock (_syncObj) {
 							// Initialize lock
-							_retException = new StateServerException (null, -115, null, "An error occurred while deserializing a key/value pair", e);
+							_retException = new StateServerException (null, (int)SYDAVANErrorCode.SERIALIZATION_ERROR, null, "An error occurred while deserializing a key/value pair", e);
 						}
 						Logger.LogError (String.Format ("(ReadNext-5) An error occurred while deserializing a key/value pair: {0}",
 							e.Message));
@@ -296,14 +296,14 @@ namespace Client
 				} catch (SerializationException e) {
 					Logger.LogError (String.Format ("An error occurred while deserializing a key/value pair: {0}",
 						e.Message));
-					throw new StateServerException (null, -115, null, "An error occurred while deserializing a key/value pair", e);
+					throw new StateServerException (null, (int)SYDAVANErrorCode.SERIALIZATION_ERROR, null, "An error occurred while deserializing a key/value pair", e);
 				} catch (ArgumentNullException e) {
 					Logger.LogError (String.Format ("Cannot deserialize a key/value pair, the stream was null: {0}",
 						e.Message));
-					throw new StateServerException (null, -115, null, "Cannot deserialize a key/value pair, the stream was null", e);
+					throw new StateServerException (null, (int)SYDAVANErrorCode.SERIALIZATION_ERROR, null, "Cannot deserialize a key/value pair, the stream was null", e);
 				} catch (Exception e) {
 					Logger.LogError (String.Format ("Cannot deserialize a key/value pair: {0}", e.Message));
-					throw new StateServerException (null, -115, null, "Cannot deserialize a key/value pair", e);
+					throw new StateServerException (null, (int)SYDAVANErrorCode.SERIALIZATION_ERROR, null, "Cannot deserialize a key/value pair", e);
 				}
 			}
 
@@ -318,12 +318,12 @@ namespace Client
 					}
 
 					// Mapped memory file stream.
-					ChunkBuffer ms = _useMemoryMappedFiles ? new ChunkBuffer () : null;
+					ChunkBuffer mmfBuffer = _useMemoryMappedFiles ? new ChunkBuffer () : null;
 					try {
 						// List of key-value chunk requests.
 						List<Task> requestedChunksTaskList = new List<Task> ();
 						// Key list container.
-						KeyList<TKey, TValue> keyList = new KeyList<TKey, TValue> (172, true, _useMemoryMappedFiles, ms);
+						KeyList<TKey, TValue> keyList = new KeyList<TKey, TValue> (NamedMapConstants.HSV_CM_RDKYS_OP, true, _useMemoryMappedFiles, mmfBuffer);
 
 						foreach (int part in partitions) {
 							keyList.Initialize (part, _mapId, false);
@@ -338,8 +338,8 @@ namespace Client
 						}
 
 						// deallocate memory mapped file since hasn't been used by any MemoryStream
-						if (ms != null) {
-							ms.DeallocateMMF();
+						if (mmfBuffer != null) {
+							mmfBuffer.DeallocateMMF();
 						}
 
 						// Wait for all outstanding tasks to complete.
@@ -367,8 +367,8 @@ namespace Client
 						throw;
 					} finally {
 						// deallocate memory mapped file also when a partition failed
-						if (ms != null) {
-							ms.DeallocateMMF ();
+						if (mmfBuffer != null) {
+							mmfBuffer.DeallocateMMF ();
 						}
 					}
 
@@ -405,16 +405,16 @@ namespace Client
 						// send request
 						StateServerKey mapKey = NamedMapServerTransport<TKey, TValue>.GetStateServerKey (
 							_mapId, chunkRequest.GetPartition (), 
-							173,
+							NamedMapConstants.HSV_CM_RDKVPS_OP,
 							true
 						);
 
-						int iDownVersion = 0;
+						int responseFlags = 0;
 
 						// create data accessor
 						NamedMapDataAccessor dataAccessor = new NamedMapDataAccessor ();
 						ReadResult readResult = dataAccessor.ReadData (mapKey,
-							requestBuffer.GetBuffer (), (int)requestBuffer.Length, ref emptyResponseBuffer, out iDownVersion);
+							requestBuffer.GetBuffer (), (int)requestBuffer.Length, ref emptyResponseBuffer, out responseFlags);
 
 						// process response
 						if (readResult.Status != StateServerResult.RESULT_SUCCESS) {
@@ -423,7 +423,7 @@ namespace Client
 								string.Format ("Cannot read a key-value chunk: {0}", readResult.Status.ToString ()));
 						}
 
-						if ((iDownVersion & 0x4) > 0) {
+						if ((responseFlags & NamedMapConstants.SOSSLIB_MAP_IS_STALE) > 0) {
 							_bRebuildPartionMap = true;
 						}
 
@@ -490,9 +490,8 @@ namespace Client
 			/// <returns>a deserialized object</returns>
 			public override T Deserialize (Stream stream)
 			{
-				BinaryFormatter grabber = new BinaryFormatter ();
-				T result = (T)grabber.Deserialize (stream);
-				return result;
+				BinaryFormatter deserializer = new BinaryFormatter ();
+				return (T)deserializer.Deserialize (stream);
 			}
 
 		} //end DefaultSerializer
@@ -505,7 +504,7 @@ namespace Client
 
 			public FindValueCondition (NamedMap<TKey, TValue> map, TValue val)
 			{
-				value = (TValue)val;
+				value = val;
 				valueSerializerType = map.ValueSerializer.GetType ();
 			}
 
@@ -653,22 +652,22 @@ namespace Client
 
 				HashSet<int?> usedPartition = new HashSet<int?> ();
 				HashSet<int?> partitions = new HashSet<int?> ();
-				int[] partsitionToRead = new int[numItems];
+				int[] partitionsToRead = new int[numItems];
 				int currentItemIndex = 0;
 
 				// Host by host, pick an unused partition whose remainder
 				// matches the next index to fill.
 				do {
-					foreach (System.Net.IPAddress seed in _mapping.Keys) {				
-						_mapping.TryGetValue (seed, out partitions);
+					foreach (System.Net.IPAddress host in _mapping.Keys) {				
+						_mapping.TryGetValue (host, out partitions);
 						foreach (int item in partitions) {
 							if (!usedPartition.Contains (item)) {
 								if (item % numItems == currentItemIndex) {
 									usedPartition.Add (item);		
-									partsitionToRead [currentItemIndex] = item;
+									partitionsToRead [currentItemIndex] = item;
 									currentItemIndex++;
 									if (currentItemIndex == numItems) {
-										return partsitionToRead;
+										return partitionsToRead;
 									}
 									break;
 								}
@@ -830,7 +829,7 @@ namespace Client
 				StateServerKey smapKey = new StateServerKey ();
 				CMapKVAccessor dataAccessor = new CMapKVAccessor (smapKey);
 				int[] ipMapping = dataAccessor.GetPartMap ();
-				if (ipMapping.Length != 1024) {
+				if (ipMapping.Length != NamedMapConstants.PART_DEF_MAXPART) {
 					throw new StateServerException (null, -115, null, string.Format (
 						"Cannot read a list of SYDAVAN partitions. Length = {0}", ipMapping.Length));
 				}
@@ -838,7 +837,7 @@ namespace Client
 				HashSet<int?> partitionSet = new HashSet<int?> ();
 				System.Net.IPAddress newHostIP = System.Net.IPAddress.Parse ("0.0.0.0");
 
-				for (int i = 0; i < 1024; i++) {
+				for (int i = 0; i < NamedMapConstants.PART_DEF_MAXPART; i++) {
 					newHostIP = Utils.IPAddressFromUInt (ipMapping [i]);
 					if (mapping.ContainsKey (newHostIP)) {
 						mapping.TryGetValue (newHostIP, out partitionSet);

@@ -104,24 +104,24 @@ namespace Sydavan.Client.Concurrent
             this._valueLengths = new int[_numKeys];
             this._keyOrder = new int[_numKeys];
 
-            Structures.HSV_KVAL_HDR h_kvlal_hdr = new Structures.HSV_KVAL_HDR();
-            Structures.HSV_KVAL_FIXEDVAL_HDR h_kvlal_fixed_hdr = new Structures.HSV_KVAL_FIXEDVAL_HDR();
+            Structures.HSV_KVAL_HDR h_kval_hdr = new Structures.HSV_KVAL_HDR();
+            Structures.HSV_KVAL_FIXEDVAL_HDR h_kval_fixed_hdr = new Structures.HSV_KVAL_FIXEDVAL_HDR();
 
             for (int i = 0; i < _numKeys; i++)
             {
                 if (hasFixedValues)
                 {
-                    Structures.read_HSV_KVAL_FIXEDVAL_HDR(keylist, h_kvlal_fixed_hdr);
-                    this._keyIds[i] = h_kvlal_fixed_hdr.key_id;
-                    this._keyLengths[i] = h_kvlal_fixed_hdr.keylen;
+                    Structures.read_HSV_KVAL_FIXEDVAL_HDR(keylist, h_kval_fixed_hdr);
+                    this._keyIds[i] = h_kval_fixed_hdr.key_id;
+                    this._keyLengths[i] = h_kval_fixed_hdr.keylen;
                     this._valueLengths[i] = maxValueLength;
                 }
                 else
                 {
-                    Structures.read_HSV_KVAL_HDR(keylist, h_kvlal_hdr);
-                    this._keyIds[i] = h_kvlal_hdr.key_id;
-                    this._keyLengths[i] = h_kvlal_hdr.keylen;
-                    this._valueLengths[i] = h_kvlal_hdr.vallen;
+                    Structures.read_HSV_KVAL_HDR(keylist, h_kval_hdr);
+                    this._keyIds[i] = h_kval_hdr.key_id;
+                    this._keyLengths[i] = h_kval_hdr.keylen;
+                    this._valueLengths[i] = h_kval_hdr.vallen;
                 }
                 // The offset points just past the entry header, at the key bytes; ReadKeys seeks
                 // here to deserialize.
@@ -145,7 +145,7 @@ namespace Sydavan.Client.Concurrent
             // and body disagree.
             if (keylist.Position != keylist.Length)
             {
-                throw new KeyListException(String.Format("There is more data in the key list to be read, after all keys were read - buffer's position: {0}, buffer's length: {1}, key's length: {2}", keylist.Position, keylist.Length, h_kvlal_hdr.keylen));
+                throw new KeyListException(String.Format("There is more data in the key list to be read, after all keys were read - buffer's position: {0}, buffer's length: {1}, key's length: {2}", keylist.Position, keylist.Length, h_kval_hdr.keylen));
             }
 
             return buf;
@@ -155,7 +155,7 @@ namespace Sydavan.Client.Concurrent
         {
             MemoryStream request = new MemoryStream(Structures.sizeof_HSV_KVLIST_HDR);
             // Flag 32 asks the server to leave key bytes out of the list; 0 asks for them.
-            Structures.write_HSV_KVLIST_HDR(request, _omitKeys?(byte)32:(byte)0x00, 0, 0, 0);
+            Structures.write_HSV_KVLIST_HDR(request, _omitKeys?NamedMapConstants.KVL_FLAG_OMIT_KEYS:(byte)0x00, 0, 0, 0);
 
             var keyListKey = NamedMapServerTransport<TKey, TValue>.GetStateServerKey(appId, partitionNumber, _operation, true);
 
@@ -269,7 +269,7 @@ namespace Sydavan.Client.Concurrent
             HashSet<TKey> keysList = new HashSet<TKey>();
 
             // Get key-list from each partition
-            for (int part = 0; part < 1024; part++)
+            for (int part = 0; part < NamedMapConstants.PART_DEF_MAXPART; part++)
             {
                 ChunkBuffer keyListBuffer = Initialize(part, appId);
 
@@ -283,28 +283,28 @@ namespace Sydavan.Client.Concurrent
 
                 // Loop through all entries in key-list stream
 
-                for (int keyLists = 0; keyLists < _numKeys; keyLists++)
+                for (int keyIndex = 0; keyIndex < _numKeys; keyIndex++)
                 {
                     TKey key;
                     try {
-                        byteBufferInputStream.InnerMemoryStream.Position = _keyOffsets[keyLists];
+                        byteBufferInputStream.InnerMemoryStream.Position = _keyOffsets[keyIndex];
 
                         key = customSerializer.Deserialize(byteBufferInputStream.InnerMemoryStream);
                     } catch (SerializationException e) {
                         throw new StateServerException(null /*we don't have a reference to the name map name in here*/
-                                , -115
+                                , (int)SYDAVANErrorCode.SERIALIZATION_ERROR
                                 , null
                                 , String.Format("An error occurred while deserializing a key. Number of keys: {0}, position in stream: {1}", _numKeys, byteBufferInputStream.InnerMemoryStream.Position)
                                 , e);
                     } catch (ArgumentNullException e) {
                         throw new StateServerException(null /*we don't have a reference to the name map name in here*/
-                                , -115
+                                , (int)SYDAVANErrorCode.SERIALIZATION_ERROR
                                 , null
                                 , String.Format("Cannot deserialize a key, the stream was null. Number of keys: {0}", _numKeys)
                                 , e);
                     } catch (Exception e) {
                         throw new StateServerException(null /*we don't have a reference to the name map name in here*/
-                                , -115
+                                , (int)SYDAVANErrorCode.SERIALIZATION_ERROR
                                 , null
                                 , String.Format("Cannot deserialize a key. Number of keys: {0}, position in stream: {1}", _numKeys, byteBufferInputStream.InnerMemoryStream.Position)
                                 , e);
@@ -312,7 +312,7 @@ namespace Sydavan.Client.Concurrent
 
                     // The deserializer must consume exactly the key's recorded length, otherwise
                     // the serializer and stored bytes disagree.
-                    if ((keyListStream.Position - _keyOffsets[keyLists]) != _keyLengths[keyLists])
+                    if ((keyListStream.Position - _keyOffsets[keyIndex]) != _keyLengths[keyIndex])
                     {
                         throw new KeyListException("Unable to deserialize key, the key's length is incorrect");
                     }

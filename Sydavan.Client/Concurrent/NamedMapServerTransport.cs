@@ -113,10 +113,9 @@ namespace Sydavan.Client.Concurrent
                 flags |= (byte)HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_FIXED_VALUE_SIZE;
             HsvProtocol.Structures.write_HSV_KVLIST_HDR(memoryStream, flags, NamedMapConstants.HASHTABLE_SIZE, 1, _fixedValueLength ? _valueLength : 0);
 
-            StateServerKey key2 = GetStateServerKey(_appId, partition, NamedMapTransportConstants.MapPutOperation, true);            
+            StateServerKey serverKey = GetStateServerKey(_appId, partition, NamedMapTransportConstants.MapPutOperation, true);            
 
-            var returnCode = WriteChunkOut(key2, memoryStream, numberOfEntries: 1, numberOfBlocks: numBlocks, availabilityModel: this.AvailabilityMode);            
-            return returnCode;
+            return WriteChunkOut(serverKey, memoryStream, numberOfEntries: 1, numberOfBlocks: numBlocks, availabilityMode: this.AvailabilityMode);            
         }
 
         public ObjectWithVersionAndTimeStamp<TValue> PutWithVersion(TKey key, TValue value, int version) {
@@ -129,17 +128,17 @@ namespace Sydavan.Client.Concurrent
         }
 
         public ObjectWithVersionAndTimeStamp<TValue> Put(object key, TValue value) {
-            int version = GeneralPutCall(key, null, value, 0, (byte)HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON);
+            int version = GeneralPutCall(key, null, value, NamedMapConstants.HSV_NULL_VERNO, (byte)HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON);
             return new ObjectWithVersionAndTimeStamp<TValue>(version, value);
         }
 
         public ObjectWithVersionAndTimeStamp<TValue> Put(byte[] keyBytes, TValue value) {
-            int version = GeneralPutCall(null, keyBytes, value, 0, (byte)HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON);
+            int version = GeneralPutCall(null, keyBytes, value, NamedMapConstants.HSV_NULL_VERNO, (byte)HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON);
             return new ObjectWithVersionAndTimeStamp<TValue>(version, value);
         }
 
         public ObjectWithVersionAndTimeStamp<TValue> Insert(TKey key, TValue value) {
-            int returnCode = GeneralPutCall(key, null, value, 1, (byte)HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON);
+            int returnCode = GeneralPutCall(key, null, value, NamedMapConstants.HSV_NEW_VERNO, (byte)HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON);
             if(returnCode == NamedMapTransportConstants.VersionFailed) { // NCSKV_VER_FAILED
                 return null; // version set failed
             }
@@ -148,7 +147,7 @@ namespace Sydavan.Client.Concurrent
         }
 
         public ObjectWithVersionAndTimeStamp<TValue> Update(TKey key, TValue value) {
-            int returnCode = GeneralPutCall(key, null, value, 2, (byte)HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON);
+            int returnCode = GeneralPutCall(key, null, value, NamedMapConstants.HSV_ANY_VERNO, (byte)HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON);
             if(returnCode == NamedMapTransportConstants.VersionFailed) { // NCSKV_VER_FAILED
                 return null; // version set failed
             }
@@ -161,7 +160,7 @@ namespace Sydavan.Client.Concurrent
             return returnCode != NamedMapTransportConstants.VersionFailed; // NCSKV_VER_FAILED
         }
         public void Delete(TKey key) {
-            GeneralPutCall(key, null, null, 0, (byte)(HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON | HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_UPDATE));
+            GeneralPutCall(key, null, null, NamedMapConstants.HSV_NULL_VERNO, (byte)(HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_VERSION_COMPARISON | HsvProtocol.Structures._hsv_kvlist_flags.NCSKVLIST_AVOID_UPDATE));
         }
 
         public ObjectWithVersionAndTimeStamp<TValue> Get(object key) {
@@ -169,7 +168,7 @@ namespace Sydavan.Client.Concurrent
 
             byte[] keySerializedBytes = SerializeKeyAndGetPartition((TKey)key, _keySerializer, true, NamedMapTransportConstants.PartitionCount, out partition);
 
-            StateServerKey key2 = GetStateServerKey(_appId, partition, NamedMapTransportConstants.MapGetOperation, true);
+            StateServerKey serverKey = GetStateServerKey(_appId, partition, NamedMapTransportConstants.MapGetOperation, true);
 
             BufferDataOutputStream dataOutput = threadLocalRequestBufferStream.Value;
             dataOutput.Reset();
@@ -179,7 +178,7 @@ namespace Sydavan.Client.Concurrent
             // write buffer to server
             int returnCode = 0;
             NamedMapDataAccessor clientData = new NamedMapDataAccessor();
-            ReadResult readStatus = clientData.ReadData(key2, dataOutput.Buffer.GetBuffer(), (int)dataOutput.BaseStream.Length, out returnCode);
+            ReadResult readStatus = clientData.ReadData(serverKey, dataOutput.Buffer.GetBuffer(), (int)dataOutput.BaseStream.Length, out returnCode);
             if(readStatus.Status == StateServerResult.FAILURE || (readStatus.Bytes != null && readStatus.Bytes.Length == 0))
                 return null;
 
@@ -211,7 +210,7 @@ namespace Sydavan.Client.Concurrent
             Object data;
 
             try {
-                data = (Object)_valueSerializer.Deserialize(valueMemoryStream.InnerMemoryStream);
+                data = _valueSerializer.Deserialize(valueMemoryStream.InnerMemoryStream);
             } catch(SerializationException ex) {
                 throw new StateServerException(null, NamedMapTransportConstants.UnknownError, null,
                     "An error occurred while deserializing TValue", ex);
@@ -263,7 +262,7 @@ namespace Sydavan.Client.Concurrent
             return (int)(Hash.GetHash(keySerializedBytes) % numPartitions);
         }
 
-        public static int WriteChunkOut(StateServerKey key, MemoryStream chunk, int numberOfEntries, int numberOfBlocks, AvailabilityMode availabilityModel) {
+        public static int WriteChunkOut(StateServerKey key, MemoryStream chunk, int numberOfEntries, int numberOfBlocks, AvailabilityMode availabilityMode) {
             int numBytesSent = Math.Max(NamedMapTransportConstants.MinChunkBlocks, numberOfBlocks) * NamedMapTransportConstants.BlockOffsetEntrySize + HsvProtocol.Structures.sizeof_HSV_KVLIST_HDR;
             ObjectArray<Object> data = new ObjectArray<Object>(chunk.ToArray(), 0, (int)chunk.Length);
 
@@ -272,7 +271,7 @@ namespace Sydavan.Client.Concurrent
             int status = 0;
 
             for(int i = 0; i < NamedMapTransportConstants.MaxChunkWriteAttempts && returnCode == NamedMapTransportConstants.ChunkRetry; i++) {
-                cpAccessor.Put(data.bytes, data.offset, data.count, numBytesSent, numberOfEntries, (availabilityModel == AvailabilityMode.NoReplicas) ? NamedMapConstants.SOSSLIB_PUT_USE_NO_REPLICAS : 0, ref returnCode, ref status);
+                cpAccessor.Put(data.bytes, data.offset, data.count, numBytesSent, numberOfEntries, (availabilityMode == AvailabilityMode.NoReplicas) ? NamedMapConstants.SOSSLIB_PUT_USE_NO_REPLICAS : 0, ref returnCode, ref status);
             }
 
             if(returnCode == NamedMapTransportConstants.ChunkRetry) {
@@ -712,13 +711,13 @@ namespace Sydavan.Client.Concurrent
 
         public NamedMapQueryResults(MemoryStream source, CustomSerializer<TKey> serializer, AutoCorrectStreamPosition eAutoCorrectStreamPosition) {
             _source = source;
-            _sourceEnumerator = (IEnumerator)this;
+            _sourceEnumerator = this;
             _serializer = serializer;
             _eAutoCorrectStreamPosition = eAutoCorrectStreamPosition;
         }
 
         public IEnumerator<TKey> GetEnumerator() {
-            return (IEnumerator<TKey>)new NamedMapQueryResults<TKey>(_source == null ? null : new MemoryStream(_source.ToArray()), _serializer, _eAutoCorrectStreamPosition);
+            return new NamedMapQueryResults<TKey>(_source == null ? null : new MemoryStream(_source.ToArray()), _serializer, _eAutoCorrectStreamPosition);
         }
 
         IEnumerator IEnumerable.GetEnumerator() {

@@ -120,7 +120,7 @@ namespace Sydavan.Client.Concurrent
 
         public Task<TValue> ScheduleWriteOperation<TValue>(object callerType, Task<TValue> operation, int partition, int maxNumberPending)
         {
-            if (partition < 0 || partition >= 1024)
+            if (partition < 0 || partition >= NamedMapConstants.PART_DEF_MAXPART)
             {
                 throw new ArgumentOutOfRangeException("Illegal partition number: " + partition);
             }
@@ -132,7 +132,7 @@ namespace Sydavan.Client.Concurrent
 
         public Task<TValue> ScheduleReadOperation<TValue>(object callerType, Task<TValue> operation, int partition)
         {
-            if (partition < 0 || partition >= 1024)
+            if (partition < 0 || partition >= NamedMapConstants.PART_DEF_MAXPART)
             {
                 throw new ArgumentOutOfRangeException("Illegal partition number: " + partition);
             }
@@ -144,7 +144,7 @@ namespace Sydavan.Client.Concurrent
         {
             if (_localFactory == null)
             {
-                return ScheduleWriteOperation<TValue>(callerType, operation, rand.Value.Next(1024), maxNumberPending);
+                return ScheduleWriteOperation<TValue>(callerType, operation, rand.Value.Next(NamedMapConstants.PART_DEF_MAXPART), maxNumberPending);
             }
 
             return ScheduleOperation<TValue>(_localFactory, callerType, operation, maxNumberPending, null);
@@ -154,7 +154,7 @@ namespace Sydavan.Client.Concurrent
         {
             if (_localFactory == null)
             {
-                return ScheduleReadOperation<TValue>(callerType, operation, rand.Value.Next(1024));
+                return ScheduleReadOperation<TValue>(callerType, operation, rand.Value.Next(NamedMapConstants.PART_DEF_MAXPART));
             } 
             
             return ScheduleOperation<TValue>(_localFactory, callerType, operation, 0, null);
@@ -164,7 +164,7 @@ namespace Sydavan.Client.Concurrent
         {
             if (_priorityLocalFactory == null)
             {
-                return ScheduleReadOperation<TValue>(callerType, operation, rand.Value.Next(1024));
+                return ScheduleReadOperation<TValue>(callerType, operation, rand.Value.Next(NamedMapConstants.PART_DEF_MAXPART));
             }
 
             return ScheduleOperation<TValue>(_priorityLocalFactory, callerType, operation, 0, null);
@@ -174,8 +174,8 @@ namespace Sydavan.Client.Concurrent
         {
             try
             {
-                CMapKVAccessor clusterSection = new CMapKVAccessor(new StateServerKey()); //Set to Zero
-                return Math.Max(clusterSection.GetMaxSvrConn() - 1, 2); // Reserve 1 connection for control operations
+                CMapKVAccessor accessor = new CMapKVAccessor(new StateServerKey()); //Set to Zero
+                return Math.Max(accessor.GetMaxSvrConn() - 1, 2); // Reserve 1 connection for control operations
             }
             catch (StateServerException sse)
             {
@@ -224,14 +224,14 @@ namespace Sydavan.Client.Concurrent
             _cancelTokenSource.Cancel();
         }
 
-        protected TaskFactory GetTaskFactoryForPartition(int PartionNum)
+        protected TaskFactory GetTaskFactoryForPartition(int partitionNumber)
         {
             TaskFactory tf;
-            _taskFactoriesPerPartition.TryGetValue(PartionNum, out tf);
+            _taskFactoriesPerPartition.TryGetValue(partitionNumber, out tf);
             if (tf == null)
             {
-                System.Reflection.MethodBase methodeName = new StackTrace().GetFrame(1).GetMethod(); //Get caller name if we got null as a result
-                string methodName = methodeName.ReflectedType.Name;
+                System.Reflection.MethodBase callerMethod = new StackTrace().GetFrame(1).GetMethod(); //Get caller name if we got null as a result
+                string methodName = callerMethod.ReflectedType.Name;
                 Logger.LogError(String.Format("Null TaskFactory was retrieved. Method name: {0}, timestamp: {1}.", methodName, DateTime.Now.ToString("s", DTFI)), true);
                 tf = _localFactory;
             }
