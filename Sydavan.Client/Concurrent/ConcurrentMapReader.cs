@@ -800,7 +800,7 @@ namespace Client
 						int numPartitions = br.ReadInt16 ();
 						HashSet<int?> partitionSet = new HashSet<int?> ();
 						for (int j = 0; j < numPartitions; j++) {
-							partitionSet.Add ((int)br.ReadInt16 ());
+							partitionSet.Add (br.ReadInt16 ());
 						}
 
 						// map host to partitions

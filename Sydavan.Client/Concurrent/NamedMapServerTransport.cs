@@ -527,7 +527,7 @@ namespace Sydavan.Client.Concurrent
         /// <param name="obj">Object to be serialized</param>
         /// <returns>Byte representation of the object</returns>
         public static byte[] Serialize(Object obj) {
-            ObjectArray<T> objarr = new ObjectArray<T>(obj, (CustomSerializer<T>)null);
+            ObjectArray<T> objarr = new ObjectArray<T>(obj, null);
             byte[] retbytes = new byte[objarr.count];
             for(int i = 0; i < objarr.count; ++i) {
                 retbytes[i] = objarr.bytes[i];
