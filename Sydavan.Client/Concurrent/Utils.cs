@@ -24,7 +24,8 @@ namespace Sydavan.Client.Concurrent
         }
 
         /// <summary>
-        /// Prepares the grid client library for named map calls.
+        /// Prepares the grid client library for named map calls. The grid stand-in is in-process
+        /// and needs no preparing.
         /// </summary>
         public static void Sosslib_init()
         {
